@@ -63,12 +63,4 @@ namespace PeakMode.Core
 
     /// <summary>Coarse upgrade-target kind.</summary>
     public enum UpgradeKind { ItemOrSkill, Attribute, Passive }
-
-    /// <summary>
-    /// Starts at 1, so a zero byte never names a valid packet kind.
-    /// </summary>
-    public enum PacketKind : byte { Hello = 1, Snapshot = 2, Command = 3, Receipt = 4 }
-
-    /// <summary>Who may send a message.</summary>
-    public enum MsgSource { Anyone, HostOnly, HunterOnly, SelfOnly }
 }
