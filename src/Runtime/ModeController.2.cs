@@ -28,7 +28,7 @@ namespace PeakMode.Runtime
       {
          if (!PhotonNetwork.InRoom)
          {
-            if (State.Phase != Phase.None) State.Disable();
+            if (State.Phase != Phase.Disabled) State.Disable();
             _runEnteredAt = -1f;
             return;
          }
@@ -55,7 +55,7 @@ namespace PeakMode.Runtime
          SyncRoster();
 
          if (!ModeEnabled) return;
-         if (State.Phase == Phase.None) State.Enable();
+         if (State.Phase == Phase.Disabled) State.Enable();
 
          bool isMaster = PhotonNetwork.IsMasterClient;
          double now = Now;
@@ -213,7 +213,7 @@ namespace PeakMode.Runtime
       {
          if (c == null || !c.IsLocal) return false;
          if (LocalActor == 0 || LocalActor != State.HunterActor) return false;
-         if (State.Phase == Phase.Lobby || State.Phase == Phase.None || State.Phase == Phase.Ended) return false;
+         if (State.Phase == Phase.Lobby || State.Phase == Phase.Disabled || State.Phase == Phase.Ended) return false;
          // 篝火击中后短暂冰冻（仅本机冻结）
          if (Time.time < _campfireFreezeUntil) return true;
          return State.Phase == Phase.HeadStart;
@@ -747,7 +747,7 @@ namespace PeakMode.Runtime
              || !PhotonNetwork.InRoom
              || InAirport || !InRun()
              || State.Phase == Phase.Lobby
-             || State.Phase == Phase.None
+             || State.Phase == Phase.Disabled
              || State.Phase == Phase.Ended)
          {
             StopProximity();

@@ -163,7 +163,7 @@ namespace PeakMode.Runtime
                 _actorChoices.Clear();
                 PeakModePlugin.Log?.LogInfo("[mode] 先手阶段：求生者可选择本局道具，猎人冻结至本阶段结束");
             }
-            else if (State.Phase == Phase.Lobby || State.Phase == Phase.Ended || State.Phase == Phase.None)
+            else if (State.Phase == Phase.Lobby || State.Phase == Phase.Ended || State.Phase == Phase.Disabled)
             {
                 // 菜单尽早退出：不能拖到整局结束才关闭。
                 FinishChoosing();
@@ -1066,7 +1066,7 @@ namespace PeakMode.Runtime
                 return;
             }
 
-            if (State.Phase == Phase.Lobby || State.Phase == Phase.None || State.Phase == Phase.Ended)
+            if (State.Phase == Phase.Lobby || State.Phase == Phase.Disabled || State.Phase == Phase.Ended)
             {
                 FinishChoosing();
                 return;

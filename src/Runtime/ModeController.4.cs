@@ -75,7 +75,7 @@ public partial class ModeController : MonoBehaviour
         writer.Flush();
         var ms = (MemoryStream)writer.BaseStream;
         if (!ModeNet.Send(
-                Protocol.Frame(PacketKind.GameDefault, _seq++, ms.ToArray()),
+                Protocol.Frame(PacketKind.Command, _seq++, ms.ToArray()),
                 target))
             PeakModePlugin.Log?.LogWarning("[net] 发送失败：本地角色尚未生成");
     }
@@ -99,7 +99,7 @@ public partial class ModeController : MonoBehaviour
         return false;
     }
 
-    internal void OnPacket(Player sender, byte[] payload)
+    internal void OnPacket(Photon.Realtime.Player sender, byte[] payload)
     {
         if (!Protocol.TryUnframe(payload, out _, out _, out var body)) return;
         if (body == null || body.Length == 0) return;
@@ -137,7 +137,7 @@ public partial class ModeController : MonoBehaviour
                     {
                         var p = (Phase)r.ReadByte();
                         double end = r.ReadDouble();
-                        if (State.Players.Count == 0 && p != Phase.Lobby && p != Phase.Ending) BuildRoster();
+                        if (State.Players.Count == 0 && p != Phase.Lobby && p != Phase.Ended) BuildRoster();
                         State.ApplyPhase(p, end);
                         break;
                     }
@@ -397,7 +397,7 @@ public partial class ModeController : MonoBehaviour
     {
         if (State.SoloTest) return;
         MarkDeaths();
-        if (State.Evaluate() != WinOutcome.None)
+        if (State.Evaluate() != Outcome.None)
         {
             BroadcastOutcome();
             Banner(State.Outcome == Outcome.HunterWin ? "猎人获胜" : "求生者获胜");
@@ -490,7 +490,7 @@ public partial class ModeController : MonoBehaviour
             }
         }
         // 2) 中途加入者：房间里有但名册里没有 → 补进名册
-        if (State.Phase != Phase.Lobby && State.Phase != Phase.Ending)
+        if (State.Phase != Phase.Lobby && State.Phase != Phase.Ended)
         {
             for (int i = 0; i < players.Length; i++)
             {

@@ -76,7 +76,7 @@ namespace PeakMode.Runtime
             // Message layout is a type byte, the actor number as an int, then x, y and z as
             // floats. Receivers must read the fields in this order.
             BinaryWriter w = new BinaryWriter(new MemoryStream());
-            w.Write((byte)ModeMsg.FleeRevive);
+            w.Write((byte)Msg.FleeTrigger);
             w.Write(LocalActor);
             w.Write(q.x);
             w.Write(q.y);
@@ -171,7 +171,7 @@ namespace PeakMode.Runtime
 
             // Losing the hunter role, or the round leaving play, closes the window without
             // choosing a skill.
-            if (State.HunterActor != LocalActor || State.Phase == Phase.Lobby || State.Phase == Phase.Ended || State.Phase == Phase.None)
+            if (State.HunterActor != LocalActor || State.Phase == Phase.Lobby || State.Phase == Phase.Ended || State.Phase == Phase.Disabled)
             {
                 FinishSkillChoosing();
                 return;
@@ -487,7 +487,7 @@ namespace PeakMode.Runtime
         private void SendTeleportWarn(int targetActor)
         {
             BinaryWriter w = new BinaryWriter(new MemoryStream());
-            w.Write((byte)ModeMsg.TeleportWarn);
+            w.Write((byte)Msg.TeleportWarn);
             w.Write(targetActor);
             Send(w, Photon.Pun.RpcTarget.All);
         }
@@ -495,7 +495,7 @@ namespace PeakMode.Runtime
         private void SendInvisState(int actor, float duration)
         {
             BinaryWriter w = new BinaryWriter(new MemoryStream());
-            w.Write((byte)ModeMsg.InvisState);
+            w.Write((byte)Msg.Invis);
             w.Write(actor);
             w.Write(duration);
             Send(w, Photon.Pun.RpcTarget.All);

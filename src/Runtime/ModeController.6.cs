@@ -43,10 +43,10 @@ namespace PeakMode.Runtime
             // 165 is half the 330 px card height, so the row is centred vertically, then pushed
             // down by 20 px.
             float num4 = (float)Screen.height * 0.5f - 165f + 20f;
-            this.DrawItemCard(SurvivorItemKind.Blowgun, "吹箭筒", string.Format("命中猎人 +{0} 困倦、减速 {1:0}%\n", ModeRules.DartDrowsy, ModeRules.DartHunterSlowPercent) + string.Format("命中队友清除 {0} 受伤\n", ModeRules.DartFriendlyHeal) + string.Format("冷却 {0} 秒", ModeRules.DartCooldownSeconds), ModeController.RoleItems.Blowgun, new Rect(num3, num4, 230f, 330f));
-            this.DrawItemCard(SurvivorItemKind.EnergyDrink, "运动饮料", string.Format("回复 {0} 点额外体力\n", ModeRules.DrinkStamina) + string.Format("移速 +{0:0}% / 攀爬 +{1:0}%\n", ModeRules.DrinkHastePercent, ModeRules.DrinkHasteClimbPercent) + string.Format("{0:0.#} 秒\n", ModeRules.DrinkHasteSeconds) + string.Format("冷却 {0} 秒", ModeRules.DrinkCooldownSeconds), ModeController.RoleItems.EnergyDrink, new Rect(num3 + 230f + 26f, num4, 230f, 330f));
+            this.DrawItemCard(SurvivorItemKind.Blowgun, "吹箭筒", string.Format("命中猎人 +{0} 困倦、减速 {1:0}%\n", ModeRules.DartDrowsy, ModeRules.DartHunterSlowPercent) + string.Format("命中队友清除 {0} 受伤\n", ModeRules.DartFriendlyHeal) + string.Format("冷却 {0} 秒", ModeRules.DartCooldownSeconds), RoleItems.Blowgun, new Rect(num3, num4, 230f, 330f));
+            this.DrawItemCard(SurvivorItemKind.EnergyDrink, "运动饮料", string.Format("回复 {0} 点额外体力\n", ModeRules.DrinkStamina) + string.Format("移速 +{0:0}% / 攀爬 +{1:0}%\n", ModeRules.DrinkHastePercent, ModeRules.DrinkHasteClimbPercent) + string.Format("{0:0.#} 秒\n", ModeRules.DrinkHasteSeconds) + string.Format("冷却 {0} 秒", ModeRules.DrinkCooldownSeconds), RoleItems.EnergyDrink, new Rect(num3 + 230f + 26f, num4, 230f, 330f));
             // 512 is 230 + 26 + 230 + 26, the third card's offset from the row start.
-            this.DrawItemCard(SurvivorItemKind.RescueClaw, "救援抓钩", "原版救援效果\n" + string.Format("使用后浮空 {0:0.#} 秒\n", ModeRules.ClawFloatSeconds) + string.Format("冷却 {0} 秒 / 无限耐久", ModeRules.ClawCooldownSeconds), ModeController.RoleItems.RescueClaw, new Rect(num3 + 512f + 0f, num4, 230f, 330f));
+            this.DrawItemCard(SurvivorItemKind.RescueClaw, "救援抓钩", "原版救援效果\n" + string.Format("使用后浮空 {0:0.#} 秒\n", ModeRules.ClawFloatSeconds) + string.Format("冷却 {0} 秒 / 无限耐久", ModeRules.ClawCooldownSeconds), RoleItems.RescueClaw, new Rect(num3 + 512f + 0f, num4, 230f, 330f));
         }
 
         /// <summary>
@@ -208,7 +208,7 @@ namespace PeakMode.Runtime
                 this._xpLabelXp = this._xp;
                 this._xpLabel = (flag ? ("Lv." + this._level + "  MAX") : ("Lv." + this._level + "  经验 " + this._xp + "/" + num));
             }
-            this.DrawHudText(new Rect(16f, y, 520f, 34f), this._xpLabel, false);
+            DrawHudText(new Rect(16f, y, 520f, 34f), this._xpLabel, false);
             Rect rect = new Rect(16f, y + 34f, 320f, 12f);
             GUI.color = new Color(0f, 0f, 0f, 0.45f);
             GUI.DrawTexture(rect, Texture2D.whiteTexture);
@@ -341,7 +341,7 @@ namespace PeakMode.Runtime
                     this._passiveCdTexts.Add(cooldownLeft > 0.1f ? Mathf.CeilToInt(cooldownLeft).ToString() : null);
                     this._passiveStackTexts.Add(null);
                     bool active = false;
-                    if (passive == SurvivorPassive.SecondWind)
+                    if (passive == SurvivorPassive.Alert)
                     {
                         active = hunter != null && Vector3.Distance(local.Center, hunter.Center) <= ModeRules.PassiveRadius;
                     }
@@ -489,7 +489,7 @@ namespace PeakMode.Runtime
                 // shown, with no time and no bar.
                 this._movementBuffText = ((total > 0.01f) ? string.Format("移速增益 +{0:0}%　剩余 {1:0.0} 秒", bonus, left) : string.Format("移速增益 +{0:0}%", bonus));
             }
-            this.DrawHudText(new Rect(16f, y, 900f, 34f), this._movementBuffText, false);
+            DrawHudText(new Rect(16f, y, 900f, 34f), this._movementBuffText, false);
             // y moves down 32 px for the text and another 20 px when a bar is drawn, so later HUD
             // rows stack below.
             y += 32f;
@@ -525,7 +525,7 @@ namespace PeakMode.Runtime
                 this._nextClimbBuffText = Time.unscaledTime + 0.1f;
                 this._climbBuffText = ((total > 0.01f) ? string.Format("攀爬增益 +{0:0}%　剩余 {1:0.0} 秒", bonus, left) : string.Format("攀爬增益 +{0:0}%", bonus));
             }
-            this.DrawHudText(new Rect(16f, y, 900f, 34f), this._climbBuffText, false);
+            DrawHudText(new Rect(16f, y, 900f, 34f), this._climbBuffText, false);
             y += 32f;
             if (total > 0.01f)
             {

@@ -426,7 +426,7 @@ namespace PeakMode.Runtime
             // Receivers must read them in this order. Both sides are buffed locally first, and the
             // message goes only to others.
             var w = new System.IO.BinaryWriter(new System.IO.MemoryStream());
-            w.Write((byte)ModeNetwork.Msg.Unity);
+            w.Write((byte)Msg.UnityBuff);
             w.Write(a);
             w.Write(b);
             Send(w, RpcTarget.Others);
