@@ -1,0 +1,61 @@
+// The host's part, done as the game and BepInEx would: the stand-in world of a run (scene, Photon room,
+// a Player and a Character per player, the item prefabs, the run's objects), then PeakModePlugin added to
+// a GameObject as BepInEx's chain loader does. Frames are stepped by the caller (StandInHost.Step).
+using System.IO;
+using BepInEx;
+using BepInEx.Logging;
+using Peak;
+using PeakMode.Runtime;
+using Photon.Pun;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+
+namespace PeakMode.Example
+{
+    public static class StandInWorld
+    {
+        public const float FrameSeconds = 1f / 60f;
+
+        /// <summary>Builds the world with the local player (actor 1) as master, then loads the plug-in.</summary>
+        public static PeakModePlugin Start(int players, string configDir, string scene = "Level_0")
+        {
+            StandInHost.Reset();
+            GameStandIn.ResetStatics();
+            PhotonNetwork.ResetNetwork();
+            ManualLogSource.History.Clear();
+            Paths.ConfigPath = configDir;
+
+            SceneManager.LoadScene(scene);
+            new GameObject("RunManager").AddComponent<RunManager>();
+            new GameObject("MountainProgressHandler").AddComponent<MountainProgressHandler>();
+            new GameObject("GameOverHandler").AddComponent<GameOverHandler>();
+            new GameObject("GUIManager").AddComponent<GUIManager>();
+            var cam = new GameObject("Main Camera");
+            cam.AddComponent<Camera>();
+            cam.AddComponent<MainCamera>();
+
+            GameStandIn.CreateItem("Blowgun", 10).gameObject.AddComponent<Action_RaycastDart>();
+            GameStandIn.CreateItem("Dagger", 11).gameObject.AddComponent<Action_SacrificeFriend>();
+            GameStandIn.CreateItem("Energy Drink", 12);
+            GameStandIn.CreateItem("RescueHook", 13, 2).gameObject.AddComponent<RescueHook>();
+            GameStandIn.CreateItem("Bandage", 14);
+            GameStandIn.CreateItem<Backpack>("Backpack", 15, 2);
+            GameStandIn.CreateItem("Big Lollipop", 16);
+
+            PhotonNetwork.SetupRoom(players);
+            for (int i = 1; i <= players; i++)
+                GameStandIn.SpawnPlayer(i, "Player" + i, new Vector3(i * 3f, 0f, 0f));
+
+            // BepInEx's chain loader: a manager object with the [BepInPlugin] class added to it.
+            var manager = new GameObject("BepInEx_Manager");
+            Object.DontDestroyOnLoad(manager);
+            return manager.AddComponent<PeakModePlugin>();
+        }
+
+        public static void RunSeconds(float seconds)
+        {
+            int frames = Mathf.CeilToInt(seconds / FrameSeconds);
+            for (int i = 0; i < frames; i++) StandInHost.Step(FrameSeconds);
+        }
+    }
+}
