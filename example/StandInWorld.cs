@@ -16,8 +16,8 @@ namespace PeakMode.Example
     {
         public const float FrameSeconds = 1f / 60f;
 
-        /// <summary>Builds the world with the local player (actor 1) as master, then loads the plug-in.</summary>
-        public static PeakModePlugin Start(int players, string configDir, string scene = "Level_0")
+        /// <summary>Builds the world with the local player as actor 1 (the master unless another is named), then loads the plug-in.</summary>
+        public static PeakModePlugin Start(int players, string configDir, string scene = "Level_0", int masterActor = 1)
         {
             StandInHost.Reset();
             GameStandIn.ResetStatics();
@@ -42,7 +42,7 @@ namespace PeakMode.Example
             GameStandIn.CreateItem<Backpack>("Backpack", 15, 2);
             GameStandIn.CreateItem("Big Lollipop", 16);
 
-            PhotonNetwork.SetupRoom(players);
+            PhotonNetwork.SetupRoom(players, 1, masterActor);
             for (int i = 1; i <= players; i++)
                 GameStandIn.SpawnPlayer(i, "Player" + i, new Vector3(i * 3f, 0f, 0f));
 

@@ -11,22 +11,22 @@ namespace PeakMode.Runtime
     internal static class BackpackIdentityGuardPatch
     {
         /// <summary>
-        /// Harmony binds __1 to AddItem's second argument by position.
+        /// Harmony binds __0 to AddItem's first argument, the item, by position.
         /// </summary>
-        private static bool Prefix(Item __1)
+        private static bool Prefix(Item __0)
         {
-            if (RoleItems.StoringOwnBackpack || __1 == null || !ModeUtil.ModeOn)
+            if (RoleItems.StoringOwnBackpack || __0 == null || !ModeUtil.ModeOn)
             {
                 return true;
             }
 
-            if (!ModeWeapons.IsProtected(__1))
+            if (!ModeWeapons.IsProtected(__0))
             {
                 return true;
             }
 
             PeakModePlugin.Log?.LogWarning(
-                $"[items] 已拦截把身份道具 {__1.name} 放入背包");
+                $"[items] 已拦截把身份道具 {__0.name} 放入背包");
             // Returning false makes Harmony skip AddItem, so the item never enters the backpack.
             return false;
         }

@@ -346,6 +346,7 @@ namespace PeakMode.Runtime
     }
 
     /// <summary>宝箱开启时间按倍率缩短</summary>
+    [HarmonyPatch(typeof(Luggage), "GetInteractTime")]
     static class ChestSpeedPatch
     {
         static float _nextLogAt;

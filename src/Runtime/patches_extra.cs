@@ -118,24 +118,24 @@ namespace PeakMode.Runtime
     [HarmonyPatch(typeof(Character), "UseStamina")]
     internal static class DefianceStaminaCostPatch
     {
-        static void Prefix(Character __instance, ref float __1)
+        static void Prefix(Character __instance, ref float __0)
         {
             ModeController c = ModeUtil.C;
             if (c == null || __instance == null || !c.DefianceActive(__instance)) return;
             // The penalty is a percent. Example: penalty 50 and cost 10 gives 15.
-            __1 = __1 * (1f + ModeRules.DefianceStaminaCostPenalty / 100f);
+            __0 = __0 * (1f + ModeRules.DefianceStaminaCostPenalty / 100f);
         }
     }
 
     [HarmonyPatch(typeof(Character), "AddStamina")]
     internal static class DefianceStaminaRegenPatch
     {
-        static void Prefix(Character __instance, ref float __1)
+        static void Prefix(Character __instance, ref float __0)
         {
             ModeController c = ModeUtil.C;
             if (c == null || __instance == null || !c.DefianceActive(__instance)) return;
             // Clamped at zero, so a penalty of 100 or more stops regen and never drains stamina.
-            __1 = __1 * Mathf.Max(0f, 1f - ModeRules.DefianceStaminaRegenPenalty / 100f);
+            __0 = __0 * Mathf.Max(0f, 1f - ModeRules.DefianceStaminaRegenPenalty / 100f);
         }
     }
 
