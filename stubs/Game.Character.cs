@@ -201,6 +201,13 @@ public class CharacterInput : MonoBehaviour
     public bool dropWasReleased;
     public int sampleCount;
 
+    // The game samples the local character's input every frame.
+    private void Update()
+    {
+        Character c = GetComponent<Character>();
+        if (c != null && c.IsLocal) Sample();
+    }
+
     // The host writes the input fields; sampling keeps them as they are.
     public void Sample()
     {
