@@ -308,7 +308,12 @@ public partial class ModeController : MonoBehaviour
                         float dur = r.ReadSingle();
                         var pos = new Vector3(px2, py2, pz2);
                         ApplyCampfirePunish(pos, dur);
-                        if (LocalActor != State.HunterActor) Banner($"篝火：猎人被传送到篝火并禁锢 {dur:0} 秒");
+                        if (LocalActor != State.HunterActor)
+                        {
+                            // A survivor's client keeps the end of the hunter's freeze, for HairTrigger.
+                            _campfireFreezeUntil = Time.time + dur;
+                            Banner($"篝火：猎人被传送到篝火并禁锢 {dur:0} 秒");
+                        }
                         break;
                     }
                 case Msg.Invis:

@@ -318,7 +318,7 @@ namespace PeakMode.Runtime
             int petrify = ModeRules.DaggerPetrify + Mathf.Max(0, extraPetrify);
             if (HunterHasPassive(State.HunterActor, HunterPassive.Rot)) petrify += Mathf.RoundToInt(ModeRules.RotExtraPetrify);
             afflictions.AddStatus(petrifyStatus, petrify * 0.01f, false, true, true, false, false);
-            if (HasHunterPassive(HunterPassive.Curse))
+            if (HunterHasPassive(State.HunterActor, HunterPassive.Curse))
                 afflictions.AddStatus(CharacterAfflictions.STATUSTYPE.Curse, ModeRules.CurseOnHit * 0.01f, false, true, true, false, false);
             float injuryAfter = afflictions.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Injury);
             float petrifyAfter = afflictions.GetCurrentStatus(petrifyStatus);

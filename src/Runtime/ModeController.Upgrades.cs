@@ -371,12 +371,10 @@ namespace PeakMode.Runtime
             if (ch == null || !ModeUtil.IsSurvivor(ch)) return;
 
             var table = new List<WeightedEntry<SurvivorPassive>>(16);
-            // Only enum values 0 through 15 are candidates. A value outside that range, or one
-            // with no weight entry (TryGetValue leaves w at 0), is never offered. Owned passives
-            // are skipped, so a roll never duplicates.
-            for (int i = 0; i <= 15; i++)
+            // Every passive is a candidate. One with no weight entry (TryGetValue leaves w at 0)
+            // is never offered. Owned passives are skipped, so a roll never duplicates.
+            foreach (SurvivorPassive p in Enum.GetValues(typeof(SurvivorPassive)))
             {
-                var p = (SurvivorPassive)i;
                 if (_passives.Contains(p)) continue;
                 GrowthWeights.SurvivorPassive.TryGetValue(p, out float w);
                 if (w <= 0f) continue;
@@ -464,6 +462,8 @@ namespace PeakMode.Runtime
                 case SurvivorPassive.Companionship: return "结伴效应";
                 case SurvivorPassive.Medic: return "医者";
                 case SurvivorPassive.Defiance: return "抗争";
+                case SurvivorPassive.Flinch: return "惊弓之鸟";
+                case SurvivorPassive.HairTrigger: return "一触即发";
                 default: return "灵药";
             }
         }
@@ -538,7 +538,9 @@ namespace PeakMode.Runtime
             if (hunter == null) return;
             // Fires only on the frozen-to-unfrozen transition, read every 0.25 s. Staying unfrozen
             // does not retrigger.
-            bool frozen = ShouldFreeze(hunter);
+            // ShouldFreeze answers only for the local character, so the survivor reads the
+            // hunter's freeze from the phase and the last CampfirePunish.
+            bool frozen = State.Phase == Phase.HeadStart || Time.time < _campfireFreezeUntil;
             if (_wasHunterFrozenForSurvivors && !frozen && HasPassive(SurvivorPassive.HairTrigger))
             {
                 _hairTriggerUntil = Time.time + ModeRules.HairTriggerSeconds;
@@ -683,10 +685,9 @@ namespace PeakMode.Runtime
             var ch = Character.localCharacter;
             if (ch == null || !IsHunter(ch)) return;
             var table = new List<WeightedEntry<HunterPassive>>(14);
-            // Only enum values 0 through 13 are rolled. Owned or zero-weight passives are skipped.
-            for (int i = 0; i <= 13; i++)
+            // Every passive is rolled. Owned or zero-weight passives are skipped.
+            foreach (HunterPassive p in Enum.GetValues(typeof(HunterPassive)))
             {
-                var p = (HunterPassive)i;
                 if (_hunterPassives.Contains(p)) continue;
                 GrowthWeights.HunterPassive.TryGetValue(p, out float w);
                 if (w <= 0f) continue;

@@ -104,7 +104,8 @@ public partial class ModeController : MonoBehaviour
     private bool _freezeStarted;
 
     /// <summary>
-    /// The Time.time deadline set by ApplyCampfirePunish.
+    /// The Time.time deadline of the hunter's campfire freeze: set by ApplyCampfirePunish on the
+    /// hunter's client, and kept on survivors' clients from the punish they send or receive.
     /// </summary>
     private float _campfireFreezeUntil;
 
@@ -583,6 +584,7 @@ public partial class ModeController : MonoBehaviour
             }
             else
             {
+                _campfireFreezeUntil = Time.time + seconds;
                 Banner($"篝火：猎人被传送到篝火并禁锢 {seconds:0} 秒");
             }
             PeakModePlugin.Log?.LogInfo((object)$"[campfire] 猎人传送+禁锢 {seconds:0} 秒 -> {pos}");
