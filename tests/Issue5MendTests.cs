@@ -10,8 +10,15 @@ using static PeakMode.Tests.Harness;
 
 namespace PeakMode.Tests
 {
-    public class Issue5MendTests
+    public class Issue5MendTests : IDisposable
     {
+        // The weights a test's config sets stay in GrowthWeights' statics, which CoreTests read without a start.
+        public void Dispose()
+        {
+            foreach (var p in Enum.GetValues<SurvivorPassive>()) GrowthWeights.SurvivorPassive[p] = GrowthWeights.DefaultSurvivorWeight(p);
+            foreach (var p in Enum.GetValues<HunterPassive>()) GrowthWeights.HunterPassive[p] = GrowthWeights.DefaultHunterWeight(p);
+        }
+
         [Fact]
         public void ChestSpeedMultiplierShortensOpeningForSurvivorsOnly()
         {
