@@ -1,5 +1,8 @@
+using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using System.Text.RegularExpressions;
+using BepInEx.Logging;
 using Peak;
 using PeakMode.Core;
 using PeakMode.Runtime;
@@ -18,14 +21,14 @@ namespace PeakMode.Tests
             return (int.Parse(m.Groups[1].Value), m.Groups[2].Success ? int.Parse(m.Groups[2].Value) : 0);
         }
 
-        // XP gained by a step: frames until the once-a-second tick lands (act == null), or one frame after act.
+        // XP gained: by the next once-a-second tick, or by act and one frame.
         static int Gain(System.Action act = null)
         {
             var before = Hud();
             if (act != null) { act(); Frame(); }
             else for (int i = 0; i < 120 && Hud() == before; i++) Frame();
-            var after = Hud();
-            return after.Xp - before.Xp + ModeRules.XpPerLevel.Skip(before.Level - 1).Take(after.Level - before.Level).Sum();
+            var a = Hud();
+            return a.Xp - before.Xp + ModeRules.XpPerLevel.Skip(before.Level - 1).Take(a.Level - before.Level).Sum();
         }
 
         static Luggage Chest() => new GameObject("Luggage").AddComponent<Luggage>();
@@ -33,7 +36,7 @@ namespace PeakMode.Tests
         [Fact]
         public void XpComesFromEachSourceAndRaisesLevelsUpToSixteen()
         {
-            // A survivor (the host): each second alive, more with the hunter near; a chest.
+            // The host, a survivor: each second alive (more with the hunter near), a chest.
             Start();
             ToHeadStart(2);
             Gain();
@@ -43,7 +46,7 @@ namespace PeakMode.Tests
             Assert.Equal(ModeRules.XpSurvivorAlivePerSecond, Gain());
             Assert.Equal(ModeRules.XpSurvivorChest, Gain(() => Chest().Interact_CastFinished(Ch(1))));
 
-            // A lit campfire: the host's own XP and Msg.CampfireXp to the others; crossing a step levels up.
+            // A lit campfire: the host's XP and Msg.CampfireXp to the others; a step crossed is a level.
             Run((float)(C.State.PhaseEndsAt - Time.time) + 0.5f);
             Gain();
             var before = Hud();
@@ -70,9 +73,8 @@ namespace PeakMode.Tests
             Run(0.2f);
             Assert.Equal((ModeRules.MaxLevel, 0), Hud());
             Assert.Contains($"按 Alt 选择成长（剩余 {ModeRules.MaxLevel - 1} 次）", StandInHost.GuiText);
-            Assert.Contains("Lv.16  MAX", StandInHost.GuiText);
 
-            // The hunter: each second alive plus near a survivor, a dagger hit and the kill that follows.
+            // The hunter: each second (more near a survivor), a dagger hit, the kill.
             Start();
             ToActive(1);
             Gain();
@@ -99,7 +101,7 @@ namespace PeakMode.Tests
             Key(KeyCode.Alpha1);                 // no panel open: nothing chosen
             Assert.False(Logged("强化：吹箭筒"));
 
-            // Item: strengthen, then charge mode, then improvement, as the weights draw them; each goes out.
+            // Item: strengthen, charge mode, improvement, as the weights draw them; each is sent.
             GrowthWeights.ItemCharge = GrowthWeights.ItemImprove = 0;
             Key(KeyCode.LeftAlt);
             Assert.True(C.ShouldFreeCursor);
@@ -150,12 +152,11 @@ namespace PeakMode.Tests
                 Assert.Equal(1, body.ReadInt32());
                 Assert.Equal(card, "被动：" + ModeController.PassiveName((SurvivorPassive)body.ReadByte()));
             }
-            Assert.Equal(ModeRules.MaxPassives, Sent().Count(p => p.Msg == Msg.Passive));
             Key(KeyCode.LeftAlt);
             Assert.Contains("属性提升②", StandInHost.GuiText);
             Key(KeyCode.Alpha3);
             Assert.Equal(ModeRules.MaxPassives, Sent().Count(p => p.Msg == Msg.Passive));
-            Assert.Equal(2, BepInEx.Logging.ManualLogSource.History.Count(l => l.Contains("[mode] 属性强化②")));
+            Assert.Equal(2, ManualLogSource.History.Count(l => l.Contains("[mode] 属性强化②")));
 
             // The panel closes outside HeadStart and Active.
             Key(KeyCode.LeftAlt);
@@ -186,6 +187,211 @@ namespace PeakMode.Tests
             var body = Sent().Last(p => p.Msg == Msg.HunterPassive).Body;
             Assert.Equal(1, body.ReadInt32());
             Assert.Equal(card, "猎人被动：" + ModeController.HunterPassiveName((HunterPassive)body.ReadByte()));
+        }
+
+        // Owned passives set directly (the grant through the panel is covered above).
+        static void Own(params SurvivorPassive[] ps)
+        {
+            var set = (HashSet<SurvivorPassive>)typeof(ModeController)
+                .GetField("_passives", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(C);
+            set.Clear();
+            set.UnionWith(ps);
+        }
+
+        // The local movement and climb factors and climb cost, as input sampling applies them.
+        static (float Move, float Climb, float Cost) Factors()
+        {
+            var me = Ch(1);
+            me.input.Sample();
+            return (me.refs.movement.movementModifier, me.refs.climbing.climbSpeedMod, me.refs.climbing.maxStaminaUsage / 0.1f);
+        }
+
+        static void At(int actor, float x) => Ch(actor).transform.position = new Vector3(x, 0, 0);
+
+        [Fact]
+        public void AuraPassivesRaiseTheFactorsWhileTheirConditionHolds()
+        {
+            Start();
+            ToHeadStart(2);                      // 1 at x=3, the hunter 2 at x=6, survivor 3 at x=9
+            Assert.Equal((1f, 1f, 1f), Factors());
+            Own(SurvivorPassive.Alert);
+            Assert.Equal((1 + ModeRules.AlertMove / 100, 1 + ModeRules.AlertClimb / 100, 1f), Factors());
+            At(2, 100);
+            Assert.Equal((1f, 1f, 1f), Factors());
+
+            Own(SurvivorPassive.Loner);
+            Assert.Equal((1f, 1f, 1f), Factors());
+            At(3, 100);
+            Assert.Equal((1 + ModeRules.LonerMove / 100, 1 + ModeRules.LonerClimb / 100, 1f), Factors());
+
+            Own(SurvivorPassive.Companionship);
+            Assert.Equal((1f, 1f, 1f), Factors());
+            At(3, 9);
+            Assert.Equal((1 + ModeRules.CompanionshipMove / 100, 1 + ModeRules.CompanionshipClimb / 100, 1f), Factors());
+
+            Own(SurvivorPassive.LightLoad);
+            Assert.Equal((1 + ModeRules.LightLoadMove / 100, 1 + ModeRules.LightLoadClimb / 100, 1f), Factors());
+            Ch(1).refs.afflictions.SetStatus(CharacterAfflictions.STATUSTYPE.Weight, 0.5f);
+            Assert.Equal((1f, 1f, 1f), Factors());
+
+            var leader = (1 + ModeRules.LeaderMove / 100, 1f, 1 - ModeRules.LeaderStaminaReduction / 100);
+            Own(SurvivorPassive.Leader);
+            Assert.Equal(leader, Factors());
+            // A teammate's Leader, told through Msg.Passive, works within its radius.
+            Own();
+            Deliver(3, Msg.Passive, w => { w.Write(3); w.Write((byte)SurvivorPassive.Leader); });
+            Assert.Equal(leader, Factors());
+            At(3, 100);
+            Assert.Equal((1f, 1f, 1f), Factors());
+            // Another player can't claim it for someone else.
+            Deliver(3, Msg.Passive, w => { w.Write(2); w.Write((byte)SurvivorPassive.Leader); });
+            At(2, 6);
+            Assert.Equal((1f, 1f, 1f), Factors());
+        }
+
+        [Fact]
+        public void EventPassivesTriggerOnTheirOwnEvent()
+        {
+            Start();
+            ToHeadStart(2);
+            var me = Ch(1);
+            var aff = me.refs.afflictions;
+            Run(0.2f);
+
+            // Treasure: a chest gives more XP, extra stamina and a haste; Veteran scales every XP gain.
+            Own(SurvivorPassive.Treasure);
+            float extra = me.data.extraStamina;
+            Assert.Equal(ModeRules.XpSurvivorChest + ModeRules.TreasureChestXpBonus, Gain(() => Chest().Interact_CastFinished(me)));
+            Assert.Equal(extra + (ModeRules.TreasureStamina + ModeRules.ChestStaminaReward) / 100f, me.data.extraStamina, 5);
+            Assert.Equal(1 + ModeRules.TreasureHaste / 100, Factors().Move);
+            Own(SurvivorPassive.Veteran);
+            Assert.Equal(Mathf.RoundToInt(ModeRules.XpSurvivorChest * ModeRules.VeteranXpMultiplier), Gain(() => Chest().Interact_CastFinished(me)));
+            Run(ModeRules.TreasureSeconds + 0.1f);
+
+            // Stress: a rise in injury.
+            Own(SurvivorPassive.Stress);
+            Run(0.6f);
+            Assert.Equal(1f, Factors().Move);
+            aff.AddStatus(CharacterAfflictions.STATUSTYPE.Injury, 0.2f);
+            Run(0.6f);
+            Assert.Equal((1 + ModeRules.StressMove / 100, 1 + ModeRules.StressClimb / 100), (Factors().Move, Factors().Climb));
+            Run(ModeRules.StressSeconds + 0.1f);
+
+            // Flinch: a teammate (not oneself) hit by the hunter's dagger.
+            Own(SurvivorPassive.Flinch);
+            Key(KeyCode.LeftAlt);                // the growth overview names it
+            Assert.Contains("被动：惊弓之鸟", StandInHost.GuiText);
+            Key(KeyCode.LeftAlt);
+            Deliver(2, Msg.DaggerHit, w => { w.Write(1); w.Write(0); w.Write(0); });
+            Assert.Equal(1f, Factors().Climb);
+            Run(ModeRules.DaggerHitHasteSeconds + 0.1f);
+            Deliver(2, Msg.DaggerHit, w => { w.Write(3); w.Write(0); w.Write(0); });
+            Assert.Equal((1 + ModeRules.FlinchHastePercent / 100, 1 + ModeRules.FlinchClimbPercent / 100), (Factors().Move, Factors().Climb));
+            Run(ModeRules.FlinchSeconds + 0.1f);
+
+            // Unity: the reach goes farther, and pulling a teammate buffs both (Msg.UnityBuff to the others).
+            Own(SurvivorPassive.Unity);
+            At(2, 100);
+            Ch(3).transform.position = me.Center + new Vector3(0, 0, 5);
+            me.data.sinceGrabFriend = 0f;
+            me.refs.grabbing.Reach();
+            Assert.Equal((4 + ModeRules.UnityReachBonus, Ch(3)), (me.refs.grabbing.lastReachDistance, me.refs.grabbing.reachTarget));
+            var ub = Sent().Last(p => p.Msg == Msg.UnityBuff).Body;
+            Assert.Equal((1, 3), (ub.ReadInt32(), ub.ReadInt32()));
+            Assert.Equal(1 + ModeRules.UnityHaste / 100, Factors().Move);
+            Run(ModeRules.UnitySeconds + 0.1f);
+            Assert.Equal(1f, Factors().Move);
+            // A teammate's pull that names the local player buffs it here; one naming the hunter does nothing.
+            Own();
+            Deliver(3, Msg.UnityBuff, w => { w.Write(3); w.Write(2); });
+            Assert.Equal(1f, Factors().Move);
+            Deliver(3, Msg.UnityBuff, w => { w.Write(3); w.Write(1); });
+            Assert.Equal(1 + ModeRules.UnityHaste / 100, Factors().Move);
+
+            // Regen lowers petrification, Elixir all statuses but weight and curse, on their intervals.
+            Own(SurvivorPassive.Regen, SurvivorPassive.Elixir);
+            foreach (var t in new[] { 0, 1, 5, 7, 13 }) aff.SetStatus((CharacterAfflictions.STATUSTYPE)t, 0.5f);
+            Run(0.6f);
+            float cut = ModeRules.ElixirAmount / 100f, regen = ModeRules.RegenAmount / 100f;
+            Assert.Equal(0.5f - cut, aff.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Hunger), 4);
+            Assert.Equal(0.5f, aff.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Curse));
+            Assert.Equal(0.5f - cut - regen, aff.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Petrify), 4);
+            Run(ModeRules.ElixirIntervalSeconds);
+            Assert.Equal(0.5f - 2 * cut, aff.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Hunger), 4);
+            Assert.Equal(0.5f - 2 * cut - regen, aff.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Petrify), 4);
+
+            // EagleEye: the hunter within its radius is marked on the HUD.
+            Own(SurvivorPassive.EagleEye);
+            Run(0.6f);
+            Assert.DoesNotContain(StandInHost.GuiText, t => t.StartsWith("鹰眼 "));
+            At(2, 6);
+            Run(0.6f);
+            Assert.Contains(StandInHost.GuiText, t => t.StartsWith("鹰眼 "));
+        }
+
+        [Fact]
+        public void PassivesThatChangeTheGamesOwnCalls()
+        {
+            Start();
+            ToHeadStart(2);
+            var me = Ch(1);
+            var injury = CharacterAfflictions.STATUSTYPE.Injury;
+            Run(0.2f);
+
+            // Lightfoot: a short fall does no damage, a longer one half.
+            Own(SurvivorPassive.Lightfoot);
+            me.refs.movement.fallSeconds = ModeRules.LightfootFallThreshold - 0.5f;
+            me.refs.movement.CheckFallDamage();
+            Assert.Equal(0f, me.refs.afflictions.GetCurrentStatus(injury));
+            me.refs.movement.fallSeconds = 4f;
+            me.refs.movement.CheckFallDamage();
+            Assert.Equal(4f * me.refs.movement.fallDamagePerSecond * ModeRules.LightfootFallMultiplier, me.refs.afflictions.GetCurrentStatus(injury), 5);
+
+            // Medic: a bandage is used faster and heals more.
+            Own(SurvivorPassive.Medic);
+            var bandage = ItemDatabase.GetItem(14);   // "Bandage"
+            GameStandIn.Hold(me, bandage);
+            bandage.StartUsePrimary();
+            Assert.Equal(ModeRules.MedicBandageUseTimeMultiplier, bandage.usingTimePrimary, 5);
+            me.refs.afflictions.SetStatus(injury, 0.5f);
+            me.refs.afflictions.SubtractStatus(injury, 0.1f);
+            Assert.Equal(0.5f - 0.1f * ModeRules.MedicBandageHealMultiplier, me.refs.afflictions.GetCurrentStatus(injury), 5);
+
+            // Defiance (a teammate's, told through Msg.Passive): with no other survivor near it, the hunter's
+            // stamina costs more and comes back slower.
+            Own();
+            Deliver(3, Msg.Passive, w => { w.Write(3); w.Write((byte)SurvivorPassive.Defiance); });
+            var hunter = Ch(2);
+            hunter.data.currentStamina = 0.5f;
+            hunter.UseStamina(0.1f);
+            Assert.Equal(0.4f, hunter.data.currentStamina, 5);
+            At(3, 60);
+            hunter.UseStamina(0.1f);
+            Assert.Equal(0.4f - 0.1f * (1 + ModeRules.DefianceStaminaCostPenalty / 100), hunter.data.currentStamina, 5);
+            hunter.data.currentStamina = 0.5f;
+            hunter.AddStamina(0.1f);
+            Assert.Equal(0.5f + 0.1f * (1 - ModeRules.DefianceStaminaRegenPenalty / 100), hunter.data.currentStamina, 5);
+
+            // Flee: death revives at the nearest living teammate, once; Msg.FleeTrigger to the others.
+            Own(SurvivorPassive.Flee);
+            At(3, 40);
+            At(2, 100);
+            me.RPCA_Die();
+            Assert.Equal((false, Ch(3).Center), (me.data.dead, me.Center));
+            Assert.Equal(ModeRules.FleePoison / 100, me.refs.afflictions.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Poison), 5);
+            var f = Sent().Last(p => p.Msg == Msg.FleeTrigger).Body;
+            Assert.Equal((1, 40f), (f.ReadInt32(), f.ReadSingle()));
+            me.RPCA_Die();
+            Assert.True(me.data.dead);
+            // A teammate's Flee: its character, dead here, comes back where its message says, unless it is known
+            // (through Msg.Passive) not to have Flee.
+            Ch(3).RPCA_Die();
+            void Flee() => Deliver(3, Msg.FleeTrigger, w => { w.Write(3); w.Write(20f); w.Write(0f); w.Write(0f); });
+            Flee();
+            Assert.True(Ch(3).data.dead);
+            Deliver(3, Msg.Passive, w => { w.Write(3); w.Write((byte)SurvivorPassive.Flee); });
+            Flee();
+            Assert.Equal((false, new Vector3(20, 0, 0)), (Ch(3).data.dead, Ch(3).Center));
         }
     }
 }

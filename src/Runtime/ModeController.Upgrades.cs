@@ -464,6 +464,8 @@ namespace PeakMode.Runtime
                 case SurvivorPassive.Companionship: return "结伴效应";
                 case SurvivorPassive.Medic: return "医者";
                 case SurvivorPassive.Defiance: return "抗争";
+                case SurvivorPassive.Flinch: return "惊弓之鸟";
+                case SurvivorPassive.HairTrigger: return "一触即发";
                 default: return "灵药";
             }
         }
