@@ -486,6 +486,11 @@ namespace UnityEngine
         public static void Press(KeyCode key) { Input.Pending.Add(key); }
         public static void PressMouse(int button) { Input.Pending.Add(KeyCode.Mouse0 + button); }
 
+        // A click on the GUILayout button or toggle with this text, during the next Step only.
+        private static readonly HashSet<string> PendingClicks = new HashSet<string>(), Clicks = new HashSet<string>();
+        public static void Click(string text) { PendingClicks.Add(text.Trim()); }
+        internal static bool Clicked(string text) { return Clicks.Remove(text.Trim()); }
+
         public static void SetScreenSize(int width, int height)
         {
             Screen.width = width;
@@ -505,6 +510,9 @@ namespace UnityEngine
             Input.Down.Clear();
             Input.Down.UnionWith(Input.Pending);
             Input.Pending.Clear();
+            Clicks.Clear();
+            Clicks.UnionWith(PendingClicks);
+            PendingClicks.Clear();
             try
             {
                 List<MonoBehaviour> all = Object.UnityCollect<MonoBehaviour>(false, false);
@@ -550,6 +558,7 @@ namespace UnityEngine
             _fixedAccumulator = 0;
             Input.Pending.Clear();
             Input.Down.Clear();
+            PendingClicks.Clear();
             Screen.width = 1920;
             Screen.height = 1080;
             Cursor.lockState = CursorLockMode.None;

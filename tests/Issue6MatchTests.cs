@@ -15,7 +15,7 @@ namespace PeakMode.Tests
         // The host's airport panel toggle (DrawAirportPanel) is a GUILayout.Toggle, which returns its
         // value unchanged in the stand-in: it can't be clicked, so F7 in the Airport stands for it.
         [Fact]
-        public void InTheAirportTheHostTogglesWithF7AndResendsModeEvery3Seconds()
+        public void InTheAirportTheHostTogglesWithF7OrThePanelAndResendsModeEvery3Seconds()
         {
             Start(scene: "Airport");
             Run(0.5f);
@@ -30,6 +30,13 @@ namespace PeakMode.Tests
             Assert.True(resent[0].Body.ReadBoolean());
             Assert.Equal(RpcTarget.All, resent[0].Target);
             Assert.Equal(Phase.Lobby, C.State.Phase);
+
+            PhotonNetwork.SentRpcs.Clear();
+            StandInHost.Click("启用猎人模式");
+            Frame();
+            Assert.False(C.ModeEnabled);
+            Assert.True(Logged("已关闭猎人模式"));
+            Assert.False(Sent().Single(s => s.Msg == Msg.Mode).Body.ReadBoolean());
         }
 
         [Fact]
