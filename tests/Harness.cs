@@ -53,6 +53,17 @@ namespace PeakMode.Tests
         }
         static object Copy(object v) => v is System.Collections.IDictionary d ? new System.Collections.Hashtable(d) : v is Array a ? a.Clone() : v;
 
+        /// <summary>One player, Rules.SoloTestRole = Hunter in the config file, F7: the solo head start has begun.</summary>
+        public static void StartSoloHunter()
+        {
+            Start(players: 1);
+            File.WriteAllText(Path.Combine(ConfigDir, PeakModePlugin.Guid + ".cfg"), "[Rules]\nSoloTestRole = Hunter\n");
+            Start(players: 1, keepConfig: true);
+            Run(0.5f);
+            Key(KeyCode.F7);
+            Run(3.5f);
+        }
+
         public static ModeController C => ModeController.Instance;
         public static Character Ch(int actor) => Character.AllCharacters.First(c => c.photonView.OwnerActorNr == actor);
         public static Photon.Realtime.Player Net(int actor) => PhotonNetwork.PlayerList.First(p => p.ActorNumber == actor);

@@ -123,12 +123,7 @@ namespace PeakMode.Tests
         [Fact]
         public void TeleportWithNoTargetGivesTheCooldownBack()
         {
-            Start(players: 1);
-            File.WriteAllText(Path.Combine(ConfigDir, PeakModePlugin.Guid + ".cfg"), "[Rules]\nSoloTestRole = Hunter\n");
-            Start(players: 1, keepConfig: true);
-            Run(0.5f);
-            Key(KeyCode.F7);
-            Run(3.5f);
+            StartSoloHunter();
             Run((float)(C.State.PhaseEndsAt - Time.time) + 0.5f);
             Key(KeyCode.Z);
             Assert.True(Logged("没有可传送的求生者"));

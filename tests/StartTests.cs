@@ -71,12 +71,7 @@ namespace PeakMode.Tests
         [Fact]
         public void SoloStartsWithTheConfiguredRole()
         {
-            Start(players: 1);
-            File.WriteAllText(Path.Combine(ConfigDir, PeakModePlugin.Guid + ".cfg"), "[Rules]\nSoloTestRole = Hunter\n");
-            Start(players: 1, keepConfig: true);
-            Run(0.5f);
-            Key(KeyCode.F7);
-            Run(3.5f);
+            StartSoloHunter();
             Assert.True(C.State.SoloTest);
             Assert.Equal(Phase.HeadStart, C.State.Phase);
             Assert.Equal(1, C.State.HunterActor);
