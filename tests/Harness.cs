@@ -64,6 +64,13 @@ namespace PeakMode.Tests
             Run(3.5f);
         }
 
+        /// <summary>A private field of the controller, for what nothing public shows.</summary>
+        public static T Field<T>(string name) =>
+            (T)typeof(ModeController).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(C);
+
+        /// <summary>XP earned so far: the levels passed plus the XP into the current one.</summary>
+        public static int TotalXp() => ModeRules.XpPerLevel.Take(Field<int>("_level") - 1).Sum() + Field<int>("_xp");
+
         public static ModeController C => ModeController.Instance;
         public static Character Ch(int actor) => Character.AllCharacters.First(c => c.photonView.OwnerActorNr == actor);
         public static Photon.Realtime.Player Net(int actor) => PhotonNetwork.PlayerList.First(p => p.ActorNumber == actor);

@@ -24,8 +24,6 @@ namespace PeakMode.Tests
         static T Priv<T>(object o, string field) =>
             (T)o.GetType().GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
 
-        // XP earned so far: the levels passed plus the XP into the current one.
-        static int Xp() => ModeRules.XpPerLevel.Take(Priv<int>(C, "_level") - 1).Sum() + Priv<int>(C, "_xp");
 
         static float St(int actor, S s) => Ch(actor).refs.afflictions.GetCurrentStatus(s);
 
@@ -57,7 +55,7 @@ namespace PeakMode.Tests
             Ch(3).RPCA_Die();
             Run(1.5f);
             Assert.False(C.State.Players[3].Alive);
-            int xp = Xp();
+            int xp = TotalXp();
 
             fire.Interact_CastFinished(Ch(1));
             Assert.Contains(PhotonNetwork.SentRpcs, r => r.Method == "RPCA_ReviveAtPosition" && r.View == Ch(3).photonView);
@@ -67,7 +65,7 @@ namespace PeakMode.Tests
             Assert.Equal(1, C.State.Players[3].CurseStacks);
             Assert.Equal(ModeRules.ReviveCurse * 0.01f, St(3, S.Curse), 4);
             Assert.True(Logged("篝火复活了 1 名求生者"));
-            Assert.Equal(xp + ModeRules.CampfireXpReward, Xp());
+            Assert.Equal(xp + ModeRules.CampfireXpReward, TotalXp());
             var sent = Sent();
             Assert.Equal(ModeRules.CampfireXpReward, sent.Single(s => s.Msg == Msg.CampfireXp).Body.ReadInt32());
             var punish = sent.Single(s => s.Msg == Msg.CampfirePunish).Body;
@@ -97,10 +95,10 @@ namespace PeakMode.Tests
             Assert.False(WasSent(Msg.CampfireXp) || WasSent(Msg.CampfirePunish));
 
             Run((float)(C.State.PhaseEndsAt - Time.time) + 0.5f);
-            int xp = Xp();
+            int xp = TotalXp();
             fires[1].Interact_CastFinished(Ch(1));
             fires[2].Interact_CastFinished(Ch(1));
-            Assert.Equal(xp + ModeRules.CampfireXpReward, Xp());
+            Assert.Equal(xp + ModeRules.CampfireXpReward, TotalXp());
             Assert.Single(Sent(), s => s.Msg == Msg.CampfireXp);
             Assert.Equal(2, Sent().Count(s => s.Msg == Msg.CampfirePunish));
         }
@@ -179,12 +177,12 @@ namespace PeakMode.Tests
         }
 
         [Fact]
-        public void AnOpenedChestGivesSurvivorsStaminaAndTheOpenerXp()
+        public void AnOpenedChestGivesSurvivorsStaminaAndTheOpenerTotalXp()
         {
             Start(players: 4);
             ToActive(2);
             Ch(4).RPCA_Die();
-            int xp = Xp();
+            int xp = TotalXp();
             var chest = new GameObject("Luggage").AddComponent<Luggage>();
             chest.Interact_CastFinished(Ch(1));
             Assert.True(chest.opened);
@@ -193,7 +191,7 @@ namespace PeakMode.Tests
             Assert.Equal(reward, Ch(3).data.extraStamina, 4);
             Assert.Equal(0f, Ch(2).data.extraStamina);
             Assert.Equal(0f, Ch(4).data.extraStamina);
-            Assert.Equal(xp + ModeRules.XpSurvivorChest, Xp());
+            Assert.Equal(xp + ModeRules.XpSurvivorChest, TotalXp());
         }
 
         [Fact]

@@ -51,7 +51,7 @@ namespace PeakMode.Tests
             Assert.Equal(2, hit.Body.ReadInt32());
             Assert.Equal(Photon.Pun.RpcTarget.Others, hit.Target);
             Assert.True(Logged("匕首命中！"));
-            Assert.Equal(ModeRules.XpHunterHit, (int)Priv("_xp"));
+            Assert.Equal(ModeRules.XpHunterHit, Field<int>("_xp"));
             Sample(hunter);
             Assert.True(hunter.refs.movement.movementModifier < 1f);
 
@@ -309,8 +309,6 @@ namespace PeakMode.Tests
 
         static void Sample(Character c) => c.input.Sample();
 
-        static object Priv(string field) =>
-            typeof(ModeController).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(C);
 
         static string[] RadarLabels() => Object.FindObjectsByType<Text>(FindObjectsSortMode.None)
             .Where(t => t.gameObject.activeInHierarchy && t.name == "Label").Select(t => t.text).ToArray();

@@ -192,8 +192,7 @@ namespace PeakMode.Tests
         // Owned passives set directly (the grant through the panel is covered above).
         static void Own(params SurvivorPassive[] ps)
         {
-            var set = (HashSet<SurvivorPassive>)typeof(ModeController)
-                .GetField("_passives", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(C);
+            var set = Field<HashSet<SurvivorPassive>>("_passives");
             set.Clear();
             set.UnionWith(ps);
         }

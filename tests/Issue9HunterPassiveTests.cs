@@ -156,8 +156,6 @@ namespace PeakMode.Tests
             Assert.Equal(injury1 - 0.2f * ModeRules.CrippleBandageHealMultiplier, af.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Injury), 3);
         }
 
-        static T Field<T>(string name) =>
-            (T)typeof(ModeController).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(C);
 
         // What a chosen passive card leaves: the passive in the hunter's own set.
         static void Give(params HunterPassive[] passives)
@@ -198,7 +196,5 @@ namespace PeakMode.Tests
 
         static List<HunterPassive> HunterPassivesSent() => Sent().Where(s => s.Msg == Msg.HunterPassive)
             .Select(s => { Assert.Equal(1, s.Body.ReadInt32()); Assert.Equal(RpcTarget.Others, s.Target); return (HunterPassive)s.Body.ReadByte(); }).ToList();
-
-        static int TotalXp() => ModeRules.XpPerLevel.Take(Field<int>("_level") - 1).Sum() + Field<int>("_xp");
     }
 }
