@@ -64,6 +64,16 @@ namespace PeakMode.Tests
             Run(3.5f);
         }
 
+        /// <summary>The local player (actor 1) as a client of host 2, with the mode, the phase (ending endsIn seconds on) and the hunter the host sends.</summary>
+        public static void AsClient(int hunter, Phase phase, double endsIn, bool keepConfig = false)
+        {
+            Start(masterActor: 2, keepConfig: keepConfig);
+            Run(0.2f);
+            Deliver(2, Msg.Mode, w => w.Write(true));
+            Deliver(2, Msg.Phase, w => { w.Write((byte)phase); w.Write((double)Time.time + endsIn); });
+            Deliver(2, Msg.Hunter, w => w.Write(hunter));
+        }
+
         /// <summary>A private field of the controller, for what nothing public shows.</summary>
         public static T Field<T>(string name) =>
             (T)typeof(ModeController).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(C);

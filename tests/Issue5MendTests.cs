@@ -83,14 +83,16 @@ namespace PeakMode.Tests
         {
             // Only the members past the old roll ranges keep a weight.
             OnlyWeights(SurvivorPassive.Flinch, SurvivorPassive.HairTrigger, HunterPassive.Rot);
-            AsClient(hunter: 3, Phase.Active);
+            AsClient(hunter: 3, Phase.Active, 1e6, keepConfig: true);
+            Run(0.2f);
             Deliver(2, Msg.CampfireXp, w => w.Write(ModeRules.XpPerLevel[0] + ModeRules.XpPerLevel[1]));
             ChoosePassive();
             ChoosePassive();
             Assert.True(Logged("获得被动：惊弓之鸟") && Logged("获得被动：一触即发"));
             Assert.False(Logged("获得被动：灵药"));
 
-            AsClient(hunter: 1, Phase.Active);
+            AsClient(hunter: 1, Phase.Active, 1e6, keepConfig: true);
+            Run(0.2f);
             Deliver(2, Msg.CampfireXp, w => w.Write(ModeRules.XpPerLevel[0]));
             ChoosePassive();
             Assert.True(Logged("获得猎人被动：腐朽"));
@@ -102,7 +104,8 @@ namespace PeakMode.Tests
             const string fired = "一触即发：体力回满";
             OnlyWeights(SurvivorPassive.HairTrigger);
             // A client survivor: the head start ends into Active, then a campfire punish message.
-            AsClient(hunter: 3, Phase.HeadStart);
+            AsClient(hunter: 3, Phase.HeadStart, 1e6, keepConfig: true);
+            Run(0.2f);
             Deliver(2, Msg.CampfireXp, w => w.Write(ModeRules.XpPerLevel[0]));
             ChoosePassive();
             Assert.True(Logged("获得被动：一触即发"));
@@ -148,17 +151,6 @@ namespace PeakMode.Tests
             var lines = Enum.GetValues<SurvivorPassive>().Where(p => !keep.Contains(p)).Select(p => $"SurvivorPassive_{p} = 0")
                 .Concat(Enum.GetValues<HunterPassive>().Where(p => !keep.Contains(p)).Select(p => $"HunterPassive_{p} = 0"));
             File.WriteAllText(Path.Combine(ConfigDir, PeakModePlugin.Guid + ".cfg"), "[Weights]\n" + string.Join("\n", lines) + "\n");
-        }
-
-        /// <summary>Local actor 1 as a client of host 2, with the mode, phase and hunter the host sends.</summary>
-        static void AsClient(int hunter, Phase phase)
-        {
-            Start(masterActor: 2, keepConfig: true);
-            Run(0.2f);
-            Deliver(2, Msg.Mode, w => w.Write(true));
-            Deliver(2, Msg.Phase, w => { w.Write((byte)phase); w.Write(1e6); });
-            Deliver(2, Msg.Hunter, w => w.Write(hunter));
-            Run(0.2f);
         }
 
         static void ChoosePassive()

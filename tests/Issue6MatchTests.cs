@@ -62,11 +62,7 @@ namespace PeakMode.Tests
         [Fact]
         public void AClientFollowsTheHostsPhaseHunterFreezeAndOutcome()
         {
-            Start(masterActor: 2);
-            Run(0.2f);
-            Deliver(2, Msg.Mode, w => w.Write(true));
-            Deliver(2, Msg.Phase, w => { w.Write((byte)Phase.HeadStart); w.Write((double)Time.time + 2); });
-            Deliver(2, Msg.Hunter, w => w.Write(3));
+            AsClient(hunter: 3, Phase.HeadStart, 2);
             Assert.Equal(Phase.HeadStart, C.State.Phase);
             Assert.Equal(3, C.State.HunterActor);
             Assert.True(C.State.Players[3].IsHunter && C.State.Players[1].IsSurvivor);
@@ -91,11 +87,7 @@ namespace PeakMode.Tests
         [Fact]
         public void MessagesFromTheWrongSenderAreDroppedWithANetWarning()
         {
-            Start(masterActor: 2);
-            Run(0.2f);
-            Deliver(2, Msg.Mode, w => w.Write(true));
-            Deliver(2, Msg.Phase, w => { w.Write((byte)Phase.Active); w.Write(0.0); });
-            Deliver(2, Msg.Hunter, w => w.Write(3));
+            AsClient(hunter: 3, Phase.Active, 0);
 
             // Host-only from a non-host.
             Deliver(3, Msg.Outcome, w => w.Write((byte)Outcome.HunterWin));

@@ -93,11 +93,7 @@ namespace PeakMode.Tests
         [Fact]
         public void AClientSendsItsChoiceAndAsksForAMissingItem()
         {
-            Start(masterActor: 2);
-            Run(0.2f);
-            Deliver(2, Msg.Mode, w => w.Write(true));
-            Deliver(2, Msg.Phase, w => { w.Write((byte)Phase.HeadStart); w.Write((double)Time.time + 40); });
-            Deliver(2, Msg.Hunter, w => w.Write(3));
+            AsClient(hunter: 3, Phase.HeadStart, 40);
             Run(0.2f);
             Key(KeyCode.Alpha3);
             var chosen = Sent().Single(s => s.Msg == Msg.ItemChosen);
@@ -108,11 +104,7 @@ namespace PeakMode.Tests
             Assert.Contains(Sent(), s => s.Msg == Msg.ItemRequest && s.Target == RpcTarget.MasterClient);
 
             // A client that reaches Active without a choice takes the blowgun.
-            Start(masterActor: 2);
-            Run(0.2f);
-            Deliver(2, Msg.Mode, w => w.Write(true));
-            Deliver(2, Msg.Phase, w => { w.Write((byte)Phase.Active); w.Write((double)Time.time + 600); });
-            Deliver(2, Msg.Hunter, w => w.Write(3));
+            AsClient(hunter: 3, Phase.Active, 600);
             Frame();
             Assert.True(Logged("已选择：吹箭筒"));
             var late = Sent().Single(s => s.Msg == Msg.ItemChosen);
