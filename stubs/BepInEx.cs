@@ -90,7 +90,6 @@ namespace BepInEx.Logging
     {
         // Host side: every line written, in order. Tests read and clear it.
         public static readonly List<string> History = new List<string>();
-        public static List<string> Lines => History;
 
         public string SourceName { get; }
 
@@ -106,12 +105,9 @@ namespace BepInEx.Logging
             Console.Out.WriteLine(line);
         }
 
-        public void LogFatal(object data) { Log(LogLevel.Fatal, data); }
         public void LogError(object data) { Log(LogLevel.Error, data); }
         public void LogWarning(object data) { Log(LogLevel.Warning, data); }
-        public void LogMessage(object data) { Log(LogLevel.Message, data); }
         public void LogInfo(object data) { Log(LogLevel.Info, data); }
-        public void LogDebug(object data) { Log(LogLevel.Debug, data); }
     }
 }
 
@@ -151,37 +147,6 @@ namespace BepInEx.Configuration
         public abstract object Clamp(object value);
         public abstract bool IsValid(object value);
         public abstract string ToDescriptionString();
-    }
-
-    public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
-    {
-        public T MinValue { get; }
-        public T MaxValue { get; }
-
-        public AcceptableValueRange(T minValue, T maxValue) : base(typeof(T))
-        {
-            if (minValue.CompareTo(maxValue) >= 0) throw new ArgumentException("minValue must be lower than maxValue");
-            MinValue = minValue;
-            MaxValue = maxValue;
-        }
-
-        public override object Clamp(object value)
-        {
-            if (MinValue.CompareTo(value) > 0) return MinValue;
-            if (MaxValue.CompareTo(value) < 0) return MaxValue;
-            return value;
-        }
-
-        public override bool IsValid(object value)
-        {
-            return MinValue.CompareTo(value) <= 0 && MaxValue.CompareTo(value) >= 0;
-        }
-
-        public override string ToDescriptionString()
-        {
-            return "# Acceptable value range: From " + ConfigFile.Serialize(MinValue, typeof(T))
-                + " to " + ConfigFile.Serialize(MaxValue, typeof(T));
-        }
     }
 
     public class ConfigDescription

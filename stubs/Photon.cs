@@ -197,15 +197,7 @@ namespace Photon.Pun
         public static bool InRoom => CurrentRoom != null;
         public static Player LocalPlayer => _local;
         public static bool IsMasterClient => InRoom && _local.ActorNumber == CurrentRoom.MasterClientId;
-        public static bool IsConnected { get; set; }
-        public static bool OfflineMode { get; set; }
         public static double Time => UnityEngine.Time.time;
-
-        public static string NickName
-        {
-            get { return _local.NickName; }
-            set { _local.NickName = value; }
-        }
 
         public static Player[] PlayerList
         {
@@ -229,7 +221,6 @@ namespace Photon.Pun
                 _local = new Player(localActor, "Player" + localActor);
                 CurrentRoom.Players[localActor] = _local;
             }
-            IsConnected = true;
         }
 
         public static Player AddPlayer(int actor, string nick)
@@ -260,8 +251,6 @@ namespace Photon.Pun
         {
             CurrentRoom = null;
             _local = new Player(-1, string.Empty);
-            IsConnected = false;
-            OfflineMode = false;
             SentRpcs.Clear();
         }
     }

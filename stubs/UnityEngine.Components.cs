@@ -259,16 +259,6 @@ namespace UnityEngine
             Array.Copy(data, 0, _data, start, n);
             return true;
         }
-
-        public bool GetData(float[] data, int offsetSamples)
-        {
-            if (data == null || offsetSamples < 0) return false;
-            int start = offsetSamples * channels;
-            int n = Math.Min(data.Length, _data.Length - start);
-            if (n <= 0) return false;
-            Array.Copy(_data, start, data, 0, n);
-            return true;
-        }
     }
 
     public class AudioSource : Behaviour

@@ -473,8 +473,6 @@ namespace UnityEngine
     // Host side (stand-in only): steps frames, presses keys, resets the world.
     public static class StandInHost
     {
-        // Exceptions thrown by Awake/Start/Update/OnGUI/... (logged to stderr like Unity; kept for the host).
-        public static readonly List<Exception> Exceptions = new List<Exception>();
         // Text passed to GUI.Label/GUI.Box/GUILayout.Label during the last Step's OnGUI pass.
         public static readonly List<string> GuiText = new List<string>();
         // When true, exceptions from those callbacks are rethrown instead of logged.
@@ -490,12 +488,6 @@ namespace UnityEngine
         private static readonly HashSet<string> PendingClicks = new HashSet<string>(), Clicks = new HashSet<string>();
         public static void Click(string text) { PendingClicks.Add(text.Trim()); }
         internal static bool Clicked(string text) { return Clicks.Remove(text.Trim()); }
-
-        public static void SetScreenSize(int width, int height)
-        {
-            Screen.width = width;
-            Screen.height = height;
-        }
 
         // One frame: Time advances, pressed keys latch, then Start (first frame), FixedUpdate (per fixed step),
         // Update, LateUpdate and OnGUI run on each live MonoBehaviour in creation order; then the keys clear.
@@ -539,11 +531,6 @@ namespace UnityEngine
             }
         }
 
-        public static void Run(int frames, float dt = 0.02f)
-        {
-            for (int i = 0; i < frames; i++) Step(dt);
-        }
-
         // Destroys every object and resets Time, Input, Screen, Cursor, GUI, Physics hits and the scene.
         public static void Reset()
         {
@@ -567,7 +554,6 @@ namespace UnityEngine
             Physics.StandInHits.Clear();
             Random.InitState(0);
             SceneManagement.SceneManager.ResetStandIn();
-            Exceptions.Clear();
             GuiText.Clear();
         }
 
@@ -595,7 +581,6 @@ namespace UnityEngine
             {
                 Exception inner = e.InnerException ?? e;
                 if (ThrowExceptions) System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(inner).Throw();
-                Exceptions.Add(inner);
                 Console.Error.WriteLine("[Unity] Exception in " + target.GetType().Name + "." + method + ": " + inner);
             }
         }
