@@ -49,7 +49,7 @@ namespace PeakMode.Tests
         public void AFireLitInActiveRevivesTheDeadAndPunishesTheHunter()
         {
             Start();
-            var at = new Vector3(50f, 0f, 0f);
+            var at = new Vector3(13f, 0f, 0f);   // actor 3 dies 4 m from the fire: the revive curse still lands
             var fire = Fire(at);
             ToActive(2);
             Ch(3).RPCA_Die();
@@ -140,11 +140,13 @@ namespace PeakMode.Tests
         public void ReviveIsHeldBackInTheMatchAndAReviveCursesASurvivor()
         {
             Start();
+            var fire = Fire(new Vector3(12f, 0f, 0f));   // 3 m from actor 3
             Ch(3).RPCA_Die();
             Ch(3).Revive();   // outside a match the game's revive runs
             Assert.False(Ch(3).data.dead);
             ToHeadStart(2);
             Ch(3).RPCA_Die();
+            fire.Light_Rpc(true, 0f);
             Ch(3).Revive();
             Assert.True(Ch(3).data.dead);
             Ch(3).ReviveCharacter(true);

@@ -23,6 +23,10 @@ namespace PeakMode.Tests
             Assert.True(Logged("[mode] 技能选择开始"));
             Assert.True(C.ShouldFreeCursor);
             Assert.Contains(StandInHost.GuiText, t => t.StartsWith("选择猎人技能"));
+            // The countdown runs on game time, as the window does.
+            Time.timeScale = 0.5f;
+            Run(2f);
+            Assert.Contains(string.Format("选择猎人技能　剩余 {0:0.0} 秒", Field<float>("_skillWindowUntil") - Time.time), StandInHost.GuiText);
             Key(KeyCode.Alpha3);
             Assert.True(Logged("已选择：灵巧"));
             Assert.False(C.ShouldFreeCursor);

@@ -57,6 +57,16 @@ namespace PeakMode.Tests
             Assert.Equal((2, before.Xp + ModeRules.CampfireXpReward - ModeRules.XpPerLevel[0]), Hud());
             Assert.True(Logged("升级！Lv.2　按 Alt 选择成长方向"));
             Assert.Contains("按 Alt 选择成长（剩余 1 次）", StandInHost.GuiText);
+            // The cards stay as rolled when XP that grants no level comes between two openings.
+            GrowthWeights.AttributeOption2 = 0;
+            Key(KeyCode.LeftAlt);
+            Assert.Contains("属性强化①", StandInHost.GuiText);
+            Key(KeyCode.LeftAlt);
+            GrowthWeights.AttributeOption1 = 0; GrowthWeights.AttributeOption2 = 1;
+            Gain();
+            Key(KeyCode.LeftAlt);
+            Assert.Contains("属性强化①", StandInHost.GuiText);
+            Key(KeyCode.LeftAlt);
             // Only the host may hand out campfire XP.
             Deliver(3, Msg.CampfireXp, w => w.Write(5000));
             Frame();
@@ -267,7 +277,9 @@ namespace PeakMode.Tests
             Assert.Equal(Mathf.RoundToInt(ModeRules.XpSurvivorChest * ModeRules.VeteranXpMultiplier), Gain(() => Chest().Interact_CastFinished(me)));
             Run(ModeRules.TreasureSeconds + 0.1f);
 
-            // Stress: a rise in injury.
+            // Stress: a rise in injury, not an injury taken before it was held.
+            aff.AddStatus(CharacterAfflictions.STATUSTYPE.Injury, 0.2f);
+            Run(0.6f);
             Own(SurvivorPassive.Stress);
             Run(0.6f);
             Assert.Equal(1f, Factors().Move);

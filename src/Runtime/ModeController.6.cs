@@ -119,7 +119,7 @@ namespace PeakMode.Runtime
         {
             // The skill countdown runs to a fixed end time rather than from a start time as the
             // item countdown does.
-            float num = Mathf.Max(0f, this._skillWindowUntil - Time.unscaledTime);
+            float num = Mathf.Max(0f, this._skillWindowUntil - Time.time);
             GUIStyle gUIStyle = new GUIStyle(GUI.skin.label)
             {
                 fontSize = 26,

@@ -448,6 +448,7 @@ namespace PeakMode.Runtime
             // For example, 5 XP with a 1.5 multiplier gives 8.
             if (veteran) amount = Mathf.RoundToInt(amount * ModeRules.VeteranXpMultiplier);
             _xp += amount;
+            int levelBefore = _level;
             while (_level < 16)
             {
                 // XpPerLevel is indexed by the current level minus one, so _level must start at 1
@@ -465,9 +466,9 @@ namespace PeakMode.Runtime
             if (_level >= 16) _xp = 0;
             if (_pendingUpgrades > 0)
             {
-                // Clearing this flag makes the next panel opening roll fresh options for the new
-                // pending upgrades.
-                _upgradeOptionsRolled = false;
+                // Clearing this flag when this call granted a level makes the next panel opening
+                // roll fresh options for the new pending upgrades.
+                if (_level > levelBefore) _upgradeOptionsRolled = false;
                 Banner($"升级！Lv.{_level}　按 Alt 选择成长方向");
             }
         }

@@ -511,20 +511,20 @@ namespace PeakMode.Runtime
                 _nextElixirAt = Time.time + ModeRules.ElixirIntervalSeconds;
                 ApplyElixir(ch);
             }
+            float injury = aff.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Injury);
             if (HasPassive(SurvivorPassive.Stress))
             {
-                float injury = aff.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Injury);
                 // A rise of more than 0.01 since the last tick counts as a hit. _lastInjury is
-                // updated every tick, even during the cooldown, so injuries taken while on
-                // cooldown never trigger afterwards.
+                // updated every tick, Stress held or not and even during the cooldown, so
+                // injuries taken before Stress or while on cooldown never trigger afterwards.
                 if (injury > _lastInjury + 0.01f && Time.time >= _nextStressAt)
                 {
                     _stressUntil = Time.time + ModeRules.StressSeconds;
                     _nextStressAt = Time.time + ModeRules.StressCooldownSeconds;
                     Banner($"应激：移速/攀爬 +{ModeRules.StressMove:0}% {ModeRules.StressSeconds:0} 秒");
                 }
-                _lastInjury = injury;
             }
+            _lastInjury = injury;
         }
 
         private void UpdateSurvivorPassives()

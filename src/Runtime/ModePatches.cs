@@ -93,14 +93,14 @@ namespace PeakMode.Runtime
     {
         /// <summary>
         /// Runs after the original revive completes. ReviveCurse is a percentage, so 30 becomes 0.3
-        /// Curse.
+        /// Curse. It is set rather than added, so the lit fire's AddStatus guard does not drop it.
         /// </summary>
         static void Postfix(Character __instance)
         {
             if (!ModeUtil.Active || !ModeUtil.IsSurvivor(__instance)) return;
             var a = __instance.refs == null ? null : __instance.refs.afflictions;
             if (a != null)
-                a.AddStatus(CharacterAfflictions.STATUSTYPE.Curse, ModeRules.ReviveCurse * 0.01f, false, true, false, true, false);
+                a.SetStatus(CharacterAfflictions.STATUSTYPE.Curse, a.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Curse) + ModeRules.ReviveCurse * 0.01f, true);
         }
     }
 
