@@ -1,5 +1,5 @@
 // The host's part, done as the game and BepInEx would: the stand-in world of a run (scene, Photon room,
-// a Player and a Character per player, the item prefabs, the run's objects), then PeakModePlugin added to
+// a Player and a Character per player, the item prefabs, the run's objects, the HUD's hand slots), then PeakModePlugin added to
 // a GameObject as BepInEx's chain loader does. Frames are stepped by the caller (StandInHost.Step).
 using System.IO;
 using BepInEx;
@@ -45,6 +45,17 @@ namespace PeakMode.Example
             PhotonNetwork.SetupRoom(players, 1, masterActor);
             for (int i = 1; i <= players; i++)
                 GameStandIn.SpawnPlayer(i, "Player" + i, new Vector3(i * 3f, 0f, 0f));
+
+            // The game's HUD: a slot (InventoryItemUI and its RectTransform) for each of the local player's hand slots, in a row.
+            var hud = GUIManager.instance;
+            hud.items = new InventoryItemUI[Player.localPlayer.itemSlots.Length];
+            for (int i = 0; i < hud.items.Length; i++)
+            {
+                var slot = new GameObject("InventoryItemUI" + i, typeof(RectTransform));
+                slot.transform.position = new Vector3(860f + i * 100f, 80f, 0f);
+                hud.items[i] = slot.AddComponent<InventoryItemUI>();
+                hud.items[i].rectTransform = (RectTransform)slot.transform;
+            }
 
             // BepInEx's chain loader: a manager object with the [BepInPlugin] class added to it.
             var manager = new GameObject("BepInEx_Manager");

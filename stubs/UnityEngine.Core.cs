@@ -473,7 +473,7 @@ namespace UnityEngine
     // Host side (stand-in only): steps frames, presses keys, resets the world.
     public static class StandInHost
     {
-        // Text passed to GUI.Label/GUI.Box/GUILayout.Label during the last Step's OnGUI pass.
+        // Text passed to GUI.Label/GUI.Box/GUILayout.Label/Button/Toggle during the last Step's OnGUI pass.
         public static readonly List<string> GuiText = new List<string>();
         // When true, exceptions from those callbacks are rethrown instead of logged.
         public static bool ThrowExceptions;
@@ -488,6 +488,17 @@ namespace UnityEngine
         private static readonly HashSet<string> PendingClicks = new HashSet<string>(), Clicks = new HashSet<string>();
         public static void Click(string text) { PendingClicks.Add(text.Trim()); }
         internal static bool Clicked(string text) { return Clicks.Remove(text.Trim()); }
+
+        // A click at a point in GUI coordinates (from the top left), during the next Step only: the first
+        // GUI.Button whose rect holds it answers it.
+        private static Vector2? _pendingPoint, _clickPoint;
+        public static void ClickAt(float x, float y) { _pendingPoint = new Vector2(x, y); }
+        internal static bool ClickedIn(Rect rect)
+        {
+            if (_clickPoint == null || !rect.Contains(_clickPoint.Value)) return false;
+            _clickPoint = null;
+            return true;
+        }
 
         // One frame: Time advances, pressed keys latch, then Start (first frame), FixedUpdate (per fixed step),
         // Update, LateUpdate and OnGUI run on each live MonoBehaviour in creation order; then the keys clear.
@@ -505,6 +516,8 @@ namespace UnityEngine
             Clicks.Clear();
             Clicks.UnionWith(PendingClicks);
             PendingClicks.Clear();
+            _clickPoint = _pendingPoint;
+            _pendingPoint = null;
             try
             {
                 List<MonoBehaviour> all = Object.UnityCollect<MonoBehaviour>(false, false);
@@ -546,6 +559,7 @@ namespace UnityEngine
             Input.Pending.Clear();
             Input.Down.Clear();
             PendingClicks.Clear();
+            _pendingPoint = _clickPoint = null;
             Screen.width = 1920;
             Screen.height = 1080;
             Cursor.lockState = CursorLockMode.None;

@@ -1,6 +1,6 @@
 // Stand-in for UnityEngine (Unity 6) IMGUI and assets: GUI, GUILayout, styles, Font, Texture2D, Sprite, Material,
-// Shader. Nothing is drawn: a GUILayout button or toggle answers only a click the host gives (StandInHost.Click),
-// other buttons return false. Not the engine.
+// Shader. Nothing is drawn: a GUILayout button or toggle answers only a click the host gives on its text
+// (StandInHost.Click), a GUI button one at a point in its rect (StandInHost.ClickAt). Not the engine.
 using System;
 using System.Collections.Generic;
 
@@ -36,7 +36,7 @@ namespace UnityEngine
         public static void Label(Rect position, string text, GUIStyle style) { StandInHost.GuiText.Add(text); }
         public static void Box(Rect position, string text) { StandInHost.GuiText.Add(text); }
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode = ScaleMode.StretchToFill) { }
-        public static bool Button(Rect position, GUIContent content, GUIStyle style) { return false; }
+        public static bool Button(Rect position, GUIContent content, GUIStyle style) { return StandInHost.ClickedIn(position); }
     }
 
     public static class GUILayout
@@ -45,8 +45,8 @@ namespace UnityEngine
         public static void EndArea() { }
         public static void Label(string text, params GUILayoutOption[] options) { StandInHost.GuiText.Add(text); }
         public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) { StandInHost.GuiText.Add(text); }
-        public static bool Button(string text, params GUILayoutOption[] options) { return StandInHost.Clicked(text); }
-        public static bool Toggle(bool value, string text, params GUILayoutOption[] options) { return StandInHost.Clicked(text) ? !value : value; }
+        public static bool Button(string text, params GUILayoutOption[] options) { StandInHost.GuiText.Add(text); return StandInHost.Clicked(text); }
+        public static bool Toggle(bool value, string text, params GUILayoutOption[] options) { StandInHost.GuiText.Add(text); return StandInHost.Clicked(text) ? !value : value; }
         public static void Space(float pixels) { }
         public static GUILayoutOption Height(float height) { return new GUILayoutOption(); }
         public static GUILayoutOption Width(float width) { return new GUILayoutOption(); }

@@ -12,14 +12,14 @@ namespace PeakMode.Tests
     /// <summary>Issue 6: a whole match, beyond the host's F7/vote/head-start path that StartTests runs.</summary>
     public class Issue6MatchTests
     {
-        // The host's airport panel toggle (DrawAirportPanel) is a GUILayout.Toggle, which returns its
-        // value unchanged in the stand-in: it can't be clicked, so F7 in the Airport stands for it.
+        // The host's airport panel toggle (DrawAirportPanel) is a GUILayout.Toggle, clicked by its text.
         [Fact]
         public void InTheAirportTheHostTogglesWithF7OrThePanelAndResendsModeEvery3Seconds()
         {
             Start(scene: "Airport");
             Run(0.5f);
             Assert.Contains("房主设置，对全房间生效", StandInHost.GuiText);
+            Assert.Contains(" 启用猎人模式", StandInHost.GuiText);
             Key(KeyCode.F7);
             Assert.True(C.ModeEnabled);
             Assert.True(Logged("已开启猎人模式"));

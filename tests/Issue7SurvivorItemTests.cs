@@ -48,7 +48,8 @@ namespace PeakMode.Tests
             Start();
             ToHeadStart(2);
             Assert.True(Logged("道具选择窗口开始"));
-            Key(KeyCode.Alpha2);
+            StandInHost.ClickAt(960f, 560f);     // the centre of the middle card, the energy drink
+            Frame();
             Assert.True(Logged("已选择：运动饮料"));
             Assert.True(Holds(1, RoleItems.EnergyDrink));
             Assert.False(WasSent(Msg.FreezeStart));
@@ -274,18 +275,15 @@ namespace PeakMode.Tests
         {
             ModeRules.DartCooldownSeconds = 3;
             SurvivorActive(KeyCode.Alpha1);
-            var ui = GUIManager.instance;
-            ui.items = new InventoryItemUI[3];
-            for (int i = 0; i < 3; i++)
-            {
-                var go = new GameObject("Slot" + i, typeof(RectTransform));
-                ui.items[i] = go.AddComponent<InventoryItemUI>();
-                ui.items[i].rectTransform = (RectTransform)go.transform;
-            }
             InHand<Action_RaycastDart>(1, RoleItems.Blowgun).RunAction();
             Frame();
             var text = Object.FindObjectsByType<UnityEngine.UI.Text>(FindObjectsSortMode.None).Single(t => t.name == "CooldownText");
             Assert.True(text.gameObject.activeSelf);
+            // Over the blowgun's slot of the world's HUD: the mask hangs from its top-left corner.
+            var corners = new Vector3[4];
+            GUIManager.instance.items[RoleItems.FindSlot(Player.localPlayer, RoleItems.Blowgun)].rectTransform.GetWorldCorners(corners);
+            var mask = Object.FindObjectsByType<UnityEngine.UI.Image>(FindObjectsSortMode.None).Single(i => i.name == "CooldownMask");
+            Assert.Equal(corners[1], mask.transform.position);
             Assert.EndsWith("s", text.text);
             Run(ModeRules.DartCooldownSeconds);
             Assert.False(text.gameObject.activeSelf);

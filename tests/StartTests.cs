@@ -49,7 +49,11 @@ namespace PeakMode.Tests
             Run(3.2f);
             Assert.Equal(Phase.Voting, C.State.Phase);
             Assert.True(WasSent(Msg.HelloReq) && WasSent(Msg.Phase));
+            Assert.Contains("2. Player2", StandInHost.GuiText);
             Key(KeyCode.Alpha2);
+            Frame();
+            Assert.Contains("2. Player2   ✔", StandInHost.GuiText);
+            Assert.Contains("1. Player1", StandInHost.GuiText);
             Run(ModeRules.VoteSeconds);
             Assert.Equal(Phase.HeadStart, C.State.Phase);
             Assert.True(Logged("猎人是：") || Logged("平票，随机选出猎人："));
