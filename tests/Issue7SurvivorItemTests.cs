@@ -43,7 +43,7 @@ namespace PeakMode.Tests
         }
 
         [Fact]
-        public void ChoiceByKeyAndFromAClientIsKeptGrantedAndStartsTheFreeze()
+        public void ChoiceByClickAndFromAClientIsKeptGrantedAndStartsTheFreeze()
         {
             Start();
             ToHeadStart(2);
