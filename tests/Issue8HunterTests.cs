@@ -241,6 +241,10 @@ namespace PeakMode.Tests
             Assert.Empty(RadarLabels());
             for (float t = 0; RadarLabels().Length == 0 && t < ModeRules.HunterRevealIntervalSeconds; t += StandInWorldFrame) Frame();
             Assert.Equal(new[] { "Player2  3m" }, RadarLabels());
+            // The label stands upright, centred 16 px below the turned icon.
+            var label = Object.FindObjectsByType<Text>(FindObjectsSortMode.None).Single(t => t.gameObject.activeInHierarchy && t.name == "Label").transform;
+            Assert.True(Vector3.Distance(label.rotation * Vector3.right, Vector3.right) < 0.001f);
+            Assert.True(Vector3.Distance(label.position - label.parent.position, new Vector3(0f, -16f * label.parent.localScale.y, 0f)) < 0.001f);
             Run(ModeRules.HunterRevealDurationSeconds - 0.1f);
             Assert.NotEmpty(RadarLabels());
             Run(0.2f);

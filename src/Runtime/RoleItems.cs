@@ -425,8 +425,8 @@ namespace PeakMode.Runtime
                 if (actor != 0) _backpackGranted.Add(actor);
                 return true;
             }
-            // An actor is recorded only after they have held a backpack. Once recorded, a backpack
-            // they later lose is not re-granted until ForgetBackpack or ResetBackpackTracking
+            // An actor is recorded once they have held or been given a backpack. Once recorded, a
+            // backpack they later lose is not re-granted until ForgetBackpack or ResetBackpackTracking
             // removes them. Actor 0 is never recorded, so such players are retried on every call.
             if (actor != 0 && _backpackGranted.Contains(actor)) return false;
             Item prefab = Backpack;
@@ -434,11 +434,13 @@ namespace PeakMode.Runtime
             ItemSlot slot;
             if (player.AddItem(prefab.itemID, null, out slot))
             {
+                // Recorded on any success, so a backpack that AddItem put in a hand slot is not
+                // given again on the next call.
+                if (actor != 0) _backpackGranted.Add(actor);
                 // Success is judged by the backpack slot being filled, not by AddItem alone,
                 // because AddItem can put the item somewhere other than the backpack slot.
                 if (player.backpackSlot != null && !player.backpackSlot.IsEmpty())
                 {
-                    if (actor != 0) _backpackGranted.Add(actor);
                     PeakModePlugin.Log?.LogInfo("[items] granted backpack " + prefab.name + " to " + player.name);
                     RefreshWeight(player);
                     return true;
@@ -577,7 +579,7 @@ namespace PeakMode.Runtime
                 }
                 return false;
             }
-            if (kind == SurvivorItemKind.RescueClaw)
+            if (prefab == RescueClaw)
                 RoleItemWeightPatch.ForceCarryWeight(prefab, ModeRules.ClawCarryWeight);
 
             if (HasItem(player, prefab)) return true;

@@ -64,7 +64,10 @@ namespace PeakMode.Runtime
                 RectTransform lrt = (RectTransform)lbl.transform;
                 lrt.SetParent(go.transform, false);
                 lrt.pivot = new Vector2(0.5f, 1f);
-                lrt.anchoredPosition = new Vector2(0f, -16f);
+                // The label turns back against the icon's 45 degrees, and its offset is given in the
+                // icon's turned frame, so the text stands upright 16 px below the icon.
+                lrt.localRotation = Quaternion.Euler(0f, 0f, -45f);
+                lrt.anchoredPosition = lrt.localRotation * new Vector2(0f, -16f);
                 lrt.sizeDelta = new Vector2(240f, 20f);
 
                 Text text = lbl.GetComponent<Text>();
