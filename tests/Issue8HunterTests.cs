@@ -242,7 +242,7 @@ namespace PeakMode.Tests
             for (float t = 0; RadarLabels().Length == 0 && t < ModeRules.HunterRevealIntervalSeconds; t += StandInWorldFrame) Frame();
             Assert.Equal(new[] { "Player2  3m" }, RadarLabels());
             // The label stands upright, centred 16 px below the turned icon.
-            var label = Object.FindObjectsByType<Text>(FindObjectsSortMode.None).Single(t => t.gameObject.activeInHierarchy && t.name == "Label").transform;
+            var label = ActiveRadarLabels().Single().transform;
             Assert.True(Vector3.Distance(label.rotation * Vector3.right, Vector3.right) < 0.001f);
             Assert.True(Vector3.Distance(label.position - label.parent.position, new Vector3(0f, -16f * label.parent.localScale.y, 0f)) < 0.001f);
             Run(ModeRules.HunterRevealDurationSeconds - 0.1f);
@@ -318,7 +318,9 @@ namespace PeakMode.Tests
         static void Sample(Character c) => c.input.Sample();
 
 
-        static string[] RadarLabels() => Object.FindObjectsByType<Text>(FindObjectsSortMode.None)
-            .Where(t => t.gameObject.activeInHierarchy && t.name == "Label").Select(t => t.text).ToArray();
+        static Text[] ActiveRadarLabels() => Object.FindObjectsByType<Text>(FindObjectsSortMode.None)
+            .Where(t => t.gameObject.activeInHierarchy && t.name == "Label").ToArray();
+
+        static string[] RadarLabels() => ActiveRadarLabels().Select(t => t.text).ToArray();
     }
 }
