@@ -16,8 +16,8 @@ namespace PeakMode.Runtime
         {
             if (!IsInvisible(LocalActor)) return;
             // Alpha pulses between 0.08 and 0.18, repeating about every 1.3 seconds (π / 2.4).
-            float a = 0.08f + 0.10f * Mathf.Abs(Mathf.Sin(Time.time * 2.4f));
-            GUI.color = new Color(1f, 1f, 1f, a);
+            float alpha = 0.08f + 0.10f * Mathf.Abs(Mathf.Sin(Time.time * 2.4f));
+            GUI.color = new Color(1f, 1f, 1f, alpha);
             GUI.DrawTexture(new Rect(0, 0, Screen.width, 30f), Texture2D.whiteTexture);
             GUI.DrawTexture(new Rect(0, Screen.height - 30f, Screen.width, 30f), Texture2D.whiteTexture);
             GUI.DrawTexture(new Rect(0, 0, 30f, Screen.height), Texture2D.whiteTexture);
@@ -268,7 +268,7 @@ namespace PeakMode.Runtime
             // current hunter.
             if (local == null || !local.IsLocal || State.HunterActor != LocalActor) return;
             // Stamina is given in percent points. For example, 20 adds 0.2.
-            local.AddExtraStamina(ModeRules.HunterBloodthirstStamina * 0.01f);
+            local.AddExtraStamina(ModeRules.HunterBloodthirstStamina * ModeRules.PerPoint);
             _bloodthirstUntil = Time.time + ModeRules.HunterBloodthirstSeconds;
             Banner($"嗜血：+{ModeRules.HunterBloodthirstStamina} 额外体力，"
                 + $"移速 +{ModeRules.HunterBloodthirstHastePercent:0}% {ModeRules.HunterBloodthirstSeconds:0} 秒");
@@ -314,19 +314,18 @@ namespace PeakMode.Runtime
             int injury = ModeRules.DaggerInjury + Mathf.Max(0, extraInjury);
             // Rules are in percent points, and the status scale is 0 to 1. For example, 25 injury
             // adds 0.25.
-            afflictions.AddStatus(CharacterAfflictions.STATUSTYPE.Injury, injury * 0.01f, false, true, true, false, false);
+            afflictions.AddStatus(CharacterAfflictions.STATUSTYPE.Injury, injury * ModeRules.PerPoint, false, true, true, false, false);
             int petrify = ModeRules.DaggerPetrify + Mathf.Max(0, extraPetrify);
-            if (HunterHasPassive(State.HunterActor, HunterPassive.Rot)) petrify += Mathf.RoundToInt(ModeRules.RotExtraPetrify);
-            afflictions.AddStatus(petrifyStatus, petrify * 0.01f, false, true, true, false, false);
+            if (HunterHasPassive(State.HunterActor, HunterPassive.Rot)) petrify += ModeRules.RotExtraPetrify;
+            afflictions.AddStatus(petrifyStatus, petrify * ModeRules.PerPoint, false, true, true, false, false);
             if (HunterHasPassive(State.HunterActor, HunterPassive.Curse))
-                afflictions.AddStatus(CharacterAfflictions.STATUSTYPE.Curse, ModeRules.CurseOnHit * 0.01f, false, true, true, false, false);
+                afflictions.AddStatus(CharacterAfflictions.STATUSTYPE.Curse, ModeRules.CurseOnHit * ModeRules.PerPoint, false, true, true, false, false);
             float injuryAfter = afflictions.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Injury);
             float petrifyAfter = afflictions.GetCurrentStatus(petrifyStatus);
 
-            target.AddStamina(ModeRules.DaggerHitStamina * 0.01f);
-            float now = Time.time;
+            target.AddStamina(ModeRules.DaggerHitStamina * ModeRules.PerPoint);
             ApplyHaste(targetActor, ModeRules.DaggerHitHasteSeconds, ModeRules.DaggerHitHastePercent, "dagger_hit");
-            _climbDiscountUntil[targetActor] = now + ModeRules.DaggerHitClimbDiscountSeconds;
+            _climbDiscountUntil[targetActor] = Time.time + ModeRules.DaggerHitClimbDiscountSeconds;
             Banner($"被匕首命中：体力 +{ModeRules.DaggerHitStamina}，移速 +{ModeRules.DaggerHitHastePercent:0}% "
                 + $"{ModeRules.DaggerHitHasteSeconds:0.#} 秒，攀爬消耗 -{ModeRules.DaggerHitClimbDiscountPercent:0}% "
                 + $"{ModeRules.DaggerHitClimbDiscountSeconds:0.#} 秒");
@@ -379,13 +378,13 @@ namespace PeakMode.Runtime
                 }
                 return;
             }
-            bool game = local.input != null && local.input.usePrimaryWasPressed;
-            bool mouse = Input.GetMouseButtonDown(0);
-            if (!game && !mouse) return;
+            bool primaryPressed = local.input != null && local.input.usePrimaryWasPressed;
+            bool mouseClicked = Input.GetMouseButtonDown(0);
+            if (!primaryPressed && !mouseClicked) return;
             // TryUseDagger decides whether a swing is allowed. When it refuses, no animation or
             // hit is scheduled.
             if (!TryUseDagger(LocalActor, true)) return;
-            PeakModePlugin.Log?.LogInfo($"[weapon] 匕首输入兜底触发（primary={game}, mouse={mouse}）");
+            PeakModePlugin.Log?.LogInfo($"[weapon] 匕首输入兜底触发（primary={primaryPressed}, mouse={mouseClicked}）");
             DoDaggerAttack(local);
         }
 
@@ -442,14 +441,14 @@ namespace PeakMode.Runtime
         private void AddXp(int amount)
         {
             // Zero or negative amounts are ignored, and no XP is gained at level 16, the cap.
-            if (amount <= 0 || _level >= 16) return;
+            if (amount <= 0 || _level >= ModeRules.MaxLevel) return;
             bool veteran = State.HunterActor == LocalActor ? HasHunterPassive(HunterPassive.Veteran) : HasPassive(SurvivorPassive.Veteran);
             // Veteran scales the amount before it is added and rounds to the nearest whole point.
             // For example, 5 XP with a 1.5 multiplier gives 8.
             if (veteran) amount = Mathf.RoundToInt(amount * ModeRules.VeteranXpMultiplier);
             _xp += amount;
             int levelBefore = _level;
-            while (_level < 16)
+            while (_level < ModeRules.MaxLevel)
             {
                 // XpPerLevel is indexed by the current level minus one, so _level must start at 1
                 // or higher. Leftover XP carries into the next level, and one large gain can raise
@@ -463,7 +462,7 @@ namespace PeakMode.Runtime
                 PeakModePlugin.Log?.LogInfo($"[xp] 升级到 Lv.{_level}，待选成长 {_pendingUpgrades}");
             }
             // At the cap any leftover is dropped, so the stored XP stays at zero.
-            if (_level >= 16) _xp = 0;
+            if (_level >= ModeRules.MaxLevel) _xp = 0;
             if (_pendingUpgrades > 0)
             {
                 // Clearing this flag when this call granted a level makes the next panel opening

@@ -173,7 +173,7 @@ namespace PeakMode.Runtime
 
         // ───────────── 本地玩家选择菜单 ─────────────
 
-        internal bool ShouldFreeCursor => _choosing || _choosingSkill || _choosingUpgrade;
+        internal bool ShouldFreeCursor => _choosingItem || _choosingSkill || _choosingUpgrade;
 
         internal SurvivorItemKind SurvivorChoice => _survivorChoice;
         internal int SurvivorItemLevel => _itemLevel;
@@ -204,7 +204,7 @@ namespace PeakMode.Runtime
 
         private void UpdateCursorFreedom()
         {
-            bool needMouse = _choosing || _choosingSkill || _choosingUpgrade;
+            bool needMouse = _choosingItem || _choosingSkill || _choosingUpgrade;
             // The cursor is only touched on transitions, so other code that sets the cursor is not
             // overridden every frame.
             if (needMouse && !_cursorFreed)
@@ -223,7 +223,7 @@ namespace PeakMode.Runtime
 
         private void FinishChoosing()
         {
-            _choosing = false;
+            _choosingItem = false;
         }
 
         private void HandleSkillHotkeys()
@@ -704,9 +704,9 @@ namespace PeakMode.Runtime
                 _applyingDrink = true;
                 try
                 {
-                    // DrinkStamina is in points scaled by 0.01, e.g. 25 points adds 0.25 extra
+                    // DrinkStamina is in points scaled by PerPoint, e.g. 25 points adds 0.25 extra
                     // stamina.
-                    me.AddExtraStamina(ModeRules.DrinkStamina * 0.01f);
+                    me.AddExtraStamina(ModeRules.DrinkStamina * ModeRules.PerPoint);
                 }
                 finally
                 {
@@ -857,7 +857,7 @@ namespace PeakMode.Runtime
 
         private void HandleChoiceHotkeys()
         {
-            if (!_choosing)
+            if (!_choosingItem)
             {
                 return;
             }
@@ -944,9 +944,9 @@ namespace PeakMode.Runtime
             }
 
             BinaryWriter w = new BinaryWriter(new MemoryStream());
-            // Message 12 carries the actor int, then the kind byte. The host must read them in
+            // ItemChosen carries the actor int, then the kind byte. The host must read them in
             // this order.
-            w.Write((byte)12);
+            w.Write((byte)Msg.ItemChosen);
             w.Write(LocalActor);
             w.Write((byte)_survivorChoice);
             Send(w, RpcTarget.MasterClient);
@@ -1038,7 +1038,7 @@ namespace PeakMode.Runtime
         private void UpdateChoiceState()
         {
             // 兜底：先手阶段已过仍未选择时，默认选择吹箭筒。
-            if (!_choosing && !_choiceMade && State.Phase == Phase.Active && State.HunterActor != 0)
+            if (!_choosingItem && !_choiceMade && State.Phase == Phase.Active && State.HunterActor != 0)
             {
                 // A survivor who reaches Active without choosing gets Blowgun. This runs before
                 // the window check, so no late window opens.
@@ -1049,19 +1049,19 @@ namespace PeakMode.Runtime
                 }
             }
 
-            if (!_choosing && !_choiceMade && State.Phase == Phase.HeadStart && State.HunterActor != 0)
+            if (!_choosingItem && !_choiceMade && State.Phase == Phase.HeadStart && State.HunterActor != 0)
             {
                 Character me = Character.localCharacter;
                 if (me != null && ModeUtil.IsSurvivor(me))
                 {
-                    _choosing = true;
+                    _choosingItem = true;
                     // Unscaled time, so the window still runs out while the time scale is frozen.
                     _choiceStartedAt = UnityEngine.Time.unscaledTime;
                     PeakModePlugin.Log?.LogInfo($"[mode] 道具选择窗口开始：{PeakMode.Core.ModeRules.ChoiceSeconds:0} 秒（真实计时）");
                 }
             }
 
-            if (!_choosing)
+            if (!_choosingItem)
             {
                 return;
             }
@@ -1091,9 +1091,9 @@ namespace PeakMode.Runtime
             }
 
             BinaryWriter w = new BinaryWriter(new MemoryStream());
-            // Message 15 carries the actor, the kind byte, then the hunter flag. The host
+            // ItemRequest carries the actor, the kind byte, then the hunter flag. The host
             // re-derives role and kind anyway.
-            w.Write((byte)15);
+            w.Write((byte)Msg.ItemRequest);
             w.Write(actor);
             w.Write((byte)kind);
             w.Write(hunter);
@@ -1108,9 +1108,9 @@ namespace PeakMode.Runtime
             }
 
             BinaryWriter w = new BinaryWriter(new MemoryStream());
-            // Message 18 carries the actor, the level int, then the charge-mode flag. Readers must
+            // SurvivorItemState carries the actor, the level int, then the charge-mode flag. Readers must
             // match this order.
-            w.Write((byte)18);
+            w.Write((byte)Msg.SurvivorItemState);
             w.Write(LocalActor);
             w.Write(_itemLevel);
             w.Write(_itemChargeMode);

@@ -49,8 +49,8 @@ public partial class ModeController : MonoBehaviour
 
             foreach (var kv in _acks)
             {
-                if (kv.Value != "0.13.4")
-                    PeakModePlugin.Log?.LogWarning($"[net] 玩家 {kv.Key} 版本 {kv.Value} 与本地 {"0.13.4"} 不一致");
+                if (kv.Value != BuildVersion.Value)
+                    PeakModePlugin.Log?.LogWarning($"[net] 玩家 {kv.Key} 版本 {kv.Value} 与本地 {BuildVersion.Value} 不一致");
             }
         }
     }
@@ -66,7 +66,7 @@ public partial class ModeController : MonoBehaviour
     {
         var w = new BinaryWriter(new MemoryStream());
         w.Write((byte)Msg.HelloAck);
-        w.Write("0.13.4");
+        w.Write(BuildVersion.Value);
         Send(w, RpcTarget.MasterClient);
     }
 
@@ -227,22 +227,22 @@ public partial class ModeController : MonoBehaviour
                             && LocalActor != State.HunterActor && Character.localCharacter != null
                             && ModeUtil.IsSurvivor(Character.localCharacter))
                         {
-                            if (!_announcedHunterPassives.TryGetValue(actor, out var ann))
+                            if (!_announcedHunterPassives.TryGetValue(actor, out var announced))
                             {
-                                ann = new HashSet<HunterPassive>();
-                                _announcedHunterPassives[actor] = ann;
+                                announced = new HashSet<HunterPassive>();
+                                _announcedHunterPassives[actor] = announced;
                             }
-                            if (ann.Add(passive))
+                            if (announced.Add(passive))
                                 Banner("猎人获得「致残」：全员绷带使用速度与回复量减半");
                         }
                         break;
                     }
                 case Msg.SurvivorItemState:
                     {
-                        int actor = r.ReadInt32(); int level = r.ReadInt32(); bool chg = r.ReadBoolean();
+                        int actor = r.ReadInt32(); int level = r.ReadInt32(); bool chargeMode = r.ReadBoolean();
                         if (!AcceptAuthor(Msg.SurvivorItemState, senderActor, senderIsHost, actor)) break;
                         _remoteItemLevels[actor] = Mathf.Clamp(level, 0, 16);
-                        _remoteItemChargeModes[actor] = chg;
+                        _remoteItemChargeModes[actor] = chargeMode;
                         break;
                     }
                 case Msg.CampfireXp:
@@ -304,9 +304,9 @@ public partial class ModeController : MonoBehaviour
                     }
                 case Msg.CampfirePunish:
                     {
-                        float px2 = r.ReadSingle(), py2 = r.ReadSingle(), pz2 = r.ReadSingle();
+                        float px = r.ReadSingle(), py = r.ReadSingle(), pz = r.ReadSingle();
                         float dur = r.ReadSingle();
-                        var pos = new Vector3(px2, py2, pz2);
+                        var pos = new Vector3(px, py, pz);
                         ApplyCampfirePunish(pos, dur);
                         if (LocalActor != State.HunterActor)
                         {
@@ -321,8 +321,8 @@ public partial class ModeController : MonoBehaviour
                         int actor = r.ReadInt32();
                         float dur = r.ReadSingle();
                         if (!AcceptAuthor(Msg.Invis, senderActor, senderIsHost, actor)) break;
-                        float maxInv = (ModeRules.InvisMaxSeconds + ModeRules.InvisDurationPerLevel * 16f) * 2f;
-                        dur = Mathf.Clamp(dur, 0f, maxInv);
+                        float maxInvisSeconds = (ModeRules.InvisMaxSeconds + ModeRules.InvisDurationPerLevel * 16f) * 2f;
+                        dur = Mathf.Clamp(dur, 0f, maxInvisSeconds);
                         if (dur <= 0f)
                         {
                             _invisUntil[actor] = 0f;
@@ -623,7 +623,7 @@ public partial class ModeController : MonoBehaviour
         _upgradeSpeedBonus = 0f; _upgradeClimbReduction = 0f; _upgradeClimbSpeedBonus = 0f; _upgradeStaminaRegenBonus = 0f;
         _skillChosen = false; _hunterSkillLevel = 0; _hunterSkillAdvanced = false; _invisEndedAt = 0f; _agilityRangeUntil = 0f;
         _choosingSkill = false;
-        _choosing = false; _choiceStartedAt = 0f; _nextItemEnsureAt = 0f; _nextXpTick = 0f;
+        _choosingItem = false; _choiceStartedAt = 0f; _nextItemEnsureAt = 0f; _nextXpTick = 0f;
         _nextHunterStaminaAt = Time.time + ModeRules.HunterStaminaTickSeconds; _freezeStarted = false; _campfireFreezeUntil = 0f;
         _chosenActors.Clear(); _actorChoices.Clear();
 

@@ -22,31 +22,31 @@ namespace PeakMode.Runtime
         {
             // The remaining time uses unscaled time and is clamped so it never shows a negative
             // value.
-            float num = Mathf.Max(0f, ModeRules.ChoiceSeconds - (Time.unscaledTime - this._choiceStartedAt));
-            GUIStyle gUIStyle = new GUIStyle(GUI.skin.label)
+            float secondsLeft = Mathf.Max(0f, ModeRules.ChoiceSeconds - (Time.unscaledTime - this._choiceStartedAt));
+            GUIStyle titleStyle = new GUIStyle(GUI.skin.label)
             {
                 fontSize = 26,
                 alignment = TextAnchor.MiddleCenter
             };
-            gUIStyle.normal.textColor = ModeController.LightText;
-            GUI.Label(new Rect(0f, (float)Screen.height * 0.18f - 46f, (float)Screen.width, 42f), string.Format("选择本局道具　剩余 {0:0.0} 秒", num), gUIStyle);
-            GUIStyle gUIStyle2 = new GUIStyle(gUIStyle)
+            titleStyle.normal.textColor = ModeController.LightText;
+            GUI.Label(new Rect(0f, Screen.height * 0.18f - 46f, Screen.width, 42f), string.Format("选择本局道具　剩余 {0:0.0} 秒", secondsLeft), titleStyle);
+            GUIStyle hintStyle = new GUIStyle(titleStyle)
             {
                 fontSize = 18
             };
-            gUIStyle2.normal.textColor = ModeController.LightTextMuted;
-            GUI.Label(new Rect(0f, (float)Screen.height * 0.18f - 6f, (float)Screen.width, 32f), "点击卡片选择，或按数字键 1 / 2 / 3", gUIStyle2);
+            hintStyle.normal.textColor = ModeController.LightTextMuted;
+            GUI.Label(new Rect(0f, Screen.height * 0.18f - 6f, Screen.width, 32f), "点击卡片选择，或按数字键 1 / 2 / 3", hintStyle);
             // The 742 px width is three 230 px cards plus two 26 px gaps. The row is centred on
             // that width.
-            float num2 = 742f;
-            float num3 = ((float)Screen.width - num2) * 0.5f;
+            float rowWidth = 742f;
+            float rowX = (Screen.width - rowWidth) * 0.5f;
             // 165 is half the 330 px card height, so the row is centred vertically, then pushed
             // down by 20 px.
-            float num4 = (float)Screen.height * 0.5f - 165f + 20f;
-            this.DrawItemCard(SurvivorItemKind.Blowgun, "吹箭筒", string.Format("命中猎人 +{0} 困倦、减速 {1:0}%\n", ModeRules.DartDrowsy, ModeRules.DartHunterSlowPercent) + string.Format("命中队友清除 {0} 受伤\n", ModeRules.DartFriendlyHeal) + string.Format("冷却 {0} 秒", ModeRules.DartCooldownSeconds), RoleItems.Blowgun, new Rect(num3, num4, 230f, 330f));
-            this.DrawItemCard(SurvivorItemKind.EnergyDrink, "运动饮料", string.Format("回复 {0} 点额外体力\n", ModeRules.DrinkStamina) + string.Format("移速 +{0:0}% / 攀爬 +{1:0}%\n", ModeRules.DrinkHastePercent, ModeRules.DrinkHasteClimbPercent) + string.Format("{0:0.#} 秒\n", ModeRules.DrinkHasteSeconds) + string.Format("冷却 {0} 秒", ModeRules.DrinkCooldownSeconds), RoleItems.EnergyDrink, new Rect(num3 + 230f + 26f, num4, 230f, 330f));
+            float rowY = Screen.height * 0.5f - 165f + 20f;
+            this.DrawItemCard(SurvivorItemKind.Blowgun, "吹箭筒", string.Format("命中猎人 +{0} 困倦、减速 {1:0}%\n", ModeRules.DartDrowsy, ModeRules.DartHunterSlowPercent) + string.Format("命中队友清除 {0} 受伤\n", ModeRules.DartFriendlyHeal) + string.Format("冷却 {0} 秒", ModeRules.DartCooldownSeconds), RoleItems.Blowgun, new Rect(rowX, rowY, 230f, 330f));
+            this.DrawItemCard(SurvivorItemKind.EnergyDrink, "运动饮料", string.Format("回复 {0} 点额外体力\n", ModeRules.DrinkStamina) + string.Format("移速 +{0:0}% / 攀爬 +{1:0}%\n", ModeRules.DrinkHastePercent, ModeRules.DrinkHasteClimbPercent) + string.Format("{0:0.#} 秒\n", ModeRules.DrinkHasteSeconds) + string.Format("冷却 {0} 秒", ModeRules.DrinkCooldownSeconds), RoleItems.EnergyDrink, new Rect(rowX + 230f + 26f, rowY, 230f, 330f));
             // 512 is 230 + 26 + 230 + 26, the third card's offset from the row start.
-            this.DrawItemCard(SurvivorItemKind.RescueClaw, "救援抓钩", "原版救援效果\n" + string.Format("使用后浮空 {0:0.#} 秒\n", ModeRules.ClawFloatSeconds) + string.Format("冷却 {0} 秒 / 无限耐久", ModeRules.ClawCooldownSeconds), RoleItems.RescueClaw, new Rect(num3 + 512f + 0f, num4, 230f, 330f));
+            this.DrawItemCard(SurvivorItemKind.RescueClaw, "救援抓钩", "原版救援效果\n" + string.Format("使用后浮空 {0:0.#} 秒\n", ModeRules.ClawFloatSeconds) + string.Format("冷却 {0} 秒 / 无限耐久", ModeRules.ClawCooldownSeconds), RoleItems.RescueClaw, new Rect(rowX + 512f, rowY, 230f, 330f));
         }
 
         /// <summary>
@@ -57,16 +57,16 @@ namespace PeakMode.Runtime
         {
             // A card is highlighted only after a choice has been made. A matching _survivorChoice
             // alone is not enough.
-            bool flag = this._survivorChoice == kind && this._choiceMade;
+            bool selected = this._survivorChoice == kind && this._choiceMade;
             // The dark frame extends 3 px past the card, and a faint shadow is offset 3, 4 px.
             // Both are drawn before the card face so the face covers them.
             GUI.color = new Color(0.16f, 0.13f, 0.09f, 0.55f);
             GUI.DrawTexture(new Rect(rect.x - 3f, rect.y - 3f, rect.width + 6f, rect.height + 6f), Texture2D.whiteTexture);
             GUI.color = new Color(0.15f, 0.13f, 0.1f, 0.18f);
             GUI.DrawTexture(new Rect(rect.x + 3f, rect.y + 4f, rect.width, rect.height), Texture2D.whiteTexture);
-            GUI.color = (flag ? ModeController.LightCardSelected : ModeController.LightCard);
+            GUI.color = (selected ? ModeController.LightCardSelected : ModeController.LightCard);
             GUI.DrawTexture(rect, Texture2D.whiteTexture);
-            GUI.color = (flag ? ModeController.LightBorderSelected : ModeController.LightBorder);
+            GUI.color = (selected ? ModeController.LightBorderSelected : ModeController.LightBorder);
             GUI.DrawTexture(new Rect(rect.x, rect.y, rect.width, 5f), Texture2D.whiteTexture);
             GUI.DrawTexture(new Rect(rect.x, rect.yMax - 5f, rect.width, 5f), Texture2D.whiteTexture);
             GUI.DrawTexture(new Rect(rect.x, rect.y, 5f, rect.height), Texture2D.whiteTexture);
@@ -75,35 +75,35 @@ namespace PeakMode.Runtime
             // it.
             GUI.color = Color.white;
             // If the prefab or its UI data is missing, the card is drawn without an icon.
-            Texture2D texture2D = ((prefab != null) && (prefab.UIData != null)) ? prefab.UIData.GetIcon() : null;
-            if (texture2D != null)
+            Texture2D icon = ((prefab != null) && (prefab.UIData != null)) ? prefab.UIData.GetIcon() : null;
+            if (icon != null)
             {
-                GUI.DrawTexture(new Rect(rect.x + 45f, rect.y + 26f, rect.width - 90f, 150f), texture2D, ScaleMode.ScaleToFit);
+                GUI.DrawTexture(new Rect(rect.x + 45f, rect.y + 26f, rect.width - 90f, 150f), icon, ScaleMode.ScaleToFit);
             }
-            GUIStyle gUIStyle = new GUIStyle(GUI.skin.label)
+            GUIStyle nameStyle = new GUIStyle(GUI.skin.label)
             {
                 fontSize = 22,
                 alignment = TextAnchor.MiddleCenter
             };
-            gUIStyle.normal.textColor = (flag ? ModeController.LightBorderSelected : ModeController.LightText);
-            GUI.Label(new Rect(rect.x + 8f, rect.y + 186f, rect.width - 16f, 38f), name, gUIStyle);
-            GUIStyle gUIStyle2 = new GUIStyle(GUI.skin.label)
+            nameStyle.normal.textColor = (selected ? ModeController.LightBorderSelected : ModeController.LightText);
+            GUI.Label(new Rect(rect.x + 8f, rect.y + 186f, rect.width - 16f, 38f), name, nameStyle);
+            GUIStyle descriptionStyle = new GUIStyle(GUI.skin.label)
             {
                 fontSize = 15,
                 alignment = TextAnchor.UpperCenter,
                 wordWrap = true
             };
-            gUIStyle2.normal.textColor = ModeController.LightTextMuted;
-            GUI.Label(new Rect(rect.x + 12f, rect.y + 224f, rect.width - 24f, 100f), description, gUIStyle2);
-            GUIStyle gUIStyle3 = new GUIStyle(GUI.skin.label)
+            descriptionStyle.normal.textColor = ModeController.LightTextMuted;
+            GUI.Label(new Rect(rect.x + 12f, rect.y + 224f, rect.width - 24f, 100f), description, descriptionStyle);
+            GUIStyle footerStyle = new GUIStyle(GUI.skin.label)
             {
                 fontSize = 16,
                 alignment = TextAnchor.MiddleCenter
             };
-            gUIStyle3.normal.textColor = ModeController.LightTextFaint;
+            footerStyle.normal.textColor = ModeController.LightTextFaint;
             // The key hint is the enum's numeric value plus one. It follows the enum's order, not
             // the card's position on screen.
-            GUI.Label(new Rect(rect.x, rect.yMax - 32f, rect.width, 28f), flag ? "已选择" : (("按 " + ((int)(kind + 1)).ToString()) + " 或点击"), gUIStyle3);
+            GUI.Label(new Rect(rect.x, rect.yMax - 32f, rect.width, 28f), selected ? "已选择" : (("按 " + ((int)(kind + 1)).ToString()) + " 或点击"), footerStyle);
             // The button is invisible and covers the whole card. It is drawn last, so a click
             // anywhere on the card makes the choice.
             if (GUI.Button(rect, GUIContent.none, GUIStyle.none))
@@ -119,72 +119,72 @@ namespace PeakMode.Runtime
         {
             // The skill countdown runs to a fixed end time rather than from a start time as the
             // item countdown does.
-            float num = Mathf.Max(0f, this._skillWindowUntil - Time.time);
-            GUIStyle gUIStyle = new GUIStyle(GUI.skin.label)
+            float secondsLeft = Mathf.Max(0f, this._skillWindowUntil - Time.time);
+            GUIStyle titleStyle = new GUIStyle(GUI.skin.label)
             {
                 fontSize = 26,
                 alignment = TextAnchor.MiddleCenter
             };
-            gUIStyle.normal.textColor = ModeController.LightText;
-            GUI.Label(new Rect(0f, (float)Screen.height * 0.18f - 46f, (float)Screen.width, 42f), string.Format("选择猎人技能　剩余 {0:0.0} 秒", num), gUIStyle);
-            GUIStyle gUIStyle2 = new GUIStyle(gUIStyle)
+            titleStyle.normal.textColor = ModeController.LightText;
+            GUI.Label(new Rect(0f, Screen.height * 0.18f - 46f, Screen.width, 42f), string.Format("选择猎人技能　剩余 {0:0.0} 秒", secondsLeft), titleStyle);
+            GUIStyle hintStyle = new GUIStyle(titleStyle)
             {
                 fontSize = 18
             };
-            gUIStyle2.normal.textColor = ModeController.LightTextMuted;
-            GUI.Label(new Rect(0f, (float)Screen.height * 0.18f - 6f, (float)Screen.width, 32f), "点击卡片选择，或按数字键 1 / 2 / 3", gUIStyle2);
-            float num2 = 742f;
-            float num3 = ((float)Screen.width - num2) * 0.5f;
-            float num4 = (float)Screen.height * 0.5f - 165f + 20f;
-            this.DrawSkillCard(HunterSkill.Teleport, "传送", "Z 键", string.Format("传送至最近求生者位置\n落地后浮空 {0:0.#} 秒\n", ModeRules.TeleportFloatSeconds) + string.Format("移速 -{0:0}% 持续同样时间\n", ModeRules.TeleportSlowPercent) + "对方收到提示\n" + string.Format("冷却 {0} 秒", ModeRules.TeleportCooldownSeconds), new Rect(num3, num4, 230f, 330f));
-            this.DrawSkillCard(HunterSkill.Invisibility, "隐身", "Z 键", string.Format("移速 +{0:0}%，{1:0.#} 秒内线性衰减到 0\n", ModeRules.InvisSpeedStartPercent, ModeRules.InvisMaxSeconds) + "隐身且不触发求生者音效\n攻击立即破隐并失去加成\n" + string.Format("冷却 {0} 秒", ModeRules.InvisCooldownSeconds), new Rect(num3 + 230f + 26f, num4, 230f, 330f));
-            this.DrawSkillCard(HunterSkill.Agility, "灵巧", "双击空格", "非攀爬状态下向前突进\n" + string.Format("随后 {0:0.#} 秒移速 +{1:0}%\n", ModeRules.AgilityHasteSeconds, ModeRules.AgilityHastePercent) + string.Format("冷却 {0} 秒", ModeRules.AgilityCooldownSeconds), new Rect(num3 + 512f, num4, 230f, 330f));
+            hintStyle.normal.textColor = ModeController.LightTextMuted;
+            GUI.Label(new Rect(0f, Screen.height * 0.18f - 6f, Screen.width, 32f), "点击卡片选择，或按数字键 1 / 2 / 3", hintStyle);
+            float rowWidth = 742f;
+            float rowX = (Screen.width - rowWidth) * 0.5f;
+            float rowY = Screen.height * 0.5f - 165f + 20f;
+            this.DrawSkillCard(HunterSkill.Teleport, "传送", "Z 键", string.Format("传送至最近求生者位置\n落地后浮空 {0:0.#} 秒\n", ModeRules.TeleportFloatSeconds) + string.Format("移速 -{0:0}% 持续同样时间\n", ModeRules.TeleportSlowPercent) + "对方收到提示\n" + string.Format("冷却 {0} 秒", ModeRules.TeleportCooldownSeconds), new Rect(rowX, rowY, 230f, 330f));
+            this.DrawSkillCard(HunterSkill.Invisibility, "隐身", "Z 键", string.Format("移速 +{0:0}%，{1:0.#} 秒内线性衰减到 0\n", ModeRules.InvisSpeedStartPercent, ModeRules.InvisMaxSeconds) + "隐身且不触发求生者音效\n攻击立即破隐并失去加成\n" + string.Format("冷却 {0} 秒", ModeRules.InvisCooldownSeconds), new Rect(rowX + 230f + 26f, rowY, 230f, 330f));
+            this.DrawSkillCard(HunterSkill.Agility, "灵巧", "双击空格", "非攀爬状态下向前突进\n" + string.Format("随后 {0:0.#} 秒移速 +{1:0}%\n", ModeRules.AgilityHasteSeconds, ModeRules.AgilityHastePercent) + string.Format("冷却 {0} 秒", ModeRules.AgilityCooldownSeconds), new Rect(rowX + 512f, rowY, 230f, 330f));
         }
         
         private void DrawSkillCard(HunterSkill skill, string name, string keyHint, string description, Rect rect)
         {
             // As with item cards, highlighting needs both a confirmed choice and a matching skill.
-            bool flag = this._skillChosen && this._hunterSkill == skill;
+            bool selected = this._skillChosen && this._hunterSkill == skill;
             GUI.color = new Color(0.16f, 0.13f, 0.09f, 0.55f);
             GUI.DrawTexture(new Rect(rect.x - 3f, rect.y - 3f, rect.width + 6f, rect.height + 6f), Texture2D.whiteTexture);
             GUI.color = new Color(0.15f, 0.13f, 0.1f, 0.18f);
             GUI.DrawTexture(new Rect(rect.x + 3f, rect.y + 4f, rect.width, rect.height), Texture2D.whiteTexture);
-            GUI.color = (flag ? ModeController.LightCardSelected : ModeController.LightCard);
+            GUI.color = (selected ? ModeController.LightCardSelected : ModeController.LightCard);
             GUI.DrawTexture(rect, Texture2D.whiteTexture);
-            GUI.color = (flag ? ModeController.LightBorderSelected : ModeController.LightBorder);
+            GUI.color = (selected ? ModeController.LightBorderSelected : ModeController.LightBorder);
             GUI.DrawTexture(new Rect(rect.x, rect.y, rect.width, 5f), Texture2D.whiteTexture);
             GUI.DrawTexture(new Rect(rect.x, rect.yMax - 5f, rect.width, 5f), Texture2D.whiteTexture);
             GUI.DrawTexture(new Rect(rect.x, rect.y, 5f, rect.height), Texture2D.whiteTexture);
             GUI.DrawTexture(new Rect(rect.xMax - 5f, rect.y, 5f, rect.height), Texture2D.whiteTexture);
             GUI.color = Color.white;
-            GUIStyle gUIStyle = new GUIStyle(GUI.skin.label)
+            GUIStyle nameStyle = new GUIStyle(GUI.skin.label)
             {
                 fontSize = 26,
                 alignment = TextAnchor.MiddleCenter
             };
-            gUIStyle.normal.textColor = (flag ? ModeController.LightBorderSelected : ModeController.LightText);
-            GUI.Label(new Rect(rect.x + 8f, rect.y + 28f, rect.width - 16f, 40f), name, gUIStyle);
-            GUIStyle gUIStyle2 = new GUIStyle(GUI.skin.label)
+            nameStyle.normal.textColor = (selected ? ModeController.LightBorderSelected : ModeController.LightText);
+            GUI.Label(new Rect(rect.x + 8f, rect.y + 28f, rect.width - 16f, 40f), name, nameStyle);
+            GUIStyle keyHintStyle = new GUIStyle(GUI.skin.label)
             {
                 fontSize = 17,
                 alignment = TextAnchor.MiddleCenter
             };
-            gUIStyle2.normal.textColor = ModeController.LightTextFaint;
-            GUI.Label(new Rect(rect.x + 8f, rect.y + 70f, rect.width - 16f, 26f), keyHint, gUIStyle2);
-            GUIStyle gUIStyle3 = new GUIStyle(GUI.skin.label)
+            keyHintStyle.normal.textColor = ModeController.LightTextFaint;
+            GUI.Label(new Rect(rect.x + 8f, rect.y + 70f, rect.width - 16f, 26f), keyHint, keyHintStyle);
+            GUIStyle descriptionStyle = new GUIStyle(GUI.skin.label)
             {
                 fontSize = 15,
                 alignment = TextAnchor.UpperCenter,
                 wordWrap = true
             };
-            gUIStyle3.normal.textColor = ModeController.LightTextMuted;
-            GUI.Label(new Rect(rect.x + 14f, rect.y + 112f, rect.width - 28f, 170f), description, gUIStyle3);
-            GUIStyle gUIStyle4 = new GUIStyle(gUIStyle2)
+            descriptionStyle.normal.textColor = ModeController.LightTextMuted;
+            GUI.Label(new Rect(rect.x + 14f, rect.y + 112f, rect.width - 28f, 170f), description, descriptionStyle);
+            GUIStyle footerStyle = new GUIStyle(keyHintStyle)
             {
                 fontSize = 16
             };
-            gUIStyle4.normal.textColor = ModeController.LightTextFaint;
-            GUI.Label(new Rect(rect.x, rect.yMax - 36f, rect.width, 28f), flag ? "已选择" : (("按 " + ((int)(skill + 1)).ToString()) + " 或点击"), gUIStyle4);
+            footerStyle.normal.textColor = ModeController.LightTextFaint;
+            GUI.Label(new Rect(rect.x, rect.yMax - 36f, rect.width, 28f), selected ? "已选择" : (("按 " + ((int)(skill + 1)).ToString()) + " 或点击"), footerStyle);
             if (GUI.Button(rect, GUIContent.none, GUIStyle.none))
             {
                 this.ChooseSkill(skill);
@@ -197,26 +197,26 @@ namespace PeakMode.Runtime
         /// </summary>
         private void DrawXpBar(float y)
         {
-            bool flag = this._level >= 16;
+            bool atMaxLevel = this._level >= ModeRules.MaxLevel;
             // Below level 16, the threshold for the current level is XpPerLevel[_level - 1]. This
             // needs _level >= 1 and at least 15 entries. From 16 on, the last entry is used.
-            int num = flag ? ModeRules.XpPerLevel[ModeRules.XpPerLevel.Length - 1] : ModeRules.XpPerLevel[this._level - 1];
+            int levelXpNeeded = atMaxLevel ? ModeRules.XpPerLevel[ModeRules.XpPerLevel.Length - 1] : ModeRules.XpPerLevel[this._level - 1];
             // The label string is rebuilt only when level or xp changes, not every OnGUI call.
             if (this._xpLabel == null || this._xpLabelLevel != this._level || this._xpLabelXp != this._xp)
             {
                 this._xpLabelLevel = this._level;
                 this._xpLabelXp = this._xp;
-                this._xpLabel = (flag ? ("Lv." + this._level + "  MAX") : ("Lv." + this._level + "  经验 " + this._xp + "/" + num));
+                this._xpLabel = (atMaxLevel ? ("Lv." + this._level + "  MAX") : ("Lv." + this._level + "  经验 " + this._xp + "/" + levelXpNeeded));
             }
             DrawHudText(new Rect(16f, y, 520f, 34f), this._xpLabel, false);
             Rect rect = new Rect(16f, y + 34f, 320f, 12f);
             GUI.color = new Color(0f, 0f, 0f, 0.45f);
             GUI.DrawTexture(rect, Texture2D.whiteTexture);
-            // Max(1, num) avoids dividing by a zero threshold, and Clamp01 caps overflow. For
-            // example, 30 of 120 xp gives 0.25, which fills 80 of the 320 px.
-            float num2 = flag ? 1f : Mathf.Clamp01((float)this._xp / Mathf.Max(1f, (float)num));
+            // Max(1, levelXpNeeded) avoids dividing by a zero threshold, and Clamp01 caps overflow.
+            // For example, 30 of 120 xp gives 0.25, which fills 80 of the 320 px.
+            float fill = atMaxLevel ? 1f : Mathf.Clamp01(this._xp / Mathf.Max(1f, levelXpNeeded));
             GUI.color = new Color(0.96f, 0.78f, 0.24f, 0.95f);
-            GUI.DrawTexture(new Rect(rect.x, rect.y, rect.width * num2, rect.height), Texture2D.whiteTexture);
+            GUI.DrawTexture(new Rect(rect.x, rect.y, rect.width * fill, rect.height), Texture2D.whiteTexture);
             GUI.color = Color.white;
         }
         //绘制增益图标
@@ -287,26 +287,26 @@ namespace PeakMode.Runtime
                 // tile.
                 glyphStyle.normal.textColor = ModeController.LightText;
                 GUI.Label(tileRect, passiveGlyphs[i], glyphStyle);
-                string text = this._passiveCdTexts[i];
+                string cooldownText = this._passiveCdTexts[i];
                 // A running cooldown covers the tile and hides the stack badge. Stacks show only
-                // when there is no cooldown text.
-                if (text != null)
+                // when there is no cooldown cooldownText.
+                if (cooldownText != null)
                 {
                     GUI.color = new Color(0f, 0f, 0f, 0.55f);
                     GUI.DrawTexture(tileRect, Texture2D.whiteTexture);
                     GUI.color = Color.white;
-                    GUI.Label(tileRect, text, ModeController._passiveCdStyle);
+                    GUI.Label(tileRect, cooldownText, ModeController._passiveCdStyle);
                 }
                 else
                 {
-                    string text2 = this._passiveStackTexts[i];
-                    if (text2 != null)
+                    string stackText = this._passiveStackTexts[i];
+                    if (stackText != null)
                     {
-                        Rect tileRect2 = new Rect(tileRect.x, tileRect.yMax - 15f, tileRect.width, 15f);
+                        Rect badgeRect = new Rect(tileRect.x, tileRect.yMax - 15f, tileRect.width, 15f);
                         GUI.color = new Color(0.12f, 0.08f, 0.03f, 0.78f);
-                        GUI.DrawTexture(tileRect2, Texture2D.whiteTexture);
+                        GUI.DrawTexture(badgeRect, Texture2D.whiteTexture);
                         GUI.color = Color.white;
-                        GUI.Label(tileRect2, text2, ModeController._passiveStackStyle);
+                        GUI.Label(badgeRect, stackText, ModeController._passiveStackStyle);
                     }
                 }
                 // Each 38 px tile plus a 4 px gap gives a 42 px step.
@@ -501,8 +501,8 @@ namespace PeakMode.Runtime
                 GUI.color = new Color(0.35f, 0.95f, 0.45f, 0.95f);
                 // The bar shows the remaining fraction. For example, 3 s left of 6 s gives 0.5,
                 // which is 130 of 260 px.
-                float num = Mathf.Clamp01(left / Mathf.Max(0.01f, total));
-                GUI.DrawTexture(new Rect(rect.x, rect.y, rect.width * num, rect.height), Texture2D.whiteTexture);
+                float fill = Mathf.Clamp01(left / Mathf.Max(0.01f, total));
+                GUI.DrawTexture(new Rect(rect.x, rect.y, rect.width * fill, rect.height), Texture2D.whiteTexture);
                 GUI.color = Color.white;
                 y += 20f;
             }
@@ -535,8 +535,8 @@ namespace PeakMode.Runtime
                 GUI.color = new Color(0.35f, 0.8f, 1f, 0.95f);
                 // Same fraction as the movement bar. Max(0.01, total) keeps the division away from
                 // zero.
-                float num = Mathf.Clamp01(left / Mathf.Max(0.01f, total));
-                GUI.DrawTexture(new Rect(rect.x, rect.y, rect.width * num, rect.height), Texture2D.whiteTexture);
+                float fill = Mathf.Clamp01(left / Mathf.Max(0.01f, total));
+                GUI.DrawTexture(new Rect(rect.x, rect.y, rect.width * fill, rect.height), Texture2D.whiteTexture);
                 GUI.color = Color.white;
                 y += 20f;
             }

@@ -175,9 +175,9 @@ public partial class ModeController : MonoBehaviour
 
         // Once a role holds 6 or more passives, the third card stops offering passives and offers
         // an attribute bonus instead. This branch is checked before the role branches below.
-        bool passiveCanUpgrade = isHunter && _hunterPassives.Count >= 6;
-        bool survivorCanUpgrade = isSurvivor && _passives.Count >= 6;
-        bool isAttributeUpgrade = passiveCanUpgrade || survivorCanUpgrade;
+        bool hunterPassivesFull = isHunter && _hunterPassives.Count >= ModeRules.MaxPassives;
+        bool survivorPassivesFull = isSurvivor && _passives.Count >= ModeRules.MaxPassives;
+        bool isAttributeUpgrade = hunterPassivesFull || survivorPassivesFull;
         string passiveCardName;
         string passiveCardDesc;
         string passiveIconGlyph = null;
@@ -404,7 +404,7 @@ public partial class ModeController : MonoBehaviour
             Photon.Realtime.Player p = players[i];
             // The check mark follows the local actor's entry in _shownVotes. With no entry, no row
             // is marked.
-            bool mine = _shownVotes.TryGetValue(LocalActor, out int t) && t == p.ActorNumber;
+            bool mine = _shownVotes.TryGetValue(LocalActor, out int votedActor) && votedActor == p.ActorNumber;
             if (GUILayout.Button($"{i + 1}. {p.NickName}" + (mine ? "   ✔" : ""), GUILayout.Height(28f)))
             {
                 CastVote(p.ActorNumber);

@@ -66,10 +66,10 @@ namespace PeakMode.Runtime
             // The wait is timed from the first Lobby frame of this run.
             if (_runEnteredAt < 0f) _runEnteredAt = Time.time;
             // 开幕等待：进岛后先等 3 秒再开票。
-            if (isMaster && Time.time - _runEnteredAt >= 3f)
+            if (isMaster && Time.time - _runEnteredAt >= VoteOpenDelay)
             {
-               int players = PhotonNetwork.PlayerList.Length;
-               if (players >= 2)
+               int playerCount = PhotonNetwork.PlayerList.Length;
+               if (playerCount >= 2)
                {
                   BuildRoster();
                   // Broadcasts happen only when BeginVoting reports success, so the hello request
@@ -85,7 +85,7 @@ namespace PeakMode.Runtime
                      Banner($"开始投票选猎人（{ModeRules.VoteSeconds} 秒）");
                   }
                }
-               else if (players == 1)
+               else if (playerCount == 1)
                {
                   // 单人调试：无投票，整局固定指定角色
                   BuildRoster();
@@ -120,7 +120,7 @@ namespace PeakMode.Runtime
                   BroadcastPhase();
                   BroadcastHunter();
                   // Falls back to "#<actor>" when the winner is missing from the roster.
-                  string name = State.Players.TryGetValue(result.Winner, out var pr) ? pr.Name : "#" + result.Winner;
+                  string name = State.Players.TryGetValue(result.Winner, out var winner) ? winner.Name : "#" + result.Winner;
                   Banner(result.Tie ? "平票，随机选出猎人：" + name : "猎人是：" + name);
                }
             }
@@ -478,13 +478,13 @@ namespace PeakMode.Runtime
 
       private bool IsLightLoad(Character c)
       {
-         CharacterAfflictions af = c != null && c.refs != null ? c.refs.afflictions : null;
-         if (af == null) return false;
-         float cur = af.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Weight);
+         CharacterAfflictions afflictions = c != null && c.refs != null ? c.refs.afflictions : null;
+         if (afflictions == null) return false;
+         float weightStatus = afflictions.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Weight);
          // The weight status is scaled by 1/0.025 before comparison, so 0.05 becomes 2. The 0.01
          // tolerance keeps a value sitting exactly on the threshold counting as light despite
          // float rounding.
-         return cur / 0.025f <= ModeRules.LightLoadWeightThreshold + 0.01f;
+         return weightStatus / 0.025f <= ModeRules.LightLoadWeightThreshold + 0.01f;
       }
 
       internal void ApplyClimbModifier(Character character, float factor)
@@ -651,8 +651,8 @@ namespace PeakMode.Runtime
          if (character == null || !character.IsLocal) return;
          if (!ModeUtil.Active) return;
          if (character.data != null && character.data.dead) return;
-         var cm = character.GetComponent<CharacterMovement>();
-         if (cm == null) return;
+         var movement = character.GetComponent<CharacterMovement>();
+         if (movement == null) return;
          bool hunter = IsHunter(character);
          bool lightfoot = !hunter && ModeUtil.IsSurvivor(character)
                     && HasPassive(SurvivorPassive.Lightfoot);
@@ -661,30 +661,30 @@ namespace PeakMode.Runtime
                     ? ModeRules.HunterChargedJumpMultiplier : 1f;
          // Keyed by instance ID rather than actor, so a respawned character object records its own
          // base impulse and gravity.
-         int objId = character.GetInstanceID();
-         if (!_jumpBaseImpulse.TryGetValue(objId, out float vanilla))
+         int instanceId = character.GetInstanceID();
+         if (!_jumpBaseImpulse.TryGetValue(instanceId, out float baseImpulse))
          {
-            vanilla = cm.jumpImpulse;
-            _jumpBaseImpulse[objId] = vanilla;
+            baseImpulse = movement.jumpImpulse;
+            _jumpBaseImpulse[instanceId] = baseImpulse;
             PeakModePlugin.Log?.LogInfo(
-               $"[jump] 记录基础 jumpImpulse={vanilla:0.###}，倍率 x{mult:0.##}"
+               $"[jump] 记录基础 jumpImpulse={baseImpulse:0.###}，倍率 x{mult:0.##}"
                + $"（hunter={hunter} lightfoot={lightfoot}）");
          }
-         float target = vanilla * mult;
+         float targetImpulse = baseImpulse * mult;
          // The tolerance checks stop the value from being rewritten every frame once it is already
          // at target.
-         if (Mathf.Abs(cm.jumpImpulse - target) > 0.001f) cm.jumpImpulse = target;
-         if (!_jumpBaseGravity.TryGetValue(objId, out float vGrav))
+         if (Mathf.Abs(movement.jumpImpulse - targetImpulse) > 0.001f) movement.jumpImpulse = targetImpulse;
+         if (!_jumpBaseGravity.TryGetValue(instanceId, out float baseGravity))
          {
-            vGrav = cm.jumpGravity;
-            _jumpBaseGravity[objId] = vGrav;
+            baseGravity = movement.jumpGravity;
+            _jumpBaseGravity[instanceId] = baseGravity;
             PeakModePlugin.Log?.LogInfo(
-               $"[jump] 记录基础 jumpGravity={vGrav:0.###}，倍率 x{ModeRules.JumpGravityMultiplier:0.##}");
+               $"[jump] 记录基础 jumpGravity={baseGravity:0.###}，倍率 x{ModeRules.JumpGravityMultiplier:0.##}");
          }
          // The gravity multiplier applies to every local living character in the mode, not only to
          // the hunter or Lightfoot.
-         float targetG = vGrav * ModeRules.JumpGravityMultiplier;
-         if (Mathf.Abs(cm.jumpGravity - targetG) > 0.0001f) cm.jumpGravity = targetG;
+         float targetGravity = baseGravity * ModeRules.JumpGravityMultiplier;
+         if (Mathf.Abs(movement.jumpGravity - targetGravity) > 0.0001f) movement.jumpGravity = targetGravity;
       }
 
       private void AddSpeedModifier(int actor, float percent, float seconds, string source)

@@ -65,9 +65,9 @@ namespace PeakMode.Runtime
             _fleeUsed = true;
             // The position is read once and used for both the local warp and the broadcast, so
             // every client places the revived survivor at the same point.
-            Vector3 q = mate.Center;
+            Vector3 warpPoint = mate.Center;
             ReviveWithoutStatus(local);
-            WarpTo(local, q);
+            WarpTo(local, warpPoint);
             ApplyFleeStatus(local);
             State.Revive(LocalActor);
             // For 1.5 seconds after the revive, the local actor is in a grace window keyed by
@@ -78,9 +78,9 @@ namespace PeakMode.Runtime
             BinaryWriter w = new BinaryWriter(new MemoryStream());
             w.Write((byte)Msg.FleeTrigger);
             w.Write(LocalActor);
-            w.Write(q.x);
-            w.Write(q.y);
-            w.Write(q.z);
+            w.Write(warpPoint.x);
+            w.Write(warpPoint.y);
+            w.Write(warpPoint.z);
             Send(w, Photon.Pun.RpcTarget.Others);
             Banner(string.Format("脱兔：传送至队友并重置状态（中毒 {0:0} / 浮空 {1:0} 秒）", ModeRules.FleePoison, ModeRules.FleeFloatSeconds));
             PeakModePlugin.Log?.LogInfo(string.Format("[passive] 脱兔触发 -> actor={0}", ModeUtil.ActorOf(mate)));
@@ -135,14 +135,14 @@ namespace PeakMode.Runtime
         private void HandleVoteHotkeys()
         {
             if (State.Phase != Phase.Voting) return;
-            Photon.Realtime.Player[] list = PhotonNetwork.PlayerList;
+            Photon.Realtime.Player[] players = PhotonNetwork.PlayerList;
             // Keys 1 to 9, on the top row or keypad, vote for PlayerList[0] to [8]. Players beyond
             // the ninth cannot be voted for by hotkey. At most one vote is cast per frame.
-            for (int i = 0; i < list.Length && i < 9; i++)
+            for (int i = 0; i < players.Length && i < 9; i++)
             {
-                bool key = Input.GetKeyDown((KeyCode)((int)KeyCode.Alpha1 + i))
-                    || Input.GetKeyDown((KeyCode)((int)KeyCode.Keypad1 + i));
-                if (key) { CastVote(list[i].ActorNumber); return; }
+                bool pressed = Input.GetKeyDown(KeyCode.Alpha1 + i)
+                    || Input.GetKeyDown(KeyCode.Keypad1 + i);
+                if (pressed) { CastVote(players[i].ActorNumber); return; }
             }
         }
 
@@ -187,8 +187,7 @@ namespace PeakMode.Runtime
             _hunterSkill = skill;
             _skillChosen = true;
             _choosingSkill = false;
-            string text = skill == HunterSkill.Agility ? "已选择：灵巧" : skill == HunterSkill.Invisibility ? "已选择：隐身" : "已选择：传送";
-            Banner(text);
+            Banner(skill == HunterSkill.Agility ? "已选择：灵巧" : skill == HunterSkill.Invisibility ? "已选择：隐身" : "已选择：传送");
             PeakModePlugin.Log?.LogInfo(string.Format("[mode] 猎人选择技能：{0}", skill));
         }
 
@@ -601,9 +600,9 @@ namespace PeakMode.Runtime
         {
             // Skin and style setup must happen inside OnGUI, where GUI.skin is accessible. It runs
             // before the room check so styles exist whenever a panel is drawn.
-            Font nunito = UiFont.Get(26);
-            if (nunito != null)
-                GUI.skin.font = nunito;
+            Font font = UiFont.Get(26);
+            if (font != null)
+                GUI.skin.font = font;
             // 全局 Bold 保证所有 GUI 文字统一
             GUI.skin.label.fontStyle = FontStyle.Bold;
             GUI.skin.box.fontStyle = FontStyle.Bold;
@@ -665,7 +664,7 @@ namespace PeakMode.Runtime
                 DrawUpgradeChoicePanel();
             else if (_choosingSkill)
                 DrawSkillChoicePanel();
-            else if (_choosing)
+            else if (_choosingItem)
                 DrawItemChoicePanel();
             else if (State.Phase == Phase.Voting)
                 DrawVotePanel();

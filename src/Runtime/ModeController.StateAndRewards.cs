@@ -191,7 +191,7 @@ namespace PeakMode.Runtime
                 {
                     if (t == (int)CharacterAfflictions.STATUSTYPE.Weight || t == (int)CharacterAfflictions.STATUSTYPE.Curse)
                         continue;
-                    afflictions.SubtractStatus((CharacterAfflictions.STATUSTYPE)t, ModeRules.ElixirAmount * 0.01f, false);
+                    afflictions.SubtractStatus((CharacterAfflictions.STATUSTYPE)t, ModeRules.ElixirAmount * ModeRules.PerPoint, false);
                 }
             }
         }
@@ -213,7 +213,7 @@ namespace PeakMode.Runtime
             AddXp(add);
             if (treasure)
             {
-                opener.AddExtraStamina(ModeRules.TreasureStamina * 0.01f);
+                opener.AddExtraStamina(ModeRules.TreasureStamina * ModeRules.PerPoint);
                 // Stamina is granted on every chest, but the haste window and banner restart only
                 // after the previous window has ended. Chests opened during it do not extend it.
                 if (Time.time >= _treasureUntil)
@@ -243,7 +243,7 @@ namespace PeakMode.Runtime
                 // Credit needs an alive-to-dead change between two scans plus a dagger hit within
                 // the last 6 seconds. A survivor first seen already dead, or never hit, gives
                 // nothing.
-                if (_alivePrev.TryGetValue(p.Actor, out var prev) && prev && dead && _lastDaggerHitAt.TryGetValue(p.Actor, out var t) && Time.time - t <= 6f)
+                if (_alivePrev.TryGetValue(p.Actor, out var wasAlive) && wasAlive && dead && _lastDaggerHitAt.TryGetValue(p.Actor, out var lastHitAt) && Time.time - lastHitAt <= 6f)
                 {
                     int add = ModeRules.XpHunterKill;
                     if (HasHunterPassive(HunterPassive.Brutality))

@@ -64,13 +64,13 @@ namespace PeakMode.Runtime
             // At the cap of 6 passives the passive slot becomes a second attribute roll. It is
             // drawn from the same two options but stored separately from _rolledAttributeOption,
             // so the two slots can differ.
-            if (ch != null && ModeUtil.IsSurvivor(ch) && _passives.Count >= 6)
+            if (ch != null && ModeUtil.IsSurvivor(ch) && _passives.Count >= ModeRules.MaxPassives)
             {
                 WeightedRandom.TryPick(attrOptions, _growthRng, out _rolledAttributeBonus);
                 // Clearing the flag keeps a stale passive roll from being granted past the cap.
                 _hasRolledPassive = false;
             }
-            else if (ch != null && IsHunter(ch) && _hunterPassives.Count >= 6)
+            else if (ch != null && IsHunter(ch) && _hunterPassives.Count >= ModeRules.MaxPassives)
             {
                 WeightedRandom.TryPick(attrOptions, _growthRng, out _rolledAttributeBonus);
                 _hasRolledHunterPassive = false;
@@ -124,13 +124,13 @@ namespace PeakMode.Runtime
             if (kind == UpgradeKind.Passive)
             {
                 var ch = Character.localCharacter;
-                if (ch != null && IsHunter(ch) && _hunterPassives.Count >= 6)
+                if (ch != null && IsHunter(ch) && _hunterPassives.Count >= ModeRules.MaxPassives)
                 {
                     ApplyAttributeBonus(_rolledAttributeBonus);
                     CompleteUpgradeStep();
                     return;
                 }
-                if (ch != null && ModeUtil.IsSurvivor(ch) && _passives.Count >= 6)
+                if (ch != null && ModeUtil.IsSurvivor(ch) && _passives.Count >= ModeRules.MaxPassives)
                 {
                     ApplyAttributeBonus(_rolledAttributeBonus);
                     CompleteUpgradeStep();
@@ -366,7 +366,7 @@ namespace PeakMode.Runtime
         private void RollPassiveOption()
         {
             _hasRolledPassive = false;
-            if (_passives.Count >= 6) return;
+            if (_passives.Count >= ModeRules.MaxPassives) return;
             var ch = Character.localCharacter;
             if (ch == null || !ModeUtil.IsSurvivor(ch)) return;
 
@@ -410,26 +410,26 @@ namespace PeakMode.Runtime
             // The cooldown is per rescuer client and is set before the buffs are applied, so one
             // reach triggers at most once per UnityCooldownSeconds.
             if (Time.time < _nextUnityAt) return;
-            int a = ModeUtil.ActorOf(rescuer);
-            int b = ModeUtil.ActorOf(rescued);
+            int rescuerActor = ModeUtil.ActorOf(rescuer);
+            int rescuedActor = ModeUtil.ActorOf(rescued);
             // Actor 0 means the character could not be resolved to a player. Both actors are
             // needed for the broadcast.
-            if (a == 0 || b == 0) return;
+            if (rescuerActor == 0 || rescuedActor == 0) return;
 
             _nextUnityAt = Time.time + ModeRules.UnityCooldownSeconds;
-            ApplyUnityBuff(a);
-            ApplyUnityBuff(b);
+            ApplyUnityBuff(rescuerActor);
+            ApplyUnityBuff(rescuedActor);
 
             // The message layout is a type byte followed by rescuer and rescued actor ints.
             // Receivers must read them in this order. Both sides are buffed locally first, and the
             // message goes only to others.
             var w = new System.IO.BinaryWriter(new System.IO.MemoryStream());
             w.Write((byte)Msg.UnityBuff);
-            w.Write(a);
-            w.Write(b);
+            w.Write(rescuerActor);
+            w.Write(rescuedActor);
             Send(w, RpcTarget.Others);
             Banner($"团结：双方移速/攀爬 +{ModeRules.UnityHaste:0}% {ModeRules.UnitySeconds:0} 秒");
-            PeakModePlugin.Log?.LogInfo($"[passive] 团结触发 rescuer={a} rescued={b}");
+            PeakModePlugin.Log?.LogInfo($"[passive] 团结触发 rescuer={rescuerActor} rescued={rescuedActor}");
         }
 
         private void ApplyUnityBuff(int actor)
@@ -478,7 +478,7 @@ namespace PeakMode.Runtime
 
             var ch = Character.localCharacter;
             if (ch == null || ch.refs == null || ch.refs.afflictions == null) return;
-            var aff = ch.refs.afflictions;
+            var afflictions = ch.refs.afflictions;
 
             // The EagleEye interval only restarts when the hunter is found within the radius.
             // Until then it is retried every tick.
@@ -499,11 +499,11 @@ namespace PeakMode.Runtime
             if (HasPassive(SurvivorPassive.Regen) && Time.time >= _nextRegenAt)
             {
                 _nextRegenAt = Time.time + ModeRules.RegenIntervalSeconds;
-                // RegenAmount is scaled by 0.01. For example, a RegenAmount of 5 subtracts 0.05
+                // RegenAmount is scaled by PerPoint. For example, a RegenAmount of 5 subtracts 0.05
                 // per interval.
-                aff.SubtractStatus(
+                afflictions.SubtractStatus(
                     (CharacterAfflictions.STATUSTYPE)13,
-                    ModeRules.RegenAmount * 0.01f,
+                    ModeRules.RegenAmount * ModeRules.PerPoint,
                     false, true);
             }
             if (HasPassive(SurvivorPassive.Elixir) && Time.time >= _nextElixirAt)
@@ -511,7 +511,7 @@ namespace PeakMode.Runtime
                 _nextElixirAt = Time.time + ModeRules.ElixirIntervalSeconds;
                 ApplyElixir(ch);
             }
-            float injury = aff.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Injury);
+            float injury = afflictions.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Injury);
             if (HasPassive(SurvivorPassive.Stress))
             {
                 // A rise of more than 0.01 since the last tick counts as a hit. _lastInjury is
@@ -600,9 +600,9 @@ namespace PeakMode.Runtime
                 foreach (var kv in State.Players)
                 {
                     if (!kv.Value.IsSurvivor || !kv.Value.Alive) continue;
-                    var s = FindCharacter(kv.Value.Actor);
-                    if (s == null || (s.data != null && s.data.dead)) continue;
-                    float dist = Vector3.Distance(s.Center, hunter.Center);
+                    var survivor = FindCharacter(kv.Value.Actor);
+                    if (survivor == null || (survivor.data != null && survivor.data.dead)) continue;
+                    float dist = Vector3.Distance(survivor.Center, hunter.Center);
                     if (dist <= ModeRules.HunterChaseRadius) nearChase = true;
                     if (dist <= ModeRules.WolfRadius) nearWolf = true;
                     if (nearChase && nearWolf) break;
@@ -681,7 +681,7 @@ namespace PeakMode.Runtime
             _hasRolledHunterPassive = false;
             // At the cap this leaves _hasRolledHunterPassive false. ChooseUpgrade handles the cap
             // before looking at that flag.
-            if (_hunterPassives.Count >= 6) return;
+            if (_hunterPassives.Count >= ModeRules.MaxPassives) return;
             var ch = Character.localCharacter;
             if (ch == null || !IsHunter(ch)) return;
             var table = new List<WeightedEntry<HunterPassive>>(14);

@@ -77,7 +77,7 @@ public partial class ModeController : MonoBehaviour
 
     private float _nextItemStateSync;
 
-    private bool _choosing;
+    private bool _choosingItem;
 
     private bool _choosingSkill;
 
@@ -321,16 +321,16 @@ public partial class ModeController : MonoBehaviour
             // always works on a non-null value for the current character.
             if (character != null && character.refs != null && (characterAfflictions = character.refs.afflictions) != null && State.HunterActor != ModeUtil.ActorOf(character) && ModeUtil.NearLitCampfire(character))
             {
-                // Status indices 0 to 14 are walked, and 7 and 5 are left untouched. HunterTick
-                // skips 1 instead of 5, so the two sets differ on purpose and must be edited
-                // separately.
+                // Status indices 0 to 14 are walked, and Weight and Curse are left untouched.
+                // HunterTick skips Hunger instead of Curse, so the two sets differ on purpose and
+                // must be edited separately.
                 for (int i = 0; i <= 14; i++)
                 {
-                    if (i != 7 && i != 5)
+                    if (i != (int)CharacterAfflictions.STATUSTYPE.Weight && i != (int)CharacterAfflictions.STATUSTYPE.Curse)
                     {
-                        // The rule amount is scaled by 0.01, so a CampfireTickAmount of 5
+                        // The rule amount is scaled by PerPoint, so a CampfireTickAmount of 5
                         // subtracts 0.05 from each status on every tick.
-                        characterAfflictions.SubtractStatus((CharacterAfflictions.STATUSTYPE)i, ModeRules.CampfireTickAmount * 0.01f, false, notify: true);
+                        characterAfflictions.SubtractStatus((CharacterAfflictions.STATUSTYPE)i, ModeRules.CampfireTickAmount * ModeRules.PerPoint, false, notify: true);
                     }
                 }
             }
@@ -370,16 +370,16 @@ public partial class ModeController : MonoBehaviour
         }
         for (int i = 0; i <= 14; i++)
         {
-            if (i != 7 && i != 1)
+            if (i != (int)CharacterAfflictions.STATUSTYPE.Weight && i != (int)CharacterAfflictions.STATUSTYPE.Hunger)
             {
-                characterAfflictions.SubtractStatus((CharacterAfflictions.STATUSTYPE)i, ModeRules.HunterTickAmount * 0.01f, false, notify: true);
+                characterAfflictions.SubtractStatus((CharacterAfflictions.STATUSTYPE)i, ModeRules.HunterTickAmount * ModeRules.PerPoint, false, notify: true);
             }
         }
         // Logged only the first time the cleanup actually runs.
         if (!_loggedHunterTick)
         {
             _loggedHunterTick = true;
-            PeakModePlugin.Log?.LogInfo((object)$"[mode] 猎人状态清理已启用：每 {ModeRules.HunterTickSeconds} 秒 -{ModeRules.HunterTickAmount}");
+            PeakModePlugin.Log?.LogInfo($"[mode] 猎人状态清理已启用：每 {ModeRules.HunterTickSeconds} 秒 -{ModeRules.HunterTickAmount}");
         }
     }
 
@@ -403,16 +403,16 @@ public partial class ModeController : MonoBehaviour
         {
             return;
         }
-        // An amount of zero or less turns this tick off. The amount is scaled by 0.01, so 10 adds
+        // An amount of zero or less turns this tick off. The amount is scaled by PerPoint, so 10 adds
         // 0.1 extra stamina.
         if (ModeRules.HunterStaminaTickAmount <= 0)
         {
             return;
         }
-        localCharacter.AddExtraStamina(((float)ModeRules.HunterStaminaTickAmount * 0.01f));
+        localCharacter.AddExtraStamina(ModeRules.HunterStaminaTickAmount * ModeRules.PerPoint);
         // A banner is shown on every successful tick.
         Banner($"猎人恢复 {ModeRules.HunterStaminaTickAmount} 点额外体力");
-        PeakModePlugin.Log?.LogInfo((object)$"[mode] 猎人额外体力 +{ModeRules.HunterStaminaTickAmount}" + $"（每 {ModeRules.HunterStaminaTickSeconds} 秒）");
+        PeakModePlugin.Log?.LogInfo($"[mode] 猎人额外体力 +{ModeRules.HunterStaminaTickAmount}" + $"（每 {ModeRules.HunterStaminaTickSeconds} 秒）");
     }
 
     private void CampfireInvincibilityTick()
@@ -441,22 +441,22 @@ public partial class ModeController : MonoBehaviour
         {
             _nextCampfireDiagAt = Time.time + 5f;
             Campfire[] fires = ModeUtil.Fires;
-            float num = float.MaxValue;
-            bool flag = false;
+            float nearestLitDistance = float.MaxValue;
+            bool anyLitFire = false;
             if (fires != null)
             {
                 for (int i = 0; i < fires.Length; i++)
                 {
                     if (fires[i] != null && fires[i].Lit)
                     {
-                        flag = true;
-                        num = Mathf.Min(num, Vector3.Distance(((Character)localCharacter).Center, fires[i].Center()));
+                        anyLitFire = true;
+                        nearestLitDistance = Mathf.Min(nearestLitDistance, Vector3.Distance(localCharacter.Center, fires[i].Center()));
                     }
                 }
             }
-            if (flag)
+            if (anyLitFire)
             {
-                PeakModePlugin.Log?.LogInfo((object)$"[campfire] 当前不在无敌范围，最近点燃篝火 {num:0.0} 米");
+                PeakModePlugin.Log?.LogInfo($"[campfire] 当前不在无敌范围，最近点燃篝火 {nearestLitDistance:0.0} 米");
             }
         }
         if (nearLitCampfire)
@@ -469,12 +469,12 @@ public partial class ModeController : MonoBehaviour
             }
             else
             {
-                Affliction_Invincibility affliction_Invincibility = new Affliction_Invincibility
+                Affliction_Invincibility invincibility = new Affliction_Invincibility
                 {
                     totalTime = 2f
                 };
-                characterAfflictions.AddAffliction(affliction_Invincibility, false);
-                PeakModePlugin.Log?.LogInfo((object)"[campfire] 已施加原生无敌 Affliction_Invincibility");
+                characterAfflictions.AddAffliction(invincibility, false);
+                PeakModePlugin.Log?.LogInfo("[campfire] 已施加原生无敌 Affliction_Invincibility");
             }
             if (localCharacter.data != null)
             {
@@ -492,7 +492,7 @@ public partial class ModeController : MonoBehaviour
             {
                 localCharacter.data.RecalculateInvincibility();
             }
-            PeakModePlugin.Log?.LogInfo((object)"[campfire] 离开篝火，移除无敌");
+            PeakModePlugin.Log?.LogInfo("[campfire] 离开篝火，移除无敌");
         }
     }
 
@@ -509,14 +509,14 @@ public partial class ModeController : MonoBehaviour
         // This allows at most one grant per second, so several fires lit within the same second
         // give XP only once.
         _nextCampfireXpAt = Time.time + 1f;
-        // The host adds XP locally because Send targets Others. Message 19 carries the reward as
-        // the next value.
+        // The host adds XP locally because Send targets Others. The CampfireXp message carries the
+        // reward as the next value.
         AddXp(ModeRules.CampfireXpReward);
         BinaryWriter binaryWriter = new BinaryWriter(new MemoryStream());
-        binaryWriter.Write((byte)19);
+        binaryWriter.Write((byte)Msg.CampfireXp);
         binaryWriter.Write(ModeRules.CampfireXpReward);
         Send(binaryWriter, RpcTarget.Others);
-        PeakModePlugin.Log?.LogInfo((object)$"[xp] 点燃篝火，双方各 +{ModeRules.CampfireXpReward} 经验");
+        PeakModePlugin.Log?.LogInfo($"[xp] 点燃篝火，双方各 +{ModeRules.CampfireXpReward} 经验");
     }
 
     internal void OnCampfireLit(Campfire fire)
@@ -533,7 +533,7 @@ public partial class ModeController : MonoBehaviour
         // is null. In that case the early return below also skips the hunter punish.
         GrantCampfireXp();
         Vector3 pos = fire.Center();
-        int num = 0;
+        int revivedCount = 0;
         List<Character> allCharacters = Character.AllCharacters;
         if (allCharacters == null)
         {
@@ -549,14 +549,14 @@ public partial class ModeController : MonoBehaviour
             // The revive RPC goes through each dead survivor's own photonView to all clients and
             // uses the fire's centre as the position.
             character.photonView.RPC("RPCA_ReviveAtPosition", RpcTarget.All, pos, true, -1);
-            num++;
+            revivedCount++;
         }
-        if (num > 0)
+        if (revivedCount > 0)
         {
             // The state-level revive and the banner only run when at least one survivor was
             // actually revived.
             State.ReviveAllSurvivorsAtCampfire();
-            Banner($"篝火复活了 {num} 名求生者，各 +{ModeRules.ReviveCurse} 点诅咒");
+            Banner($"篝火复活了 {revivedCount} 名求生者，各 +{ModeRules.ReviveCurse} 点诅咒");
         }
         // The hunter is punished on every lit fire, even when nobody was revived.
         SendCampfirePunish(pos, ModeRules.CampfireHunterFreezeSeconds);
@@ -568,9 +568,9 @@ public partial class ModeController : MonoBehaviour
         if (!(seconds <= 0f))
         {
             BinaryWriter w = new BinaryWriter(new MemoryStream());
-            // Message 16 is laid out as x, y, z, then seconds, all floats. The reader must use the
+            // CampfirePunish is laid out as x, y, z, then seconds, all floats. The reader must use the
             // same order.
-            w.Write((byte)16);
+            w.Write((byte)Msg.CampfirePunish);
             w.Write(pos.x);
             w.Write(pos.y);
             w.Write(pos.z);
@@ -587,7 +587,7 @@ public partial class ModeController : MonoBehaviour
                 _campfireFreezeUntil = Time.time + seconds;
                 Banner($"篝火：猎人被传送到篝火并禁锢 {seconds:0} 秒");
             }
-            PeakModePlugin.Log?.LogInfo((object)$"[campfire] 猎人传送+禁锢 {seconds:0} 秒 -> {pos}");
+            PeakModePlugin.Log?.LogInfo($"[campfire] 猎人传送+禁锢 {seconds:0} 秒 -> {pos}");
         }
     }
 
@@ -683,7 +683,7 @@ public partial class ModeController : MonoBehaviour
         if (!(Time.time < _nextHeartbeatAt))
         {
             _nextHeartbeatAt = Time.time + 10f;
-            PeakModePlugin.Log?.LogInfo((object)($"[hb] phase={State.Phase} mode={ModeEnabled} hunter={State.HunterActor} " + $"local={LocalActor} choice={_choiceMade}/{_survivorChoice} skill={_skillChosen} " + $"xp={_xp}/{_level}"));
+            PeakModePlugin.Log?.LogInfo($"[hb] phase={State.Phase} mode={ModeEnabled} hunter={State.HunterActor} " + $"local={LocalActor} choice={_choiceMade}/{_survivorChoice} skill={_skillChosen} " + $"xp={_xp}/{_level}");
         }
     }
 
@@ -692,13 +692,13 @@ public partial class ModeController : MonoBehaviour
         get
         {
             Scene activeScene = SceneManager.GetActiveScene();
-            if (!((Scene)activeScene).isLoaded)
+            if (!activeScene.isLoaded)
             {
                 // Returns false while the active scene is still loading, even if its name already
                 // matches.
                 return false;
             }
-            return ((Scene)activeScene).name == "Airport";
+            return activeScene.name == "Airport";
         }
     }
 
@@ -754,7 +754,7 @@ public partial class ModeController : MonoBehaviour
         if (Ascents.currentAscent != targetAscent)
         {
             Ascents.currentAscent = targetAscent;
-            PeakModePlugin.Log?.LogInfo((object)($"[mode] ascent -> {targetAscent} (天阶{targetAscent + 1}), " + $"hunger x{Ascents.hungerRateMultiplier}"));
+            PeakModePlugin.Log?.LogInfo($"[mode] ascent -> {targetAscent} (天阶{targetAscent + 1}), " + $"hunger x{Ascents.hungerRateMultiplier}");
         }
     }
 
@@ -789,37 +789,37 @@ public partial class ModeController : MonoBehaviour
         {
             return;
         }
-        log.LogInfo((object)"[diag] ===== PEAK 猎人模式诊断 =====");
-        log.LogInfo((object)$"[diag] scene={SceneManager.GetActiveScene().name} inRoom={PhotonNetwork.InRoom} host={PhotonNetwork.IsMasterClient}");
+        log.LogInfo("[diag] ===== PEAK 猎人模式诊断 =====");
+        log.LogInfo($"[diag] scene={SceneManager.GetActiveScene().name} inRoom={PhotonNetwork.InRoom} host={PhotonNetwork.IsMasterClient}");
         // This guards against a zero delta. A smooth delta of 0.0167 gives about 59.9 fps.
-        float num = ((Time.smoothDeltaTime > 0.0001f) ? (1f / Time.smoothDeltaTime) : 0f);
+        float fps = ((Time.smoothDeltaTime > 0.0001f) ? (1f / Time.smoothDeltaTime) : 0f);
         // This scans every object in the scene, which is only acceptable because it runs on a
         // keypress. Dividing bytes by 1048576 gives MB.
-        log.LogInfo((object)($"[diag] perf fps={num:0.0} frame={Time.frameCount} " + $"gcMB={(float)GC.GetTotalMemory(forceFullCollection: false) / 1048576f:0.0} " + $"objects={UnityEngine.Object.FindObjectsByType<GameObject>(FindObjectsSortMode.None).Length}"));
-        log.LogInfo((object)$"[diag] mode={ModeEnabled} phase={State.Phase} hunter={State.HunterActor} local={LocalActor} players={State.Players.Count}");
-        log.LogInfo((object)(("[diag] blowgun=" + RoleItems.BlowgunName + " dagger=" + RoleItems.DaggerName)));
-        log.LogInfo((object)($"[diag] campfires={ModeUtil.Fires.Length} ascent={Ascents.currentAscent} " + $"hunger={Ascents.hungerRateMultiplier} climb={Ascents.climbStaminaMultiplier}"));
+        log.LogInfo($"[diag] perf fps={fps:0.0} frame={Time.frameCount} " + $"gcMB={GC.GetTotalMemory(forceFullCollection: false) / 1048576f:0.0} " + $"objects={UnityEngine.Object.FindObjectsByType<GameObject>(FindObjectsSortMode.None).Length}");
+        log.LogInfo($"[diag] mode={ModeEnabled} phase={State.Phase} hunter={State.HunterActor} local={LocalActor} players={State.Players.Count}");
+        log.LogInfo(("[diag] blowgun=" + RoleItems.BlowgunName + " dagger=" + RoleItems.DaggerName));
+        log.LogInfo($"[diag] campfires={ModeUtil.Fires.Length} ascent={Ascents.currentAscent} " + $"hunger={Ascents.hungerRateMultiplier} climb={Ascents.climbStaminaMultiplier}");
         Character localCharacter = Character.localCharacter;
         CharacterAfflictions characterAfflictions = ((localCharacter == null || localCharacter.refs == null) ? null : localCharacter.refs.afflictions);
         if (characterAfflictions != null)
         {
-            StringBuilder stringBuilder = new StringBuilder();
+            StringBuilder statusLine = new StringBuilder();
             for (int i = 0; i <= 14; i++)
             {
                 float currentStatus = characterAfflictions.GetCurrentStatus((CharacterAfflictions.STATUSTYPE)i);
                 // Statuses at or below 0.001 are left out to keep the line short.
                 if (currentStatus > 0.001f)
                 {
-                    stringBuilder.Append((StatusKind)i).Append('=').Append(currentStatus.ToString("0.00"))
+                    statusLine.Append((StatusKind)i).Append('=').Append(currentStatus.ToString("0.00"))
                         .Append(' ');
                 }
             }
-            log.LogInfo((object)("[diag] statuses " + stringBuilder));
+            log.LogInfo("[diag] statuses " + statusLine);
         }
         Player player = (localCharacter == null ? null : localCharacter.player);
         if (player != null)
         {
-            StringBuilder stringBuilder2 = new StringBuilder();
+            StringBuilder weightLine = new StringBuilder();
             ItemSlot[] itemSlots = player.itemSlots;
             if (itemSlots != null)
             {
@@ -828,7 +828,7 @@ public partial class ModeController : MonoBehaviour
                     ItemSlot itemSlot = itemSlots[j];
                     if (itemSlot != null && !itemSlot.IsEmpty() && itemSlot.prefab != null)
                     {
-                        stringBuilder2.Append(j).Append(':').Append(((UnityEngine.Object)itemSlot.prefab).name)
+                        weightLine.Append(j).Append(':').Append(itemSlot.prefab.name)
                             .Append('#')
                             .Append(itemSlot.prefab.itemID)
                             .Append(" cw=")
@@ -838,54 +838,54 @@ public partial class ModeController : MonoBehaviour
                 }
             }
             BackpackSlot backpackSlot = player.backpackSlot;
-            if (backpackSlot != null && !((ItemSlot)backpackSlot).IsEmpty() && ((ItemSlot)backpackSlot).prefab != null)
+            if (backpackSlot != null && !backpackSlot.IsEmpty() && backpackSlot.prefab != null)
             {
-                stringBuilder2.Append("bag:").Append(((UnityEngine.Object)((ItemSlot)backpackSlot).prefab).name)
+                weightLine.Append("bag:").Append(backpackSlot.prefab.name)
                     .Append('#')
-                    .Append(((ItemSlot)backpackSlot).prefab.itemID)
+                    .Append(backpackSlot.prefab.itemID)
                     .Append(" cw=")
-                    .Append(((ItemSlot)backpackSlot).prefab.CarryWeight);
-                if (((ItemSlot)backpackSlot).data != null && ((ItemSlot)backpackSlot).data.TryGetDataEntry<BackpackData>((DataEntryKey)7, out var value) && value != null && value.itemSlots != null)
+                    .Append(backpackSlot.prefab.CarryWeight);
+                if (backpackSlot.data != null && backpackSlot.data.TryGetDataEntry<BackpackData>(DataEntryKey.BackpackData, out var backpackData) && backpackData != null && backpackData.itemSlots != null)
                 {
-                    for (int k = 0; k < value.itemSlots.Length; k++)
+                    for (int k = 0; k < backpackData.itemSlots.Length; k++)
                     {
-                        ItemSlot itemSlot2 = value.itemSlots[k];
-                        if (itemSlot2 != null && !itemSlot2.IsEmpty() && itemSlot2.prefab != null)
+                        ItemSlot bagItemSlot = backpackData.itemSlots[k];
+                        if (bagItemSlot != null && !bagItemSlot.IsEmpty() && bagItemSlot.prefab != null)
                         {
-                            stringBuilder2.Append("  bag").Append(k).Append(':')
-                                .Append(((UnityEngine.Object)itemSlot2.prefab).name)
+                            weightLine.Append("  bag").Append(k).Append(':')
+                                .Append(bagItemSlot.prefab.name)
                                 .Append('#')
-                                .Append(itemSlot2.prefab.itemID)
+                                .Append(bagItemSlot.prefab.itemID)
                                 .Append(" cw=")
-                                .Append(itemSlot2.prefab.CarryWeight);
+                                .Append(bagItemSlot.prefab.CarryWeight);
                         }
                     }
                 }
             }
-            log.LogInfo((object)("[diag] weights " + stringBuilder2));
+            log.LogInfo("[diag] weights " + weightLine);
             // Slot 250 is looked up separately because it is not part of itemSlots.
-            ItemSlot itemSlot3 = player.GetItemSlot((byte)250);
-            if (itemSlot3 != null && !itemSlot3.IsEmpty() && itemSlot3.prefab != null)
+            ItemSlot extraSlot = player.GetItemSlot(250);
+            if (extraSlot != null && !extraSlot.IsEmpty() && extraSlot.prefab != null)
             {
-                log.LogInfo((object)($"[diag] weight extra250={((UnityEngine.Object)itemSlot3.prefab).name}#{itemSlot3.prefab.itemID} " + $"cw={itemSlot3.prefab.CarryWeight}"));
+                log.LogInfo($"[diag] weight extra250={extraSlot.prefab.name}#{extraSlot.prefab.itemID} " + $"cw={extraSlot.prefab.CarryWeight}");
             }
-            if (localCharacter != null && ((Character)localCharacter).data != null)
+            if (localCharacter != null && localCharacter.data != null)
             {
-                StickyItemComponent currentStickyItem = ((Character)localCharacter).data.currentStickyItem;
+                StickyItemComponent currentStickyItem = localCharacter.data.currentStickyItem;
                 if (currentStickyItem != null)
                 {
-                    log.LogInfo((object)("[diag] weight sticky=" + ((UnityEngine.Object)currentStickyItem).name + " " + $"add={currentStickyItem.addWeightToStuckPlayer} thorns={currentStickyItem.addThornsToStuckPlayer}"));
+                    log.LogInfo("[diag] weight sticky=" + currentStickyItem.name + " " + $"add={currentStickyItem.addWeightToStuckPlayer} thorns={currentStickyItem.addThornsToStuckPlayer}");
                 }
-                if (((Character)localCharacter).data.carriedPlayer != null)
+                if (localCharacter.data.carriedPlayer != null)
                 {
-                    log.LogInfo((object)"[diag] weight carriedPlayer=+8（背着队友）");
+                    log.LogInfo("[diag] weight carriedPlayer=+8（背着队友）");
                 }
             }
             if (characterAfflictions != null)
             {
-                float currentStatus2 = characterAfflictions.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Weight);
+                float weightStatus = characterAfflictions.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Weight);
                 // One point equals 0.025 of status, so a status of 0.100 is logged as 4 points.
-                log.LogInfo((object)$"[diag] weight total={currentStatus2 / 0.025f:0} 点（status={currentStatus2:0.000}）");
+                log.LogInfo($"[diag] weight total={weightStatus / 0.025f:0} 点（status={weightStatus:0.000}）");
             }
             if (itemSlots != null)
             {
@@ -897,62 +897,62 @@ public partial class ModeController : MonoBehaviour
                 }
                 for (int l = 0; l < itemSlots.Length; l++)
                 {
-                    ItemSlot itemSlot4 = itemSlots[l];
-                    if (itemSlot4 == null || itemSlot4.IsEmpty() || itemSlot4.prefab == null)
+                    ItemSlot slot = itemSlots[l];
+                    if (slot == null || slot.IsEmpty() || slot.prefab == null)
                     {
                         continue;
                     }
-                    Item prefab = itemSlot4.prefab;
+                    Item prefab = slot.prefab;
                     if (RoleItemWeightPatch.IsClaw(prefab))
                     {
-                        object obj = _diagCarryWeightField?.GetValue(prefab);
-                        log.LogInfo((object)($"[diag] claw slot{l}={((UnityEngine.Object)prefab).name}#{prefab.itemID} " + $"carryWeight={obj} CarryWeight={prefab.CarryWeight} " + $"weightMod={Ascents.itemWeightModifier}"));
+                        object rawCarryWeight = _diagCarryWeightField?.GetValue(prefab);
+                        log.LogInfo($"[diag] claw slot{l}={prefab.name}#{prefab.itemID} " + $"carryWeight={rawCarryWeight} CarryWeight={prefab.CarryWeight} " + $"weightMod={Ascents.itemWeightModifier}");
                     }
                 }
             }
         }
-        TryGetMovementBuff(out var bonus, out var elapsed, out var duration);
-        TryGetClimbBuff(out var bonus2, out var elapsed2, out var duration2);
-        log.LogInfo((object)($"[diag] haste move={bonus:0}% ({elapsed:0.0}/{duration:0.0}s) " + $"climb={bonus2:0}% ({elapsed2:0.0}/{duration2:0.0}s) " + $"local={LocalActor} hunter={State.HunterActor}"));
-        log.LogInfo((object)$"[diag] rules: vote={ModeRules.VoteSeconds}s headstart={ModeRules.HeadStartSeconds}s");
+        TryGetMovementBuff(out var moveBonus, out var moveElapsed, out var moveDuration);
+        TryGetClimbBuff(out var climbBonus, out var climbElapsed, out var climbDuration);
+        log.LogInfo($"[diag] haste move={moveBonus:0}% ({moveElapsed:0.0}/{moveDuration:0.0}s) " + $"climb={climbBonus:0}% ({climbElapsed:0.0}/{climbDuration:0.0}s) " + $"local={LocalActor} hunter={State.HunterActor}");
+        log.LogInfo($"[diag] rules: vote={ModeRules.VoteSeconds}s headstart={ModeRules.HeadStartSeconds}s");
         if (localCharacter != null)
         {
-            Campfire campfire = null;
-            float num2 = float.MaxValue;
+            Campfire nearestFire = null;
+            float nearestDistance = float.MaxValue;
             Campfire[] fires = ModeUtil.Fires;
             // This search includes unlit fires, unlike the invincibility log, which only measures
             // lit ones.
             for (int m = 0; m < fires.Length; m++)
             {
-                Campfire campfire2 = fires[m];
-                if (campfire2 != null)
+                Campfire fire = fires[m];
+                if (fire != null)
                 {
-                    float num3 = Vector3.Distance(((Component)campfire2).Center(), localCharacter.Center);
+                    float distance = Vector3.Distance(fire.Center(), localCharacter.Center);
                     // The comparison is strict, so when two fires are at equal distance the first
                     // one found is kept.
-                    if (!(num3 >= num2))
+                    if (!(distance >= nearestDistance))
                     {
-                        num2 = num3;
-                        campfire = campfire2;
+                        nearestDistance = distance;
+                        nearestFire = fire;
                     }
                 }
             }
-            if (campfire != null)
+            if (nearestFire != null)
             {
-                log.LogInfo((object)($"[diag] nearest campfire dist={num2:0.0} lit={campfire.Lit} " + $"radius={ModeRules.CampfireSafeRadius}"));
+                log.LogInfo($"[diag] nearest campfire dist={nearestDistance:0.0} lit={nearestFire.Lit} " + $"radius={ModeRules.CampfireSafeRadius}");
             }
             else
             {
-                log.LogInfo((object)"[diag] nearest campfire: none found");
+                log.LogInfo("[diag] nearest campfire: none found");
             }
             if (characterAfflictions != null)
             {
-                log.LogInfo((object)($"[diag] invincible={characterAfflictions.HasAfflictionType((Affliction.AfflictionType)16, out var _)} " + $"nearFire={ModeUtil.NearLitCampfire(localCharacter)}"));
+                log.LogInfo($"[diag] invincible={characterAfflictions.HasAfflictionType((Affliction.AfflictionType)16, out var _)} " + $"nearFire={ModeUtil.NearLitCampfire(localCharacter)}");
             }
         }
-        foreach (ModePlayer value2 in State.Players.Values)
+        foreach (ModePlayer modePlayer in State.Players.Values)
         {
-            log.LogInfo((object)$"[diag] player {value2.Actor} {value2.Name} role={value2.Role} alive={value2.Alive} curse={value2.CurseStacks}");
+            log.LogInfo($"[diag] player {modePlayer.Actor} {modePlayer.Name} role={modePlayer.Role} alive={modePlayer.Alive} curse={modePlayer.CurseStacks}");
         }
     }
 }
