@@ -27,7 +27,7 @@ namespace PeakMode.Core
         public static int DartCooldownSeconds = 100;
         public static int DartFriendlyHeal = 50;
 
-        // 匕首（献祭/怪笑，补偿版）
+        // 匕首（献祭/怪笑）
         public static int DaggerInjury = 20;
         public static int DaggerPetrify = 35;
         public static int DaggerCooldownSeconds = 12;

@@ -90,7 +90,7 @@ namespace PeakMode.Core
 
         /// <summary>
         /// 单条消息的放行准则。写成纯函数是因为它只由状态和消息种类决定，
-        /// NetMsg.Tick 里用的是这个同一份，没有第二份白名单。
+        /// ModeController.AcceptAuthor 里用的是这个同一份，没有第二份白名单。
         /// </summary>
         public static bool Accepts(Msg msg, bool senderIsHost, int senderActor, int hunterActor, int claimedAuthor)
         {

@@ -59,8 +59,8 @@ namespace PeakMode.Core
                 // The length must match exactly. Truncated frames and trailing bytes are rejected.
                 if (data.Length != HeaderBytes + len) return false;
                 payload = br.ReadBytes(len);
-                uint crc = br.ReadUInt32();
-                return Fnv1a(payload) == crc;
+                uint checksum = br.ReadUInt32();
+                return Fnv1a(payload) == checksum;
             }
         }
 
@@ -83,8 +83,8 @@ namespace PeakMode.Core
         {
             byte[] sample = { 1, 2, 3, 0, 0xff };
             byte[] framed = Frame(PacketKind.Command, 42, sample);
-            bool ok = TryUnframe(framed, out var k, out var s, out var b)
-                      && k == PacketKind.Command && s == 42 && b.Length == sample.Length;
+            bool ok = TryUnframe(framed, out var kind, out var seq, out var payload)
+                      && kind == PacketKind.Command && seq == 42 && payload.Length == sample.Length;
             if (!ok) { detail = "roundtrip failed"; return false; }
 
             // Flipping the last byte corrupts the stored checksum, so unframing must fail.

@@ -219,11 +219,11 @@ namespace PeakMode.Runtime
                 if (isBandage && c != null) cripple = c.HunterHasPassive(c.State.HunterActor, HunterPassive.Cripple);
 
                 // 使用者身上的腐坏标记：一次性消费，本次绷带使用变慢。
-                bool rotGulp = false;
+                bool rotMarkConsumed = false;
                 // This is only consumed for bandages, so food and role tools never use up the
                 // mark.
                 if (isBandage && c != null)
-                    rotGulp = c.ConsumeRotMark(ModeUtil.ActorOf(owner));
+                    rotMarkConsumed = c.ConsumeRotMark(ModeUtil.ActorOf(owner));
 
                 // The factors multiply together. Example: Medic 0.5 times Cripple 1.5 gives 0.75,
                 // so a 4s bandage takes 3s. The 0.1 floor below keeps the time above zero.
@@ -231,7 +231,7 @@ namespace PeakMode.Runtime
                     ? ModeRules.MedicBandageUseTimeMultiplier
                     : ModeRules.BandageUseTimeMultiplier)
                     * (cripple ? ModeRules.CrippleBandageSpeedMultiplier : 1f)
-                    * (rotGulp ? ModeRules.RotBandageTimeMultiplier : 1f);
+                    * (rotMarkConsumed ? ModeRules.RotBandageTimeMultiplier : 1f);
                 // Food divides by a speed multiplier and bandages multiply a time multiplier. A
                 // name that matches both gets the food timing. Example: base 3s with food speed
                 // 1.5 gives 2s.

@@ -31,7 +31,7 @@ namespace PeakMode.Runtime
                 return;
             // FleePoison is a percentage, and AddStatus takes a fraction, e.g. 30 becomes 0.3.
             character.refs.afflictions.AddStatus(CharacterAfflictions.STATUSTYPE.Poison,
-                ModeRules.FleePoison * 0.01f, false, true, true, false, false);
+                ModeRules.FleePoison * ModeRules.PerPoint, false, true, true, false, false);
             ApplyFloat(character, ModeRules.FleeFloatSeconds);
         }
 
@@ -330,7 +330,7 @@ namespace PeakMode.Runtime
                 float beforeExtra = hunter.data != null ? hunter.data.extraStamina : 0f;
                 // The percentage becomes a fraction clamped to 0–1, e.g. 25 gives 0.25, and 150
                 // gives 1.
-                float advGrant = Mathf.Clamp01(ModeRules.TeleportAdvanceStamina * 0.01f);
+                float advGrant = Mathf.Clamp01(ModeRules.TeleportAdvanceStamina * ModeRules.PerPoint);
                 hunter.AddExtraStamina(advGrant);
                 float afterExtra = hunter.data != null ? hunter.data.extraStamina : 0f;
                 PeakModePlugin.Log?.LogInfo(string.Format("[skill] 传送进阶额外体力 grant={0:0.00} "

@@ -98,9 +98,9 @@ namespace PeakMode.Runtime
         static void Postfix(Character __instance)
         {
             if (!ModeUtil.Active || !ModeUtil.IsSurvivor(__instance)) return;
-            var a = __instance.refs == null ? null : __instance.refs.afflictions;
-            if (a != null)
-                a.SetStatus(CharacterAfflictions.STATUSTYPE.Curse, a.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Curse) + ModeRules.ReviveCurse * 0.01f, true);
+            var afflictions = __instance.refs == null ? null : __instance.refs.afflictions;
+            if (afflictions != null)
+                afflictions.SetStatus(CharacterAfflictions.STATUSTYPE.Curse, afflictions.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Curse) + ModeRules.ReviveCurse * ModeRules.PerPoint, true);
         }
     }
 
@@ -273,9 +273,9 @@ namespace PeakMode.Runtime
                 }
             }
             // 编号 250 的槽位上的物品也强制设值。
-            var feetSlot = p.GetItemSlot(250);
+            var tempFullSlot = p.GetItemSlot(250);
             // Slot 250 is fetched by number through GetItemSlot rather than from itemSlots.
-            if (feetSlot != null && !feetSlot.IsEmpty()) SetTrackedWeight(feetSlot.prefab);
+            if (tempFullSlot != null && !tempFullSlot.IsEmpty()) SetTrackedWeight(tempFullSlot.prefab);
         }
 
         static void SetTrackedWeight(Item item)
@@ -297,31 +297,31 @@ namespace PeakMode.Runtime
             var c = __instance.character;
             var p = c != null ? c.player : null;
             if (p == null) return;
-            var feetSlot = p.GetItemSlot(250);
-            if (feetSlot == null || feetSlot.IsEmpty() || feetSlot.prefab == null) return;
+            var tempFullSlot = p.GetItemSlot(250);
+            if (tempFullSlot == null || tempFullSlot.IsEmpty() || tempFullSlot.prefab == null) return;
             var slots = p.itemSlots;
             if (slots == null) return;
-            bool heldByEquipped = false;
+            bool alsoInItemSlots = false;
             for (int i = 0; i < slots.Length; i++)
             {
                 var s = slots[i];
                 if (s == null || s.IsEmpty() || s.prefab == null) continue;
-                if (s.prefab == feetSlot.prefab) { heldByEquipped = true; break; }
+                if (s.prefab == tempFullSlot.prefab) { alsoInItemSlots = true; break; }
             }
-            if (!heldByEquipped) return;
+            if (!alsoInItemSlots) return;
             // This reads through the patched getter, so it returns the forced value, possibly
             // scaled by the hunter multiplier.
-            int w = feetSlot.prefab.CarryWeight;
-            if (w <= 0) return;
+            int weight = tempFullSlot.prefab.CarryWeight;
+            if (weight <= 0) return;
             // Uses 0.025 Weight status per weight point; a weight of 8 takes off 0.2.
-            float extra = w * 0.025f;
+            float duplicateStatus = weight * 0.025f;
             float cur = __instance.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Weight);
             // If the status is already below that share, nothing is subtracted, so this step never
             // drives it negative.
-            if (cur < extra) return;
-            __instance.SetStatus(CharacterAfflictions.STATUSTYPE.Weight, cur - extra, true);
-            if (_dedupeLogged.Add(feetSlot.prefab.itemID))
-                PeakModePlugin.Log?.LogInfo($"[items] 手持与物品栏重复计入负重，已扣回 {w} 点（{feetSlot.prefab.name}）");
+            if (cur < duplicateStatus) return;
+            __instance.SetStatus(CharacterAfflictions.STATUSTYPE.Weight, cur - duplicateStatus, true);
+            if (_dedupeLogged.Add(tempFullSlot.prefab.itemID))
+                PeakModePlugin.Log?.LogInfo($"[items] 手持与物品栏重复计入负重，已扣回 {weight} 点（{tempFullSlot.prefab.name}）");
         }
 
         static void LogClawDiag(Item item)
@@ -402,11 +402,11 @@ namespace PeakMode.Runtime
             if (chars == null) return;
             for (int i = 0; i < chars.Count; i++)
             {
-                var mc = chars[i];
-                if (mc == null) continue;
-                if (mc.data != null && mc.data.dead) continue;
-                if (!ModeUtil.IsSurvivor(mc)) continue;
-                mc.AddExtraStamina(ModeRules.ChestStaminaReward * 0.01f);
+                var character = chars[i];
+                if (character == null) continue;
+                if (character.data != null && character.data.dead) continue;
+                if (!ModeUtil.IsSurvivor(character)) continue;
+                character.AddExtraStamina(ModeRules.ChestStaminaReward * ModeRules.PerPoint);
             }
         }
     }

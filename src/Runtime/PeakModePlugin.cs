@@ -79,10 +79,10 @@ namespace PeakMode.Runtime
             ModeConfig.Bind(Config);
 
             // The self-test result is only logged, and loading continues after a failure.
-            if (Protocol.SelfTest(out string selfTest))
-                Log.LogInfo("PEAK Hunter Mode " + Version + " loaded; protocol self-test PASS (" + selfTest + ")");
+            if (Protocol.SelfTest(out string selfTestDetail))
+                Log.LogInfo("PEAK Hunter Mode " + Version + " loaded; protocol self-test PASS (" + selfTestDetail + ")");
             else
-                Log.LogError("PEAK Hunter Mode " + Version + " protocol self-test FAILED (" + selfTest + ")");
+                Log.LogError("PEAK Hunter Mode " + Version + " protocol self-test FAILED (" + selfTestDetail + ")");
 
             if (Enabled.Value)
             {

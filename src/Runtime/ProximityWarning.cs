@@ -150,7 +150,7 @@ namespace PeakMode.Runtime
 
                 // This 10 ms fade-in only shapes the first tone; by t = 0.5 the ratio is already
                 // far above 1.
-                float fade = Mathf.Min(1f, Mathf.Min(t / 0.01f, 1f));
+                float fade = Mathf.Min(t / 0.01f, 1f);
                 data[i] = Mathf.Sin(2f * Mathf.PI * 880f * t) * 0.5f * fade;
             }
 

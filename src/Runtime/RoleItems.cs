@@ -131,10 +131,10 @@ namespace PeakMode.Runtime
                 // Only dagger instances held by the local character are changed. Copies held by
                 // others keep their component.
                 if (it == null || it.itemID != DaggerId || it.holderCharacter != local) continue;
-                var c = it.GetComponentInChildren<Action_SacrificeFriend>(true);
-                if (c != null && c.enabled)
+                var sacrifice = it.GetComponentInChildren<Action_SacrificeFriend>(true);
+                if (sacrifice != null && sacrifice.enabled)
                 {
-                    c.enabled = false;
+                    sacrifice.enabled = false;
                     PeakModePlugin.Log?.LogInfo("[items] 已禁用匕首的原版献祭组件");
                 }
             }

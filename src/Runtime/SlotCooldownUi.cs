@@ -128,9 +128,9 @@ namespace PeakMode.Runtime
             _mask.gameObject.SetActive(true);
             _mask.position = new Vector3(bl.x, tr.y, 0f);
             _mask.sizeDelta = new Vector2(slotW, Mathf.Max(1f, slotH * frac));
-            var mc = _maskImage.color;
-            mc.a = 0.36f + 0.24f * frac;
-            _maskImage.color = mc;
+            var maskColor = _maskImage.color;
+            maskColor.a = 0.36f + 0.24f * frac;
+            _maskImage.color = maskColor;
 
             _text.gameObject.SetActive(true);
             _text.text = remaining.ToString("0.0") + "s";

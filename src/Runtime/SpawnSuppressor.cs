@@ -70,10 +70,10 @@ namespace PeakMode.Runtime
                     NameHas(go, "rescuehook") ||
                     NameHas(go, "rescue"))
                     return true;
-                var iComp = go.GetComponent<Item>();
-                if (iComp == null) iComp = go.GetComponentInChildren<Item>(true);
+                var item = go.GetComponent<Item>();
+                if (item == null) item = go.GetComponentInChildren<Item>(true);
                 // An ID of 0 is excluded so an unset ClawId cannot match items whose ID is 0.
-                if (iComp != null && iComp.itemID != 0 && iComp.itemID == RoleItems.ClawId) return true;
+                if (item != null && item.itemID != 0 && item.itemID == RoleItems.ClawId) return true;
             }
 
             // -- 运动饮料：名称 + itemID 双重判定。
@@ -82,9 +82,9 @@ namespace PeakMode.Runtime
                 if (NameHas(go, "sports drink") || NameHas(go, "sportsdrink") ||
                     NameHas(go, "sports_drink"))
                     return true;
-                var iComp = go.GetComponent<Item>();
-                if (iComp == null) iComp = go.GetComponentInChildren<Item>(true);
-                if (iComp != null && iComp.itemID != 0 && iComp.itemID == RoleItems.DrinkId) return true;
+                var item = go.GetComponent<Item>();
+                if (item == null) item = go.GetComponentInChildren<Item>(true);
+                if (item != null && item.itemID != 0 && item.itemID == RoleItems.DrinkId) return true;
             }
 
             return false;
@@ -98,9 +98,9 @@ namespace PeakMode.Runtime
             if (item == null) item = go.GetComponentInChildren<Item>(true);
             // Items with ID 0 are never weapons, and each weapon ID is ignored while it is 0.
             if (item == null || item.itemID == 0) return false;
-            var blow = RoleItems.BlowgunId;
-            var dg = RoleItems.DaggerId;
-            return (blow != 0 && item.itemID == blow) || (dg != 0 && item.itemID == dg);
+            var blowgunId = RoleItems.BlowgunId;
+            var daggerId = RoleItems.DaggerId;
+            return (blowgunId != 0 && item.itemID == blowgunId) || (daggerId != 0 && item.itemID == daggerId);
         }
 
         internal static void LogSuppressed(string label)

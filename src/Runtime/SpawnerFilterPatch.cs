@@ -57,11 +57,11 @@ namespace PeakMode.Runtime
                 // when it would also be suppressed.
                 if (inChest && IsChestRopeOrDrink(go))
                 {
-                    GameObject big = RoleItems.BigLollipop != null
+                    GameObject lollipop = RoleItems.BigLollipop != null
                         ? RoleItems.BigLollipop.gameObject : null;
                     // If no lollipop prefab is loaded, the slot is removed, so the chest spawns
                     // one item fewer.
-                    if (big != null && big != go) __result[i] = big;
+                    if (lollipop != null && lollipop != go) __result[i] = lollipop;
                     else __result.RemoveAt(i);
                     SpawnSuppressor.LogSuppressed("箱子替换：" + go.name + " -> 大棒棒糖");
                     continue;

@@ -14,8 +14,8 @@ namespace PeakMode.Runtime
         internal static Character Of(Component action)
         {
             if (action == null) return null;
-            Item i = action.GetComponentInParent<Item>();
-            if (i != null && i.holderCharacter != null) return i.holderCharacter;
+            Item parentItem = action.GetComponentInParent<Item>();
+            if (parentItem != null && parentItem.holderCharacter != null) return parentItem.holderCharacter;
 
             // Walks the base types because GetField with Instance does not return private fields
             // declared on a base class.
@@ -110,12 +110,12 @@ namespace PeakMode.Runtime
             // Looking level or downward gives 0, which means the low range. With low 10 and high
             // 30, looking 30° up (y 0.5) gives 20.
             float dot = Mathf.Clamp01(view.direction.y);
-            float dynamic = Mathf.Lerp(ModeRules.ClawBaseRangeLow,
+            float baseRange = Mathf.Lerp(ModeRules.ClawBaseRangeLow,
                 ModeRules.ClawBaseRangeHigh, dot);
             // The level counts only when the survivor's chosen item is the claw.
             float level = ctrl.SurvivorChoice == SurvivorItemKind.RescueClaw
                 ? ctrl.SurvivorItemLevel : 0f;
-            hook.range = dynamic + ModeRules.ItemClawRangePerLevel * level;
+            hook.range = baseRange + ModeRules.ItemClawRangePerLevel * level;
             hook.rangeDownward = hook.range;
             // maxLength only ever grows here.
             hook.maxLength = Mathf.Max(hook.maxLength, hook.range);  // 线不能比够得着短
@@ -290,11 +290,11 @@ namespace PeakMode.Runtime
                 bool missed = __0 == -1;
                 if (!missed)
                 {
-                    PhotonView pv0 = PhotonNetwork.GetPhotonView(__0);
-                    Character h0 = pv0 != null ? pv0.GetComponent<Character>() : null;
+                    PhotonView targetView = PhotonNetwork.GetPhotonView(__0);
+                    Character target = targetView != null ? targetView.GetComponent<Character>() : null;
                     // A hit on a survivor counts as missed here, so the controller is told about
                     // both cases in the same way.
-                    missed = h0 != null && ModeUtil.IsSurvivor(h0);
+                    missed = target != null && ModeUtil.IsSurvivor(target);
                 }
                 if (missed)
                     ctrl.OnDartMissedOrFriendly(ModeUtil.ActorOf(shooter));
@@ -318,21 +318,20 @@ namespace PeakMode.Runtime
                 // Rules are in percent and statuses in fractions, so a rule value of 25 becomes
                 // 0.25.
                 aff.SubtractStatus(CharacterAfflictions.STATUSTYPE.Injury,
-                    ModeRules.DartFriendlyHeal * 0.01f, false, false);
+                    ModeRules.DartFriendlyHeal * ModeRules.PerPoint, false, false);
                 PeakModePlugin.Log?.LogInfo("[weapon] dart friendly hit " + hit.characterName
                     + " " + string.Format("-{0} injury", ModeRules.DartFriendlyHeal));
             }
             else
             {
                 aff.AddStatus(CharacterAfflictions.STATUSTYPE.Drowsy,
-                    ModeRules.DartDrowsy * 0.01f, false, true, true, false, false);
-                ModeController shooterCtrl = ModeUtil.C;
-                if (shooterCtrl != null)
+                    ModeRules.DartDrowsy * ModeRules.PerPoint, false, true, true, false, false);
+                if (ctrl != null)
                 {
                     int shooterActor = ModeUtil.ActorOf(shooter);
                     // The slow strength uses the shooter's item level as this client knows it.
-                    shooterCtrl.ApplyDartHunterSlow(
-                        ModeUtil.ActorOf(hit), shooterCtrl.ItemLevelOf(shooterActor));
+                    ctrl.ApplyDartHunterSlow(
+                        ModeUtil.ActorOf(hit), ctrl.ItemLevelOf(shooterActor));
                 }
                 PeakModePlugin.Log?.LogInfo("[weapon] dart hit " + hit.characterName
                     + " " + string.Format("+{0} drowsy ", ModeRules.DartDrowsy)
