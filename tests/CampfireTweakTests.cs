@@ -12,7 +12,7 @@ using S = CharacterAfflictions.STATUSTYPE;
 
 namespace PeakMode.Tests
 {
-    public class Issue10CampfireTweakTests
+    public class CampfireTweakTests
     {
         static Campfire Fire(Vector3 at)
         {

@@ -12,7 +12,7 @@ using static PeakMode.Tests.Harness;
 
 namespace PeakMode.Tests
 {
-    public class Issue9GrowthTests
+    public class GrowthTests
     {
         // The HUD's level line: "Lv.2  经验 53/180", or "Lv.16  MAX" at the cap.
         static (int Level, int Xp) Hud()

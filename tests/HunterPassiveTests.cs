@@ -13,7 +13,7 @@ using static PeakMode.Tests.Harness;
 namespace PeakMode.Tests
 {
     /// <summary>Issue 9, item 4: the hunter passives, each on its own trigger (Curse is issue 5's).</summary>
-    public class Issue9HunterPassiveTests
+    public class HunterPassiveTests
     {
         [Fact]
         public void DaggerPassivesActOnTheHuntersHitsKillsAndXp()

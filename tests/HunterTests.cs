@@ -12,7 +12,7 @@ using STATUS = CharacterAfflictions.STATUSTYPE;
 
 namespace PeakMode.Tests
 {
-    public class Issue8HunterTests
+    public class HunterTests
     {
         [Fact]
         public void SkillWindowOpensInTheHeadStartAndKeysOrTheTimeOutChoose()

@@ -10,7 +10,7 @@ using static PeakMode.Tests.Harness;
 namespace PeakMode.Tests
 {
     /// <summary>Issue 6: a whole match, beyond the host's F7/vote/head-start path that StartTests runs.</summary>
-    public class Issue6MatchTests
+    public class MatchTests
     {
         // The host's airport panel toggle (DrawAirportPanel) is a GUILayout.Toggle, clicked by its text.
         [Fact]

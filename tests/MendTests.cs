@@ -10,7 +10,7 @@ using static PeakMode.Tests.Harness;
 
 namespace PeakMode.Tests
 {
-    public class Issue5MendTests : IDisposable
+    public class MendTests : IDisposable
     {
         // The weights a test's config sets stay in GrowthWeights' statics, which CoreTests read without a start.
         public void Dispose()

@@ -9,7 +9,7 @@ using static PeakMode.Tests.Harness;
 
 namespace PeakMode.Tests
 {
-    public class Issue7SurvivorItemTests
+    public class SurvivorItemTests
     {
         // Local player 1 is a survivor, 2 the hunter; the head start's choice is made by key (1/2/3).
         static void SurvivorActive(KeyCode choice)
