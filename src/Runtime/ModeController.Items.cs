@@ -1108,8 +1108,8 @@ namespace PeakMode.Runtime
             }
 
             BinaryWriter w = new BinaryWriter(new MemoryStream());
-            // SurvivorItemState carries the actor, the level int, then the charge-mode flag. Readers must
-            // match this order.
+            // SurvivorItemState carries the actor, the level int, then the charge-mode flag.
+            // Readers must match this order.
             w.Write((byte)Msg.SurvivorItemState);
             w.Write(LocalActor);
             w.Write(_itemLevel);

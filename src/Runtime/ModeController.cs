@@ -403,8 +403,8 @@ public partial class ModeController : MonoBehaviour
         {
             return;
         }
-        // An amount of zero or less turns this tick off. The amount is scaled by PerPoint, so 10 adds
-        // 0.1 extra stamina.
+        // An amount of zero or less turns this tick off. The amount is scaled by PerPoint, so 10
+        // adds 0.1 extra stamina.
         if (ModeRules.HunterStaminaTickAmount <= 0)
         {
             return;
@@ -568,8 +568,8 @@ public partial class ModeController : MonoBehaviour
         if (!(seconds <= 0f))
         {
             BinaryWriter w = new BinaryWriter(new MemoryStream());
-            // CampfirePunish is laid out as x, y, z, then seconds, all floats. The reader must use the
-            // same order.
+            // CampfirePunish is laid out as x, y, z, then seconds, all floats. The reader must use
+            // the same order.
             w.Write((byte)Msg.CampfirePunish);
             w.Write(pos.x);
             w.Write(pos.y);
