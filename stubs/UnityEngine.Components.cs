@@ -275,7 +275,7 @@ namespace UnityEngine
         public void Stop() { isPlaying = false; }
     }
 
-    public enum ParticleSystemShapeType { Sphere = 0, Hemisphere = 2, Cone = 4, Box = 5, Circle = 10, Edge = 12 }
+    public enum ParticleSystemShapeType { Sphere = 0, Hemisphere = 2, Cone = 4, Box = 5, Circle = 10 }
     public enum ParticleSystemSimulationSpace { Local, World, Custom }
 
     // Settings are held; no particles exist.

@@ -71,7 +71,7 @@ namespace PeakMode.Runtime
                 "目标天阶内部值：0 = 天阶1，1 = 天阶2，-1 = 无天阶").Value;
             ModeRules.VoteSeconds = config.Bind("Rules", "VoteSeconds", ModeRules.VoteSeconds,
                 "投票时长（秒）").Value;
-            // v0.23：25→45 秒（第二轮调优）；仅在配置值正好是旧默认值时自动迁移
+            // v0.23：25→45 秒；仅在配置值正好是旧默认值时自动迁移
             var hsBind = config.Bind("Rules", "HeadStartSeconds", ModeRules.HeadStartSeconds,
                 "开局猎人禁锢时长（秒）");
             // Compared as an exact whole number. Any other value, including 24 or 26, is kept.
@@ -108,7 +108,7 @@ namespace PeakMode.Runtime
                 PeakModePlugin.Log?.LogWarning("[config] 吹箭减速旧默认值 40% 已提升为 50%");
             }
 
-            // v0.23：120→100 秒（第二轮调优）；仅在配置值正好是旧默认值时自动迁移
+            // v0.23：120→100 秒；仅在配置值正好是旧默认值时自动迁移
             var dartCdBind = config.Bind("Rules", "DartCooldownSeconds", ModeRules.DartCooldownSeconds,
                 "吹箭冷却（秒）");
             ModeRules.DartCooldownSeconds = dartCdBind.Value;
@@ -204,7 +204,7 @@ namespace PeakMode.Runtime
                 ModeRules.HunterRevealDurationSeconds, "猎人雷达显示时长（秒）").Value;
             ModeRules.ProximityWarningEnabled = config.Bind("Rules", "ProximityWarningEnabled",
                 ModeRules.ProximityWarningEnabled, "求生者音效提示开关").Value;
-            // v0.23：18→36 米（第二轮调优）；仅在配置值正好是旧默认值时才迁移
+            // v0.23：18→36 米；仅在配置值正好是旧默认值时才迁移
             ModeRules.ProximityWarningRadius = config.Bind("Rules", "ProximityWarningRadius",
                 ModeRules.ProximityWarningRadius, "音效提示触发半径（米）").Value;
             if (ModeRules.ProximityWarningRadius == 18f)
@@ -250,7 +250,7 @@ namespace PeakMode.Runtime
             }
             ModeRules.HunterWeightMultiplier = config.Bind("Rules", "HunterWeightMultiplier",
                 ModeRules.HunterWeightMultiplier, "猎人负重倍率（0.5 = 减半）").Value;
-            // v0.23：10/13→20 %（第二轮调优）；仅在配置值正好是旧默认值且与新默认值不同时迁移
+            // v0.23：10/13→20 %；仅在配置值正好是旧默认值且与新默认值不同时迁移
             var hspeedBind = config.Bind("Rules", "HunterBaseSpeedPercent", ModeRules.HunterBaseSpeedPercent,
                 "猎人基础移速加成（%）");
             ModeRules.HunterBaseSpeedPercent = hspeedBind.Value;
@@ -376,7 +376,7 @@ namespace PeakMode.Runtime
             // customised.
             if (ModeRules.UpgradeOpt1Speed == 8f && ModeRules.UpgradeOpt1ClimbSpeed == 10f)
             {
-                // v0.23 第一轮：强化①旧默认 8/0/10 -> 7/0/9；配置值正好是旧默认才迁移
+                // v0.23：强化①旧默认 8/0/10 -> 7/0/9；配置值正好是旧默认才迁移
                 ModeRules.UpgradeOpt1Speed = 7f;
                 ModeRules.UpgradeOpt1ClimbSpeed = 0f;
                 ModeRules.UpgradeOpt1StaminaRegen = 9f;
@@ -389,7 +389,7 @@ namespace PeakMode.Runtime
             // regen and climb reduction only, whatever the speed and climb speed are.
             if (ModeRules.UpgradeOpt2StaminaRegen == 10f && ModeRules.UpgradeOpt2ClimbReduction == 5f)
             {
-                // v0.23 第一轮：强化② 体力回复 10 / 攀爬消耗 -5 → 攀爬速度 +10 / 攀爬消耗 -3
+                // v0.23：强化② 体力回复 10 / 攀爬消耗 -5 → 攀爬速度 +10 / 攀爬消耗 -3
                 ModeRules.UpgradeOpt2StaminaRegen = 0f;
                 ModeRules.UpgradeOpt2ClimbReduction = 3f;
                 ModeRules.UpgradeOpt2ClimbSpeed = 10f;
@@ -426,7 +426,7 @@ namespace PeakMode.Runtime
                 ModeRules.TeleportFloatSeconds, "传送后的浮空时长（秒）").Value;
             ModeRules.TeleportSlowPercent = config.Bind("Rules", "TeleportSlowPercent",
                 ModeRules.TeleportSlowPercent, "传送后的减速百分比").Value;
-            // v0.23 第一轮：隐身冷却 120→90、初始加成 50→100、灵巧冷却 40→30、突进 12/16/20→18、
+            // v0.23：隐身冷却 120→90、初始加成 50→100、灵巧冷却 40→30、突进 12/16/20→18、
             // 加速 1.5s→2.5s、加速百分比 120→60；仅在配置值正好是旧默认值且与新默认值不同时迁移
             var invisCdBind = config.Bind("Rules", "InvisCooldownSeconds",
                 ModeRules.InvisCooldownSeconds, "隐身冷却（秒）");
@@ -493,7 +493,7 @@ namespace PeakMode.Runtime
                 agHastePctBind.Value = 60f;
                 PeakModePlugin.Log?.LogWarning("[config] 灵巧加速百分比旧默认值 120% 已调整为 60%");
             }
-            // v0.23 第一轮：运动饮料 12%/12 秒 -> 50%/6 秒；冷却 120 -> 100
+            // v0.23：运动饮料 12%/12 秒 -> 50%/6 秒；冷却 120 -> 100
             if (ModeRules.DrinkHastePercent == 12f && ModeRules.DrinkHasteSeconds == 12f)
             {
                 ModeRules.DrinkHastePercent = 50f;
@@ -504,7 +504,7 @@ namespace PeakMode.Runtime
             }
             else if (ModeRules.DrinkHastePercent == 30f || ModeRules.DrinkHastePercent == 45f)
             {
-                // v0.23 第二轮：运动饮料移速 30/45 → 50，时长保持
+                // v0.23：运动饮料移速 30/45 → 50，时长保持
                 PeakModePlugin.Log?.LogWarning("[config] 运动饮料移速旧默认值 " + ModeRules.DrinkHastePercent.ToString("0") + "% 已提升为 50%");
                 ModeRules.DrinkHastePercent = 50f;
                 drinkBind.Value = 50f;
@@ -518,7 +518,7 @@ namespace PeakMode.Runtime
                 PeakModePlugin.Log?.LogWarning("[config] 运动饮料冷却旧默认值 120 秒已降低为 100 秒");
             }
 
-            // v0.23 第一轮：按强度重排被动权重。
+            // v0.23：按强度重排被动权重。
             // 配置里的旧版默认值（1.0）或上一版默认值会自动更新为当前默认值，显式自定义值保留。
             var survivorWeightCount = 0;
             // One entry per enum member, keyed by the member's name. Renaming a member leaves its
