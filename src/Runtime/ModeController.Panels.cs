@@ -289,7 +289,7 @@ namespace PeakMode.Runtime
                 GUI.Label(tileRect, passiveGlyphs[i], glyphStyle);
                 string cooldownText = this._passiveCdTexts[i];
                 // A running cooldown covers the tile and hides the stack badge. Stacks show only
-                // when there is no cooldown cooldownText.
+                // when there is no cooldown text.
                 if (cooldownText != null)
                 {
                     GUI.color = new Color(0f, 0f, 0f, 0.55f);
